@@ -1,0 +1,9 @@
+namespace BlockSlider.HUD
+{
+    class Feedback
+    {
+        public Feedback()
+        {
+        }
+    }
+}
