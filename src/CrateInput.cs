@@ -1,6 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using GameLogic;
+using static BlockSlider.GameLogic;
 
 namespace BlockSlider.Helpers
 {

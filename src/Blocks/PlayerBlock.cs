@@ -8,6 +8,7 @@ using SynapseGaming.LightingSystem.Rendering.Forward;
 using SynapseGaming.LightingSystem.Rendering;
 using SynapseGaming.LightingSystem;
 using SynapseGaming.LightingSystem.Editor;
+using PlayerColour = BlockSlider.BlockSlider.PlayerColour;
 
 namespace BlockSlider.Blocks
 {

@@ -111,8 +111,8 @@ namespace BlockSlider
             camZoomOutFactor = 2f;
             camOffset = new Vector3(0f, 16f, 12f);
 
-            height = RenderManager.GraphicsDeviceManager.PreferredBackBufferHeight;
-            width = RenderManager.GraphicsDeviceManager.PreferredBackBufferWidth;
+            height = BlockSlider.RenderManager.GraphicsDeviceManager.PreferredBackBufferHeight;
+            width = BlockSlider.RenderManager.GraphicsDeviceManager.PreferredBackBufferWidth;
         }
         #endregion
 

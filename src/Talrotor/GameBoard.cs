@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 using SynapseGaming.LightingSystem.Effects;
 using SynapseGaming.LightingSystem.Lights;
 using SynapseGaming.LightingSystem.Rendering;
@@ -162,10 +161,9 @@ namespace BlockSlider
             BlockSlider.RenderManager.LightManager.SubmitLightRig(rig, ObjectLifeSpan.Scene);
             BlockSlider.Environment = content.Load<SceneEnvironment>(levelEnvironment);
 
-            filename = Path.Combine(StorageContainer.TitleLocation, filename);
 
             List<string> rows = new List<string>();
-            using (StreamReader reader = new StreamReader(filename))
+            using (StreamReader reader = new StreamReader(TitleContainer.OpenStream(filename)))
             {
                 string line = reader.ReadLine();
                 width = line.Length;

@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using SynapseGaming.LightingSystem.Rendering.Forward;
 using SynapseGaming.LightingSystem.Effects.Forward;
 using SynapseGaming.LightingSystem.Core;
+using PlayerColour = BlockSlider.BlockSlider.PlayerColour;
 
 namespace BlockSlider
 {
@@ -51,7 +52,7 @@ namespace BlockSlider
                 highlightTextures[(int)PlayerColour.Red] = content.Load<Texture2D>("materialsrc/highlight_red");
                 highlightTextures[(int)PlayerColour.Yellow] = content.Load<Texture2D>("materialsrc/highlight_yellow");
                 highlightTextures[(int)PlayerColour.Green] = content.Load<Texture2D>("materialsrc/highlight_green");
-                highlightEffect = (LightingEffect)models[0].Meshes[0].MeshParts[0].Effect.Clone(BlockSlider.RenderManager.GraphicsDeviceManager.GraphicsDevice);
+                highlightEffect = (LightingEffect)models[0].Meshes[0].MeshParts[0].Effect.Clone();
 
                 baseBlockRenderer = new BaseBlockRenderer(false);
                 edgeBlockRenderer = new BaseBlockRenderer(false);

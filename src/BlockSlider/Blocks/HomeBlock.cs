@@ -2,6 +2,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using SynapseGaming.LightingSystem.Rendering.Forward;
+using PlayerColour = BlockSlider.BlockSlider.PlayerColour;
 
 namespace BlockSlider
 {

@@ -7,7 +7,7 @@ using BlockSlider.Helpers;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.GamerServices;
-using GameLogic;
+using static BlockSlider.GameLogic;
 
 namespace BlockSlider.FrontEnd
 {
@@ -552,13 +552,13 @@ namespace BlockSlider.FrontEnd
             }
             if (NetworkHelper.Instance.IsHost())
             {
-                if (Game.RunNetworkTestsAsHost)
+                if (BlockSlider.Game.RunNetworkTestsAsHost)
                 {
-                    if (Game.AiTestPlayers <= 4)
+                    if (BlockSlider.Game.AiTestPlayers <= 4)
                     {
-                        if (connectedPlayerCount >= Game.NumberOfConnectedPlayersForTests)
+                        if (connectedPlayerCount >= BlockSlider.Game.NumberOfConnectedPlayersForTests)
                         {
-                            while (connectedPlayerCount + aiPlayerCount < Game.AiTestPlayers)
+                            while (connectedPlayerCount + aiPlayerCount < BlockSlider.Game.AiTestPlayers)
                             {
                                 OnAddAIPlayerSelected(addAIPlayerOption);
                             }
@@ -566,12 +566,12 @@ namespace BlockSlider.FrontEnd
                             OnGameSetupSelected(gameSetupOption);
                         }
                     }
-                    else if (Game.AiTestPlayers == 5)
+                    else if (BlockSlider.Game.AiTestPlayers == 5)
                     {
-                        Game.TraceInformation("XXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXX");
-                        Game.TraceInformation("Finished Network Tests at: {0} seconds", gameTime.TotalGameTime.TotalSeconds);
-                        Game.TraceInformation("XXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXX");
-                        Game.AiTestPlayers = 6;
+                        BlockSlider.TraceInformation("XXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXX");
+                        BlockSlider.TraceInformation("Finished Network Tests at: {0} seconds", gameTime.TotalGameTime.TotalSeconds);
+                        BlockSlider.TraceInformation("XXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXX");
+                        BlockSlider.Game.AiTestPlayers = 6;
                     }
                 }
             }
@@ -599,7 +599,7 @@ namespace BlockSlider.FrontEnd
                     readyOption.Text = "Waiting for host to return to lobby...";
                     ready = false;
                 }
-                if (readyOption.Enabled && !ready && Game.RunNetworkTestsAsClient)
+                if (readyOption.Enabled && !ready && BlockSlider.Game.RunNetworkTestsAsClient)
                 {
                     OnReadySelected(readyOption);
                 }

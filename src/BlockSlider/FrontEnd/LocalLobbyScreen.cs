@@ -8,7 +8,7 @@ using BlockSlider.Helpers;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.GamerServices;
-using GameLogic;
+using static BlockSlider.GameLogic;
 
 namespace BlockSlider.FrontEnd
 {
@@ -196,7 +196,7 @@ namespace BlockSlider.FrontEnd
         /// <param name="gameTime">Frame time information</param>
         public override void Update(GameTime gameTime)
         {
-            if(Game.RunAITests){
+            if(BlockSlider.Game.RunAITests){
                 OnPlay(null);
             }
             if (!activeControllerSelected)
@@ -206,7 +206,7 @@ namespace BlockSlider.FrontEnd
                 {
                     EnableAvailableOptions(i, players[i]);
                 }
-                PlayerIndex controller = Game.ActiveController;
+                PlayerIndex controller = BlockSlider.Game.ActiveController;
                 string id = "Controller " + (int)(controller + 1);
                 players[0].HighLightOption(id);
             }

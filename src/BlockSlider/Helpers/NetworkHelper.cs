@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using BlockSlider.FrontEnd;
 using BlockSlider.HUD;
-using BlockSlider.SunSystem;
-using BlockSlider.Xbox;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -513,7 +511,7 @@ namespace BlockSlider.Helpers
                     {
                         if (pairings[i].netPlayerID == id)
                         {
-                            BlockSlider.HUD.ControlPrompt.Instance.SetGamer(pairings[i].playerIndex, null, null);
+                            global::BlockSlider.HUD.ControlPrompt.Instance.SetGamer(pairings[i].playerIndex, null, null);
                             pairings[i].controllerIndex = 0;
                             pairings[i].aiPlayer = true;
                             pairings[i].netPlayerID = netSession.Host.Id; //in case this player's house is empty
@@ -598,7 +596,7 @@ namespace BlockSlider.Helpers
                     {
                         if (pairings[i].netPlayerID == e.OldHost.Id)
                         {
-                            BlockSlider.HUD.ControlPrompt.Instance.SetGamer(pairings[i].playerIndex, null, null);
+                            global::BlockSlider.HUD.ControlPrompt.Instance.SetGamer(pairings[i].playerIndex, null, null);
 
                             pairings[i].netPlayerID = e.NewHost.Id;
                             pairings[i].aiPlayer = true;
@@ -936,7 +934,7 @@ namespace BlockSlider.Helpers
         {
             GameLogic.PlayerControllerPairing[] pairings = this.pairings;
             int[] primaryPlayer = null;
-            if (pairings == null && logic.AccessGameState != GameState.WaitingForPlayers)
+            if (pairings == null && logic.AccessGameState != GameLogic.GameState.PreGame)
             {
                 pairings = logic.PlayerControllerPairings;
             }
@@ -976,13 +974,13 @@ namespace BlockSlider.Helpers
         {
             GameLogic.PlayerControllerPairing[] pairings = this.pairings;
             int[] primaryPlayer = null;
-            if (pairings == null && logic.AccessGameState != GameState.WaitingForPlayers)
+            if (pairings == null && logic.AccessGameState != GameLogic.GameState.PreGame)
             {
                 pairings = logic.PlayerControllerPairings;
             }
             if (pairings == null)
             {
-                ChoosePlayersScreen screen = (ChoosePlayersScreen)FrontEndController.Instance.GetScreen("chooseplayers");
+                LocalLobbyScreen screen = (LocalLobbyScreen)FrontEndController.Instance.GetScreen("chooseplayers");
                 pairings = screen.Pairings;
                 primaryPlayer = screen.PrimaryPlayer;
             }
@@ -1003,7 +1001,7 @@ namespace BlockSlider.Helpers
                     }
                 }
             }
-            if (logic.AccessGameState != GameState.WaitingForPlayers)
+            if (logic.AccessGameState != GameLogic.GameState.PreGame)
             {
                 if (logic.HasNetworkPlayers && ((e.Gamer.PlayerIndex == localPlayer) ||
                     (SignedInGamer.SignedInGamers.Count == 0)) || pairings == null)

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 using System.IO;
 
 using BlockSlider.HUD;
@@ -121,13 +120,16 @@ namespace BlockSlider {
         int reflectionRefractionTargetSize;
 
         ///<summary>Water reflection/refraction target settings - multisample preference</summary>
-        MultiSampleType reflectionRefractionTargetMultiSampleType;
+        int reflectionRefractionTargetMultiSampleType;
 
         ///<summary>Water refraction target</summary>
         RenderTargetHelper refractionTarget;
 
         ///<summary>Water reflection target</summary>
         RenderTargetHelper waterReflectionTarget;
+
+        ///<summary>Additive water blending (XNA 3.1's SourceBlend/DestinationBlend One)</summary>
+        static readonly BlendState OneOne = new BlendState { ColorSourceBlend = Blend.One, ColorDestinationBlend = Blend.One, AlphaSourceBlend = Blend.One, AlphaDestinationBlend = Blend.One };
         #endregion
 
         #region scene geometry instance data
@@ -313,8 +315,7 @@ namespace BlockSlider {
 
             #region Graphics device management setup
 
-            graphics.MinimumPixelShaderProfile = ShaderProfile.PS_3_0;
-            graphics.MinimumVertexShaderProfile = ShaderProfile.VS_3_0;
+            graphics.GraphicsProfile = GraphicsProfile.HiDef;
 
             #region Device setup and overall render preferences
             graphics.SynchronizeWithVerticalRetrace = true;
@@ -345,7 +346,7 @@ namespace BlockSlider {
 
             // water reflection / refraction target settings
             reflectionRefractionTargetSize = 256;
-            reflectionRefractionTargetMultiSampleType = MultiSampleType.TwoSamples;
+            reflectionRefractionTargetMultiSampleType = 2;
             graphics.PreferMultiSampling = true;
 
 
@@ -443,24 +444,24 @@ namespace BlockSlider {
                 // high looks OK
                 case DetailPreference.High:
                     reflectionRefractionTargetSize = 512;
-                    reflectionRefractionTargetMultiSampleType = MultiSampleType.TwoSamples;
+                    reflectionRefractionTargetMultiSampleType = 2;
                     graphics.PreferMultiSampling = true;
                     break;
                 // 256 is pretty blocky
                 case DetailPreference.Medium:
                     reflectionRefractionTargetSize = 256;
-                    reflectionRefractionTargetMultiSampleType = MultiSampleType.TwoSamples;
+                    reflectionRefractionTargetMultiSampleType = 2;
                     graphics.PreferMultiSampling = true;
                     break;
                 // 512 with no MSAA is too pixelly
                 case DetailPreference.Low:
                     reflectionRefractionTargetSize = 128;
-                    reflectionRefractionTargetMultiSampleType = MultiSampleType.TwoSamples;
+                    reflectionRefractionTargetMultiSampleType = 2;
                     graphics.PreferMultiSampling = false;
                     break;
                 case DetailPreference.Off:
                     reflectionRefractionTargetSize = 128;
-                    reflectionRefractionTargetMultiSampleType = MultiSampleType.None;
+                    reflectionRefractionTargetMultiSampleType = 0;
                     graphics.PreferMultiSampling = false;
                     break;
 
@@ -483,9 +484,9 @@ namespace BlockSlider {
 
             #region Audio stuff
 
-            audioEngine = new AudioEngine( Path.Combine( StorageContainer.TitleLocation, "Content/Sound/BlockSlider.xgs" ) );
-            waveBank = new WaveBank( audioEngine, Path.Combine( StorageContainer.TitleLocation, "Content/Sound/Wave Bank.xwb" ) );
-            blockSoundBank = new SoundBank( audioEngine, Path.Combine( StorageContainer.TitleLocation, "Content/Sound/Sound Bank.xsb" ) );
+            audioEngine = new AudioEngine( "Content/Sound/BlockSlider.xgs" );
+            waveBank = new WaveBank( audioEngine, "Content/Sound/Wave Bank.xwb" );
+            blockSoundBank = new SoundBank( audioEngine, "Content/Sound/Sound Bank.xsb" );
             audioListener = new AudioListener();
             #endregion
 
@@ -714,7 +715,7 @@ namespace BlockSlider {
             Matrix v = MainCamera.View;
 
             // determine the normal map frame to use from the elapsed time
-            int currentNormalFrame = ( ( int ) ( gameTime.TotalRealTime.TotalSeconds * moveScale ) ) % waterNormalMapCount;
+            int currentNormalFrame = ( ( int ) ( gameTime.TotalGameTime.TotalSeconds * moveScale ) ) % waterNormalMapCount;
 
             // update the normap map we are using
             Texture2D normalMap = waterNormalMaps[currentNormalFrame];
@@ -991,7 +992,6 @@ namespace BlockSlider {
             }
 
             Plane clip = Plane.Transform( plane, sceneState.ViewProjection );
-            GraphicsDevice.ClipPlanes[0].Plane = clip;
 
             graphics.GraphicsDevice.Clear( ClearOptions.DepthBuffer, Color.Gray, 1, 0 );
             RenderTarget( waterReflectionTarget );
@@ -1008,15 +1008,13 @@ namespace BlockSlider {
             renderManager.Render();
 
             // Water
-            GraphicsDevice.RenderState.AlphaBlendEnable = true;
-            GraphicsDevice.RenderState.SourceBlend = Blend.One;
-            GraphicsDevice.RenderState.DestinationBlend = Blend.One;
+            GraphicsDevice.BlendState = OneOne;
 
-            GraphicsDevice.RenderState.CullMode = CullMode.None;
+            GraphicsDevice.RasterizerState = RasterizerState.CullNone;
             RenderMesh( water, waterMeshToObject * sceneWorld, sceneState, waterEffect, waterReflectionTarget.GetTexture(), refractionTarget.GetTexture() );
 
-            GraphicsDevice.RenderState.AlphaBlendEnable = false;
-            GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
+            GraphicsDevice.BlendState = BlendState.Opaque;
+            GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
 
             renderManager.EndFrameRendering();
             sceneState.EndFrameRendering();
@@ -1082,23 +1080,17 @@ namespace BlockSlider {
                 effect.Parameters["BumpTexture"].SetValue( ( oldFX as LightingEffect ).NormalMapTexture );
             }
 
-            // Begin effect.
-            effect.Begin();
 
             for ( int p = 0; p < effect.CurrentTechnique.Passes.Count; p++ ) {
                 EffectPass pass = effect.CurrentTechnique.Passes[p];
 
                 // Begin pass.
-                pass.Begin();
+                pass.Apply();
 
                 ModelRenderHelper.Render( GraphicsDevice, mesh );
 
-                // End pass.
-                pass.End();
             }
 
-            // End effect.
-            effect.End();
 
         }
 
@@ -1122,7 +1114,7 @@ namespace BlockSlider {
         /// </summary>
         /// <param name="scenestate"></param>
         protected void RenderSky( ISceneState scenestate ) {
-            graphics.GraphicsDevice.RenderState.DepthBufferEnable = false;
+            graphics.GraphicsDevice.DepthStencilState = DepthStencilState.None;
             Matrix SkySphereMatrix = skySphereMatrix;
 
             for ( int j = 0; j < skySphere.Meshes.Count; j++ ) {
@@ -1138,7 +1130,7 @@ namespace BlockSlider {
 
                 mesh.Draw();
             }
-            graphics.GraphicsDevice.RenderState.DepthBufferEnable = true;
+            graphics.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
         }
 
         public static void Print( string s )

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 
 using SynapseGaming.LightingSystem.Rendering.Forward;
 using SynapseGaming.LightingSystem.Rendering;
@@ -17,6 +16,7 @@ using BlockSlider.HUD;
 using BlockSlider.FrontEnd;
 using BlockSlider.Blocks;
 using BlockSlider.Helpers;
+using PlayerColour = BlockSlider.BlockSlider.PlayerColour;
 
 namespace BlockSlider
 {
@@ -484,7 +484,7 @@ namespace BlockSlider
                 players[pairing.playerIndex].NetworkID = pairing.netPlayerID;
                 players[pairing.playerIndex].FakePlayer = false;
 
-                if ( ( Game.RunAITests && (!(Game.RunNetworkTestsAsHost || Game.RunNetworkTestsAsClient) )) || pairing.aiPlayer )
+                if ( ( BlockSlider.Game.RunAITests && (!(BlockSlider.Game.RunNetworkTestsAsHost || BlockSlider.Game.RunNetworkTestsAsClient) )) || pairing.aiPlayer )
                 {
                     if ( pairing.remotePlayer )
                     {
@@ -514,7 +514,7 @@ namespace BlockSlider
                             Notifications.Instance.AddNotification("You have joined the game as " + ((PlayerColour)pairing.playerIndex).ToString(), BlockSlider.hudPlayerColours[pairing.playerIndex]);
                             players[pairing.playerIndex].ReadyToPlay = true;
 
-                            if (Game.RunNetworkTestsAsClient || Game.RunNetworkTestsAsHost)
+                            if (BlockSlider.Game.RunNetworkTestsAsClient || BlockSlider.Game.RunNetworkTestsAsHost)
                             {
                                 players[pairing.playerIndex].LocalAIPlayer = true;
                                 players[pairing.playerIndex].FakePlayer = true;
@@ -715,11 +715,11 @@ namespace BlockSlider
 
             if (gameState > GameState.PreGame && gameState < GameState.GameOver)
             {
-                if (Game.RunNetworkTestsAsClient)
+                if (BlockSlider.Game.RunNetworkTestsAsClient)
                 {
                     if (nextClientDisconnectTime == -1)
                     {
-                        nextClientDisconnectTime = (float)(gameTime.TotalGameTime.TotalSeconds + 30 + Rand.Next(-5,5));
+                        nextClientDisconnectTime = (float)(gameTime.TotalGameTime.TotalSeconds + 30 + BlockSlider.Rand.Next(-5,5));
                         nextHostDisconnectTime = -1;
                     }
                     else if (gameTime.TotalGameTime.TotalSeconds > nextClientDisconnectTime)
@@ -729,11 +729,11 @@ namespace BlockSlider
                         nextClientDisconnectTime = -1;
                     }
                 }
-                else if (Game.RunNetworkTestsAsHost)
+                else if (BlockSlider.Game.RunNetworkTestsAsHost)
                 {
                     if (nextHostDisconnectTime == -1)
                     {
-                        nextHostDisconnectTime = (float)(gameTime.TotalGameTime.TotalSeconds + 45 + Rand.Next(-7, 7));
+                        nextHostDisconnectTime = (float)(gameTime.TotalGameTime.TotalSeconds + 45 + BlockSlider.Rand.Next(-7, 7));
                         nextClientDisconnectTime = -1;
                     }
                     else if (gameTime.TotalGameTime.TotalSeconds > nextHostDisconnectTime
@@ -746,8 +746,8 @@ namespace BlockSlider
                                 Print("Host leaves game at {0}", (int)gameTime.TotalGameTime.TotalSeconds);
                                 gameState = GameState.GameEndedPrematurely;
 
-                                Game.RunNetworkTestsAsHost = false;
-                                Game.RunNetworkTestsAsClient = true;
+                                BlockSlider.Game.RunNetworkTestsAsHost = false;
+                                BlockSlider.Game.RunNetworkTestsAsClient = true;
                                 nextHostDisconnectTime = -1;
                                 nextClientDisconnectTime = -1;
                                 break;
@@ -906,7 +906,7 @@ namespace BlockSlider
                     hudUpdateInfo.showControlPrompt = true;
                     hudUpdateInfo.showControls = true;
                     
-                    if (Game.RunAITests || CrateInput.Instance.AnyContinuePressed() || (networkedGame && !NetworkHelper.Instance.IsGamePlaying()))
+                    if (BlockSlider.Game.RunAITests || CrateInput.Instance.AnyContinuePressed() || (networkedGame && !NetworkHelper.Instance.IsGamePlaying()))
                     {
                         blockSoundBank.PlayCue("MenuSelect");
 
@@ -2201,7 +2201,7 @@ namespace BlockSlider
                 }
                 return;
             }
-            else if (aiCurrentAction == AI.AIBoard.AIAction.PlacedNewCrate)
+            else if (aiCurrentAction == AI.AIBoard.AIAction.PlaceNewCrate)
             {
                 Print("P{0} : AI PlacedNewCrate" , (int)playerNumber);
                 DoPlaceNewCrate(gameTime);
@@ -2829,10 +2829,10 @@ namespace BlockSlider
                     }
                 }
 
-                if (Game.RunNetworkTestsAsClient)
+                if (BlockSlider.Game.RunNetworkTestsAsClient)
                 {
-                    Game.RunNetworkTestsAsClient = false;
-                    Game.RunNetworkTestsAsHost = true;
+                    BlockSlider.Game.RunNetworkTestsAsClient = false;
+                    BlockSlider.Game.RunNetworkTestsAsHost = true;
                 }
             }
         }

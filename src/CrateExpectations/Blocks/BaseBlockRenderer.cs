@@ -83,8 +83,7 @@ namespace BlockSlider.Blocks
             int numberOfCompiles = blocks.Count / blocksPerInstanceBlock;
             int remainingBlocks = blocks.Count % blocksPerInstanceBlock;
 
-            LightingEffect lightingEffect = (LightingEffect)blocks[0].GetModel().Meshes[0].MeshParts[0].Effect.Clone(
-                BlockSlider.RenderManager.GraphicsDeviceManager.GraphicsDevice);
+            LightingEffect lightingEffect = (LightingEffect)blocks[0].GetModel().Meshes[0].MeshParts[0].Effect.Clone();
             lightingEffect.Skinned = true;
 
             int blockIndex = 0;

@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
 using BlockSlider.Helpers;
-using GameLogic;
+using static BlockSlider.GameLogic;
 
 namespace BlockSlider.FrontEnd
 {

@@ -1,7 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using GameLogic;
+using static BlockSlider.GameLogic;
 
 namespace BlockSlider
 {

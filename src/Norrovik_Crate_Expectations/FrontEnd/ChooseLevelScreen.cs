@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-using BlockSlider.GameLogic;
+using static BlockSlider.GameLogic;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -327,18 +327,18 @@ namespace BlockSlider.FrontEnd
 
             if (this.playOption.Enabled)
             {
-                if (Game.RunAITests && Game.AiTestPlayers <= 4)
+                if (BlockSlider.Game.RunAITests && BlockSlider.Game.AiTestPlayers <= 4)
                 {
-                    Game.aiTestLevelsPlayed[Game.AiTestPlayers - 2]++;
+                    BlockSlider.Game.aiTestLevelsPlayed[BlockSlider.Game.AiTestPlayers - 2]++;
 
-                    if (Game.aiTestLevelsPlayed[Game.AiTestPlayers - 2] > levelList.Length)
+                    if (BlockSlider.Game.aiTestLevelsPlayed[BlockSlider.Game.AiTestPlayers - 2] > levelList.Length)
                     {
-                        Game.AiTestPlayers++;
+                        BlockSlider.Game.AiTestPlayers++;
                         this.OnCancelSelected(cancelOption);
                     }
                     else
                     {
-                        levelOption.HighLightOption(levelList[Game.aiTestLevelsPlayed[Game.AiTestPlayers - 2] - 1].menuItem.Index);
+                        levelOption.HighLightOption(levelList[BlockSlider.Game.aiTestLevelsPlayed[BlockSlider.Game.AiTestPlayers - 2] - 1].menuItem.Index);
                         ChoseLevel(null);
                     }
                 }

@@ -333,15 +333,15 @@ namespace BlockSlider.FrontEnd
                     FrontEndController.Instance.GetSoundBank.PlayCue("MenuSelect");
                     startPressed = true;
                     // Select the controlling player based on the controller that pressed start
-                    Game.SaveDevice.ControllingPlayer = index;
-                    Game.ActiveController = index;
-                    Game.SaveDevice.PromptForDevice();
+                    BlockSlider.Game.SaveDevice.ControllingPlayer = index;
+                    BlockSlider.Game.ActiveController = index;
+                    BlockSlider.Game.SaveDevice.PromptForDevice();
                 }
             }
 
-            if(Game.RunAITests == true)
+            if(BlockSlider.Game.RunAITests == true)
             {
-                if (Game.RunNetworkTestsAsHost || Game.RunNetworkTestsAsClient)
+                if (BlockSlider.Game.RunNetworkTestsAsHost || BlockSlider.Game.RunNetworkTestsAsClient)
                 {
                     if (NetworkHelper.Instance.IsSignedIn() == true)
                     {
@@ -435,7 +435,7 @@ namespace BlockSlider.FrontEnd
 
                 // Pick a random number of players
                 int i;
-                GameLogic.PlayerControllerPairing[] players = new GameLogic.PlayerControllerPairing[Rand.Next(2, 5)];
+                GameLogic.PlayerControllerPairing[] players = new GameLogic.PlayerControllerPairing[BlockSlider.Rand.Next(2, 5)];
                 for (i = 0; i < players.Length; i++)
                 {
                     players[i] = new GameLogic.PlayerControllerPairing();
@@ -464,10 +464,10 @@ namespace BlockSlider.FrontEnd
                     case 4: filename = ChooseLevelScreen.fourPlayerLevels;
                         break;
                 }
-                int levelToPlay = Rand.Next(0, filename.Length);
+                int levelToPlay = BlockSlider.Rand.Next(0, filename.Length);
                 if (Guide.IsTrialMode)
                 {
-                    levelToPlay = Rand.Next(0, 3);
+                    levelToPlay = BlockSlider.Rand.Next(0, 3);
                 }
                 gameBoard.LoadBoard(filename[levelToPlay].filename, "default_rigs/day_rig", "default_rigs/day_environment", controller.Content);
 
@@ -504,7 +504,7 @@ namespace BlockSlider.FrontEnd
 
         public void QuitConfirmSelected(MenuOption option)
         {
-            Game.Exit();
+            BlockSlider.Game.Exit();
         }
 
         public void QuitCancelSelected(MenuOption option)

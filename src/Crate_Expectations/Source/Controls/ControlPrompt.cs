@@ -2,9 +2,8 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using GameLogic;
+using static BlockSlider.GameLogic;
 using BlockSlider;
-using Microsoft.Xna.Framework.Storage;
 
 namespace BlockSlider.HUD
 {

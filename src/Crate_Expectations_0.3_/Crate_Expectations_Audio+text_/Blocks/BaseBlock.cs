@@ -1,12 +1,13 @@
 namespace BlockSlider.Blocks
 {
-    using BlockSlider.FrontEnd;
+    using global::BlockSlider.FrontEnd;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Content;
     using Microsoft.Xna.Framework.Graphics;
     using SynapseGaming.LightingSystem.Core;
     using SynapseGaming.LightingSystem.Rendering;
     using SynapseGaming.LightingSystem.Rendering.Forward;
+    using PlayerColour = global::BlockSlider.BlockSlider.PlayerColour;
 
     public class BaseBlock : GObject
     {

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Input;
 
 
@@ -18,6 +17,7 @@ namespace BlockSlider.FrontEnd
         public static Texture2D buttonBPic = null;
         public static Texture2D buttonXPic = null;
         public static Texture2D buttonLeftRightPic = null;
+        public static readonly Vector2 TINY_MODE_SCREEN_SIZE = new Vector2(800, 600);
 		
 		private static bool showLeftRightFooterButton = false;
 
@@ -98,7 +98,7 @@ namespace BlockSlider.FrontEnd
         {
             if (currentScreen != null)
             {
-                spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.SaveState);
+                spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied);
                 currentScreen.Draw(spriteBatch, gameTime);
                 spriteBatch.End();
             }

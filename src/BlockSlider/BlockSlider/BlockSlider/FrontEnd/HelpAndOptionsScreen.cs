@@ -51,7 +51,7 @@ namespace BlockSlider.FrontEnd
 
         public override void OnCancelSelected(MenuOption option)
         {
-            if (controller.Logic.AccessGameState == GameLogic.GameState.MainMenu)
+            if (controller.Logic.AccessGameState == GameLogic.GameState.PreGame)
             {
                 this.controller.ShowScreen("mainmenu");
             }

@@ -2,7 +2,7 @@ namespace BlockSlider.FrontEnd
 {
     using System.Collections.Generic;
 
-    using BlockSlider.Helpers;
+    using global::BlockSlider.Helpers;
 
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
@@ -51,6 +51,11 @@ namespace BlockSlider.FrontEnd
         /// <param name="option">The display name of the option</param>
         /// <param name="onSelected">The delegate to be invoked when the option is selected</param>
         /// <returns>A reference to the spawned MenuOption</returns>
+        public MenuOption AddMenuOption(string option)
+        {
+            return AddMenuOption(option, null, null);
+        }
+
         public MenuOption AddMenuOption(string option, OnSelected onSelected)
         {
             return AddMenuOption(option, onSelected, null);

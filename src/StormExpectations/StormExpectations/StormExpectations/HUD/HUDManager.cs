@@ -117,7 +117,7 @@ namespace BlockSlider.HUD
 
         public void DrawHUD(GameTime gameTime)
         {
-            spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.SaveState);
+            spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied);
 
             for (int i = 0; i < hudElements.Count; ++i)
             {

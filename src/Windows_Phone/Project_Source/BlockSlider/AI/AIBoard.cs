@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework;
 
 using BlockSlider;
 using BlockSlider.Blocks;
-using BlockSlider.GameModes;
 using BlockSlider.Algorithms;
+using PlayerColour = BlockSlider.BlockSlider.PlayerColour;
 
 
 

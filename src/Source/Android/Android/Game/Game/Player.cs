@@ -8,12 +8,13 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 
 using BlockSlider.Blocks;
-using GameLogic;
+using static BlockSlider.GameLogic;
 
 using SynapseGaming.LightingSystem.Rendering;
 using SynapseGaming.LightingSystem.Rendering.Forward;
 using SynapseGaming.LightingSystem.Core;
 using SynapseGaming.LightingSystem.Lights;
+using PlayerColour = BlockSlider.BlockSlider.PlayerColour;
 
 namespace BlockSlider
 {

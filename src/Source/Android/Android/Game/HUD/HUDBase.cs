@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 
 using BlockSlider.HUD;
-using GameLogic;
+using static BlockSlider.GameLogic;
 
 namespace BlockSlider.HUD
 {
