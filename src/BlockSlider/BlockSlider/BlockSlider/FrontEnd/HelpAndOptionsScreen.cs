@@ -22,6 +22,7 @@ namespace BlockSlider.FrontEnd
             menu.AddMenuHeading("Help & Options");
             menu.AddMenuOption("How to Play", OnHowToPlaySelected);
             menu.AddMenuOption("Options", OnSoundOptionsSelected);
+            menu.AddMenuOption("Video Options", OnVideoOptionsSelected);
             menu.AddMenuOption("Credits", OnCreditsSelected);
             menu.HighlightFirstEnabled();
 
