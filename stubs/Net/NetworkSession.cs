@@ -1,0 +1,565 @@
+// Stand-in for Microsoft.Xna.Framework.Net.NetworkSession (XNA 3.1 System Link / LIVE sessions): sessions
+// between game processes on this machine. The host listens on a TCP port at Address and publishes its open
+// session as a file in SessionFolder, where BeginFind looks; clients connect to the host, which relays
+// every message (gamers joining and leaving, ready flags, game state, data packets) keeping the sender.
+// Messages are length-prefixed frames whose first byte is their kind. Sockets are read on background
+// threads into a queue that Update drains, so every event is raised from Update. No host migration.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Microsoft.Xna.Framework.GamerServices;
+
+namespace Microsoft.Xna.Framework.Net
+{
+    public sealed class NetworkSession : IDisposable
+    {
+        // Frame kinds. Hello: tag. Info: type, host tag, open public, open private. Welcome: your id, host id,
+        // state, max gamers, count, then id, tag, ready for each. Joined: id, tag, ready. Left: id.
+        // Ready: id, ready. State: state. Data: sender, recipient (All for everyone), bytes. End: reason.
+        const byte Hello = 1, Query = 2, Info = 3, Welcome = 4, Refuse = 5, Joined = 6, Left = 7, Ready = 8, State = 9, Data = 10, End = 11;
+        internal const byte All = 255;
+
+        class Peer
+        {
+            public byte Id;
+            public string Tag;
+            public bool Ready;
+            public TcpClient Client;
+            public Stream Stream;
+        }
+
+        public static IPAddress Address { get; set; } = IPAddress.Loopback;
+        public static string SessionFolder { get; set; } = Path.Combine(Path.GetTempPath(), "CrateExpectationsSessions");
+
+        public static event EventHandler<InviteAcceptedEventArgs> InviteAccepted;
+
+        public event EventHandler<GamerJoinedEventArgs> GamerJoined;
+        public event EventHandler<GamerLeftEventArgs> GamerLeft;
+        public event EventHandler<GameStartedEventArgs> GameStarted;
+        public event EventHandler<GameEndedEventArgs> GameEnded;
+        public event EventHandler<NetworkSessionEndedEventArgs> SessionEnded;
+        public event EventHandler<HostChangedEventArgs> HostChanged;
+
+        readonly List<NetworkGamer> all = new List<NetworkGamer>();
+        readonly List<NetworkGamer> remote = new List<NetworkGamer>();
+        readonly List<LocalNetworkGamer> local = new List<LocalNetworkGamer>();
+        readonly ConcurrentQueue<byte[]> inbox = new ConcurrentQueue<byte[]>();
+        readonly List<Action> later = new List<Action>();
+        readonly object sync = new object();
+        byte localId, hostId;
+
+        // Host only: the gamers as the host relays to them (roster[0] is the host), guarded by sync.
+        NetworkSessionType type;
+        int privateSlots;
+        byte nextId = 1;
+        readonly List<Peer> roster = new List<Peer>();
+        TcpListener listener;
+        string file;
+
+        // Client only: the connection to the host.
+        TcpClient client;
+        Stream stream;
+
+        NetworkSession()
+        {
+            AllGamers = new GamerCollection<NetworkGamer>(all);
+            RemoteGamers = new GamerCollection<NetworkGamer>(remote);
+            LocalGamers = new GamerCollection<LocalNetworkGamer>(local);
+            SessionProperties = new NetworkSessionProperties();
+        }
+
+        public GamerCollection<NetworkGamer> AllGamers { get; }
+        public GamerCollection<NetworkGamer> RemoteGamers { get; }
+        public GamerCollection<LocalNetworkGamer> LocalGamers { get; }
+        public NetworkGamer Host => FindGamerById(hostId);
+        public bool IsHost { get; private set; }
+        public bool IsDisposed { get; private set; }
+        public bool IsEveryoneReady => all.TrueForAll(g => g.IsReady);
+        public int MaxGamers { get; set; }
+        public NetworkSessionState SessionState { get; private set; }
+        public NetworkSessionProperties SessionProperties { get; private set; }
+        public bool AllowHostMigration { get; set; }
+        public bool AllowJoinInProgress { get; set; }
+
+        public static NetworkSession Create(NetworkSessionType sessionType, IEnumerable<SignedInGamer> localGamers, int maxGamers, int privateGamerSlots, NetworkSessionProperties sessionProperties)
+        {
+            NetworkSession session = new NetworkSession();
+            string tag = localGamers.First().Gamertag;
+            session.IsHost = true;
+            session.type = sessionType;
+            session.MaxGamers = maxGamers;
+            session.privateSlots = privateGamerSlots;
+            session.SessionProperties = sessionProperties ?? session.SessionProperties;
+            session.roster.Add(new Peer { Id = 0, Tag = tag });
+            session.AddGamer(0, tag, false);
+            session.listener = new TcpListener(Address, 0);
+            session.listener.Start();
+            int port = ((IPEndPoint)session.listener.LocalEndpoint).Port;
+            Directory.CreateDirectory(SessionFolder);
+            session.file = Path.Combine(SessionFolder, sessionType + "-" + port);
+            File.WriteAllText(session.file, port.ToString());
+            new Thread(session.Accept) { IsBackground = true }.Start();
+            return session;
+        }
+
+        public static IAsyncResult BeginFind(NetworkSessionType sessionType, IEnumerable<SignedInGamer> localGamers, NetworkSessionProperties searchProperties, AsyncCallback callback, object asyncState)
+        {
+            AsyncResult result = new AsyncResult(asyncState);
+            string tag = localGamers.First().Gamertag;
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                // The game stores the IAsyncResult after BeginFind returns and checks it in the callback.
+                Thread.Sleep(200);
+                result.Complete(Find(sessionType, tag), callback);
+            });
+            return result;
+        }
+
+        public static AvailableNetworkSessionCollection EndFind(IAsyncResult result)
+        {
+            result.AsyncWaitHandle.WaitOne();
+            return (AvailableNetworkSessionCollection)((AsyncResult)result).result;
+        }
+
+        // Asks each published session of the type for its host and open slots; a stale file is skipped.
+        static AvailableNetworkSessionCollection Find(NetworkSessionType sessionType, string tag)
+        {
+            List<AvailableNetworkSession> found = new List<AvailableNetworkSession>();
+            string[] files = Directory.Exists(SessionFolder) ? Directory.GetFiles(SessionFolder, sessionType + "-*") : new string[0];
+            foreach (string path in files)
+            {
+                try
+                {
+                    int port = int.Parse(File.ReadAllText(path));
+                    using (TcpClient c = new TcpClient())
+                    {
+                        c.Connect(Address, port);
+                        c.ReceiveTimeout = 2000;
+                        Send(c.GetStream(), Frame(Query));
+                        BinaryReader r = Reader(ReadFrame(c.GetStream()));
+                        if (r.ReadByte() == (byte)sessionType)
+                        {
+                            found.Add(new AvailableNetworkSession { port = port, joinerTag = tag, HostGamertag = r.ReadString(), OpenPublicGamerSlots = r.ReadInt32(), OpenPrivateGamerSlots = r.ReadInt32() });
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+            return new AvailableNetworkSessionCollection(found);
+        }
+
+        // Returns once the host has accepted and sent the gamers; their GamerJoined events come in Update.
+        public static NetworkSession Join(AvailableNetworkSession availableSession)
+        {
+            TcpClient c = new TcpClient();
+            byte[] f = null;
+            try
+            {
+                c.Connect(Address, availableSession.port);
+                c.ReceiveTimeout = 5000;
+                Send(c.GetStream(), Frame(Hello, availableSession.joinerTag));
+                f = ReadFrame(c.GetStream());
+                c.ReceiveTimeout = 0;
+            }
+            catch (Exception)
+            {
+            }
+            if (f == null || f[0] != Welcome)
+            {
+                c.Close();
+                throw new NetworkSessionJoinException("The session could not be joined");
+            }
+            NetworkSession session = new NetworkSession();
+            BinaryReader r = Reader(f);
+            session.client = c;
+            session.stream = c.GetStream();
+            session.localId = r.ReadByte();
+            session.hostId = r.ReadByte();
+            session.SessionState = (NetworkSessionState)r.ReadByte();
+            session.MaxGamers = r.ReadInt32();
+            for (int n = r.ReadByte(); n > 0; n--)
+            {
+                session.AddGamer(r.ReadByte(), r.ReadString(), r.ReadBoolean());
+            }
+            new Thread(session.ReadHost) { IsBackground = true }.Start();
+            return session;
+        }
+
+        public static NetworkSession JoinInvited(IEnumerable<SignedInGamer> localGamers)
+        {
+            throw new NetworkSessionJoinException("No invite was accepted");
+        }
+
+        public NetworkGamer FindGamerById(byte gamerId) => all.Find(g => g.Id == gamerId);
+
+        public void StartGame() => SetState(NetworkSessionState.Playing);
+
+        public void EndGame() => SetState(NetworkSessionState.Lobby);
+
+        void SetState(NetworkSessionState state)
+        {
+            if (!IsHost)
+            {
+                throw new InvalidOperationException("Only the host can start or end the game");
+            }
+            lock (sync)
+            {
+                SessionState = state;
+                Dispatch(Frame(State, (byte)state), All);
+            }
+        }
+
+        // Completes profile requests and raises the events for everything received since the last call.
+        public void Update()
+        {
+            List<Action> now = new List<Action>(later);
+            later.Clear();
+            foreach (Action action in now)
+            {
+                action();
+            }
+            byte[] f;
+            while (!IsDisposed && inbox.TryDequeue(out f))
+            {
+                Apply(f);
+            }
+        }
+
+        void Apply(byte[] f)
+        {
+            BinaryReader r = Reader(f);
+            NetworkGamer gamer;
+            switch (f[0])
+            {
+                case Joined:
+                    byte id = r.ReadByte();
+                    gamer = FindGamerById(id) ?? AddGamer(id, r.ReadString(), r.ReadBoolean(), false);
+                    GamerJoined?.Invoke(this, new GamerJoinedEventArgs(gamer));
+                    break;
+                case Left:
+                    gamer = FindGamerById(r.ReadByte());
+                    if (gamer != null)
+                    {
+                        all.Remove(gamer);
+                        remote.Remove(gamer);
+                        gamer.HasLeftSession = true;
+                        GamerLeft?.Invoke(this, new GamerLeftEventArgs(gamer));
+                        gamer.IsDisposed = true;
+                    }
+                    break;
+                case Ready:
+                    gamer = FindGamerById(r.ReadByte());
+                    if (gamer != null)
+                    {
+                        gamer.ready = r.ReadBoolean();
+                    }
+                    break;
+                case State:
+                    SessionState = (NetworkSessionState)r.ReadByte();
+                    if (SessionState == NetworkSessionState.Playing)
+                    {
+                        GameStarted?.Invoke(this, new GameStartedEventArgs());
+                    }
+                    else
+                    {
+                        GameEnded?.Invoke(this, new GameEndedEventArgs());
+                    }
+                    break;
+                case Data:
+                    gamer = FindGamerById(f[1]);
+                    if (gamer != null)
+                    {
+                        local[0].inbox.Enqueue((gamer, f[3..]));
+                    }
+                    break;
+                case End:
+                    SessionState = NetworkSessionState.Ended;
+                    SessionEnded?.Invoke(this, new NetworkSessionEndedEventArgs((NetworkSessionEndReason)f[1]));
+                    break;
+            }
+        }
+
+        NetworkGamer AddGamer(byte id, string tag, bool ready, bool announce = true)
+        {
+            NetworkGamer gamer;
+            if (id == localId)
+            {
+                LocalNetworkGamer localGamer = new LocalNetworkGamer(this, id, tag, ready);
+                local.Add(localGamer);
+                gamer = localGamer;
+            }
+            else
+            {
+                gamer = new NetworkGamer(this, id, tag, ready);
+                remote.Add(gamer);
+            }
+            all.Add(gamer);
+            if (announce)
+            {
+                inbox.Enqueue(Frame(Joined, id, tag, ready));
+            }
+            return gamer;
+        }
+
+        internal IAsyncResult BeginGetProfile(AsyncCallback callback, object state)
+        {
+            AsyncResult result = new AsyncResult(state);
+            later.Add(() => result.Complete(new GamerProfile(), callback));
+            return result;
+        }
+
+        internal void PostReady(byte id, bool ready) => Post(Frame(Ready, id, ready));
+
+        internal void SendData(PacketWriter data, byte recipient)
+        {
+            Post(Frame(Data, localId, recipient, ((MemoryStream)data.BaseStream).ToArray()));
+            data.BaseStream.SetLength(0);
+        }
+
+        // Sends a frame from the local gamer: to the host, or (on the host) straight to its recipients.
+        void Post(byte[] f)
+        {
+            if (IsDisposed)
+            {
+                return;
+            }
+            if (!IsHost)
+            {
+                Send(stream, f);
+                return;
+            }
+            lock (sync)
+            {
+                if (f[0] == Ready)
+                {
+                    roster[0].Ready = f[2] != 0;
+                }
+                Dispatch(f, localId);
+            }
+        }
+
+        internal void Kick(byte id)
+        {
+            if (!IsHost || id == localId)
+            {
+                throw new InvalidOperationException("Only the host can remove another machine");
+            }
+            lock (sync)
+            {
+                Peer peer = roster.Find(p => p.Id == id);
+                if (peer != null)
+                {
+                    EndPeer(peer, NetworkSessionEndReason.RemovedByHost);
+                    Remove(peer);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            if (IsDisposed)
+            {
+                return;
+            }
+            IsDisposed = true;
+            if (IsHost)
+            {
+                listener.Stop();
+                File.Delete(file);
+                lock (sync)
+                {
+                    foreach (Peer peer in roster.Skip(1))
+                    {
+                        EndPeer(peer, NetworkSessionEndReason.HostEndedSession);
+                    }
+                    roster.RemoveRange(1, roster.Count - 1);
+                }
+            }
+            else
+            {
+                client.Close();
+            }
+        }
+
+        // Host: the caller holds sync. Sends the frame to each remote gamer it is for except skip, and
+        // queues it for the host's own Update unless the host sent it.
+        void Dispatch(byte[] f, byte skip)
+        {
+            bool toOne = f[0] == Data && f[2] != All;
+            foreach (Peer peer in roster)
+            {
+                if (peer.Stream != null && peer.Id != skip && (!toOne || f[2] == peer.Id))
+                {
+                    Send(peer.Stream, f);
+                }
+            }
+            if (skip != localId && (!toOne || f[2] == localId))
+            {
+                inbox.Enqueue(f);
+            }
+        }
+
+        // Host: the caller holds sync.
+        void Remove(Peer peer)
+        {
+            if (peer != null && roster.Remove(peer))
+            {
+                Dispatch(Frame(Left, peer.Id), All);
+            }
+        }
+
+        // Host: the caller holds sync. The peer closes its end once it has read the End frame.
+        static void EndPeer(Peer peer, NetworkSessionEndReason reason)
+        {
+            Send(peer.Stream, Frame(End, (byte)reason));
+            try
+            {
+                peer.Client.Client.Shutdown(SocketShutdown.Send);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient c = listener.AcceptTcpClient();
+                    new Thread(() => Serve(c)) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception)
+            {
+                // the listener was stopped
+            }
+        }
+
+        // Host: answers a find, or admits a joining gamer and relays what it sends until it leaves.
+        void Serve(TcpClient c)
+        {
+            Stream s = c.GetStream();
+            byte[] f = ReadFrame(s);
+            Peer peer = null;
+            lock (sync)
+            {
+                int open = IsDisposed || (SessionState != NetworkSessionState.Lobby && !AllowJoinInProgress) ? 0 : Math.Max(0, MaxGamers - privateSlots - roster.Count);
+                if (f != null && f[0] == Query)
+                {
+                    Send(s, Frame(Info, (byte)type, roster[0].Tag, open, privateSlots));
+                }
+                else if (f != null && f[0] == Hello && open > 0)
+                {
+                    peer = new Peer { Id = nextId++, Tag = Reader(f).ReadString(), Client = c, Stream = s };
+                    roster.Add(peer);
+                    List<object> parts = new List<object> { peer.Id, localId, (byte)SessionState, MaxGamers, (byte)roster.Count };
+                    foreach (Peer p in roster)
+                    {
+                        parts.Add(p.Id);
+                        parts.Add(p.Tag);
+                        parts.Add(p.Ready);
+                    }
+                    Send(s, Frame(Welcome, parts.ToArray()));
+                    Dispatch(Frame(Joined, peer.Id, peer.Tag, false), peer.Id);
+                }
+                else
+                {
+                    Send(s, Frame(Refuse));
+                }
+            }
+            while (peer != null && (f = ReadFrame(s)) != null)
+            {
+                lock (sync)
+                {
+                    if (!roster.Contains(peer))
+                    {
+                        continue;
+                    }
+                    if (f[0] == Ready)
+                    {
+                        peer.Ready = f[2] != 0;
+                    }
+                    if (f[0] == Ready || f[0] == Data)
+                    {
+                        f[1] = peer.Id;
+                        Dispatch(f, peer.Id);
+                    }
+                }
+            }
+            lock (sync)
+            {
+                Remove(peer);
+            }
+            c.Close();
+        }
+
+        // Client: queues what the host sends; a closed connection means the host has gone.
+        void ReadHost()
+        {
+            byte[] f;
+            while ((f = ReadFrame(stream)) != null && f[0] != End)
+            {
+                inbox.Enqueue(f);
+            }
+            inbox.Enqueue(f ?? Frame(End, (byte)NetworkSessionEndReason.HostEndedSession));
+        }
+
+        static byte[] Frame(byte kind, params object[] parts)
+        {
+            MemoryStream m = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(m);
+            w.Write(kind);
+            foreach (object part in parts)
+            {
+                if (part is byte b) w.Write(b);
+                else if (part is bool flag) w.Write(flag);
+                else if (part is int i) w.Write(i);
+                else if (part is string text) w.Write(text);
+                else w.Write((byte[])part);
+            }
+            return m.ToArray();
+        }
+
+        // Reads a frame's fields after its kind byte.
+        static BinaryReader Reader(byte[] f) => new BinaryReader(new MemoryStream(f, 1, f.Length - 1));
+
+        static void Send(Stream s, byte[] f)
+        {
+            byte[] buffer = new byte[f.Length + 4];
+            BitConverter.GetBytes(f.Length).CopyTo(buffer, 0);
+            f.CopyTo(buffer, 4);
+            try
+            {
+                s.Write(buffer, 0, buffer.Length);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        static byte[] ReadFrame(Stream s)
+        {
+            try
+            {
+                byte[] length = new byte[4];
+                s.ReadExactly(length);
+                byte[] f = new byte[BitConverter.ToInt32(length)];
+                s.ReadExactly(f);
+                return f;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+}
