@@ -347,7 +347,7 @@ namespace BlockSlider {
             // water reflection / refraction target settings
             reflectionRefractionTargetSize = 256;
             reflectionRefractionTargetMultiSampleType = 2;
-            graphics.PreferMultiSampling = true;
+            graphics.PreferMultiSampling = false; // MonoGame can't fall back as XNA did where no multisampled visual exists (Xvfb)
 
 
             #region Graphics device settings

@@ -2508,7 +2508,7 @@ namespace BlockSlider
                         returnToState = GameState.NextPlayer;
                     }
                 }
-                else if (NetworkInput.Instance.PlacedNewCrate((int)playerNumber))
+                else if (NetworkInput.Instance.PlacedNewCrate((int)fromPlayerIdx))
                 {
                     if (board.GetBlock(board.GetPlayerStartPosition(fromPlayerIdx)) is StartBlock)
                     {
