@@ -113,10 +113,10 @@ namespace BlockSlider.FrontEnd
             mainFontLoRes = content.Load<SpriteFont>("Fonts/mainFontLoRes");
             mainHeadingFont = content.Load<SpriteFont>("Fonts/mainHeadingFont");
 
-            buttonAPic = content.Load<Texture2D>("materialsrc/A");
-            buttonBPic = content.Load<Texture2D>("materialsrc/B");
+            buttonAPic = content.Load<Texture2D>("MaterialSrc/A");
+            buttonBPic = content.Load<Texture2D>("MaterialSrc/B");
             buttonLeftRightPic = content.Load<Texture2D>("materialsrc/left_right_button");
-            buttonXPic = content.Load<Texture2D>("materialsrc/X");
+            buttonXPic = content.Load<Texture2D>("MaterialSrc/X");
         }
 
         public void Update(GameTime gameTime)
