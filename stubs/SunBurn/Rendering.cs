@@ -74,9 +74,11 @@ namespace SynapseGaming.LightingSystem.Rendering.Forward
             Add(part, effect, AbsoluteTransform(mesh) * world, lifeSpan);
         }
 
+        /// <summary>Starts a frame on the bound target, cleared to a plain background (the game clears only depth).</summary>
         public void BeginFrameRendering(ISceneState sceneState)
         {
             this.sceneState = sceneState;
+            GraphicsDeviceManager.GraphicsDevice.Clear(Color.CornflowerBlue);
         }
 
         public void Render()
