@@ -54,7 +54,18 @@ namespace BlockSlider.Tests
             thread.Start();
             created.Wait();
             if (failed != null) throw failed;
-            Frames(1);
+            Until(() => FrontEnd.CurrentScreen == "mainmenu");
+            Frames(660); // the logos fade in and out first: "Press Start..." is read from 10 s on
+            Press(Keys.Enter);
+            Frames(40); // the logo moves up, then the menu takes input
+        }
+
+        /// <summary>Ends a running game through the game's own path and shows the main menu.</summary>
+        internal void ToMainMenu()
+        {
+            Do(() => { if (Logic.AccessGameState != GameLogic.GameState.PreGame) Logic.EndGame(); });
+            Until(() => Logic.AccessGameState == GameLogic.GameState.PreGame, 60);
+            Do(() => FrontEnd.ShowScreen("mainmenu"));
         }
 
         /// <summary>Asks step every frame, on the game thread, until it returns true or maxFrames have passed.</summary>
@@ -97,15 +108,14 @@ namespace BlockSlider.Tests
         }
 
         /// <summary>Presses and releases a key as the keyboard does: through SDL's event queue.</summary>
-        internal void Press(Keys key)
-        {
-            PushKey(key, true);
-            Frames(2);
-            PushKey(key, false);
-            Frames(2);
-        }
+        internal void Press(Keys key) { Hold(key, true); Hold(key, false); }
 
-        internal void Hold(Keys key, bool down) { PushKey(key, down); Frames(2); }
+        /// <summary>Holds the key down or lets it go, until the game has read it so: a slow frame may run several updates on one poll of SDL's events.</summary>
+        internal void Hold(Keys key, bool down)
+        {
+            PushKey(key, down);
+            Until(() => Helpers.InputHelper.Instance.IsKeyDown(key) == down, 30);
+        }
 
         [StructLayout(LayoutKind.Sequential)]
         struct KeyboardEvent

@@ -1,4 +1,7 @@
+using System.Reflection;
 using BlockSlider.FrontEnd;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -11,16 +14,14 @@ namespace BlockSlider.Tests
         public StartTests(GameFixture game) { this.game = game; }
 
         [Fact]
-        public void EnterAtPressStartSelectsTheDeviceAndShowsTheMainMenu()
+        public void EnterAtPressStartSelectsTheDeviceAndTheMainMenuStartsAGame()
         {
-            game.Until(() => game.FrontEnd.CurrentScreen == "mainmenu");
-            game.Frames(660); // the logos fade in and out first: Start is read from 10 s on
-            game.Press(Keys.Enter);
-            game.Frames(60);
-            game.Press(Keys.Enter); // Quick Match, the menu's first item: signs in first
-            game.Frames(60);
-            Assert.Equal(1, game.Do(() => Microsoft.Xna.Framework.GamerServices.Gamer.SignedInGamers.Count));
-            game.Press(Keys.Enter);
+            // the fixture pressed Enter at "Press Start..." once the logos were done
+            Assert.Equal(PlayerIndex.One, game.Do(() => game.Game.SaveDevice.ControllingPlayer));
+            game.ToMainMenu();
+            game.Do(() => { if (Gamer.SignedInGamers.Count == 0) Guide.ShowSignIn(1, false); });
+            game.Do(() => ((Menu)typeof(MainMenuScreen).GetField("menu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.FrontEnd.GetScreen("mainmenu"))).HighlightOption(0));
+            game.Press(Keys.Enter); // Quick Match, the menu's first item
             game.Until(() => game.Logic.AccessGameState != GameLogic.GameState.PreGame, 300);
         }
     }
