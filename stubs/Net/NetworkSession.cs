@@ -3,7 +3,8 @@
 // session as a file in SessionFolder, where BeginFind looks; clients connect to the host, which relays
 // every message (gamers joining and leaving, ready flags, game state, data packets) keeping the sender.
 // Messages are length-prefixed frames whose first byte is their kind. Sockets are read on background
-// threads into a queue that Update drains, so every event is raised from Update. No host migration.
+// threads into a queue that Update drains, so every event is raised from Update (but GamerJoined for the
+// gamers already there, raised as its handler is added). No host migration.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -38,7 +39,13 @@ namespace Microsoft.Xna.Framework.Net
 
         public static event EventHandler<InviteAcceptedEventArgs> InviteAccepted;
 
-        public event EventHandler<GamerJoinedEventArgs> GamerJoined;
+        // As in XNA, a handler added is told at once of the gamers already in the session.
+        public event EventHandler<GamerJoinedEventArgs> GamerJoined
+        {
+            add { gamerJoined += value; all.ForEach(g => value(this, new GamerJoinedEventArgs(g))); }
+            remove { gamerJoined -= value; }
+        }
+        EventHandler<GamerJoinedEventArgs> gamerJoined;
         public event EventHandler<GamerLeftEventArgs> GamerLeft;
         public event EventHandler<GameStartedEventArgs> GameStarted;
         public event EventHandler<GameEndedEventArgs> GameEnded;
@@ -155,7 +162,7 @@ namespace Microsoft.Xna.Framework.Net
             return new AvailableNetworkSessionCollection(found);
         }
 
-        // Returns once the host has accepted and sent the gamers; their GamerJoined events come in Update.
+        // Returns once the host has accepted and sent the gamers.
         public static NetworkSession Join(AvailableNetworkSession availableSession)
         {
             TcpClient c = new TcpClient();
@@ -212,6 +219,10 @@ namespace Microsoft.Xna.Framework.Net
             lock (sync)
             {
                 SessionState = state;
+                if (state == NetworkSessionState.Lobby)
+                {
+                    roster.ForEach(p => p.Ready = false);
+                }
                 Dispatch(Frame(State, (byte)state), All);
             }
         }
@@ -240,8 +251,8 @@ namespace Microsoft.Xna.Framework.Net
             {
                 case Joined:
                     byte id = r.ReadByte();
-                    gamer = FindGamerById(id) ?? AddGamer(id, r.ReadString(), r.ReadBoolean(), false);
-                    GamerJoined?.Invoke(this, new GamerJoinedEventArgs(gamer));
+                    gamer = FindGamerById(id) ?? AddGamer(id, r.ReadString(), r.ReadBoolean());
+                    gamerJoined?.Invoke(this, new GamerJoinedEventArgs(gamer));
                     break;
                 case Left:
                     gamer = FindGamerById(r.ReadByte());
@@ -269,6 +280,8 @@ namespace Microsoft.Xna.Framework.Net
                     }
                     else
                     {
+                        // As in XNA, the ready flags are cleared when the game ends.
+                        all.ForEach(g => g.ready = false);
                         GameEnded?.Invoke(this, new GameEndedEventArgs());
                     }
                     break;
@@ -286,7 +299,7 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
-        NetworkGamer AddGamer(byte id, string tag, bool ready, bool announce = true)
+        NetworkGamer AddGamer(byte id, string tag, bool ready)
         {
             NetworkGamer gamer;
             if (id == localId)
@@ -301,10 +314,6 @@ namespace Microsoft.Xna.Framework.Net
                 remote.Add(gamer);
             }
             all.Add(gamer);
-            if (announce)
-            {
-                inbox.Enqueue(Frame(Joined, id, tag, ready));
-            }
             return gamer;
         }
 

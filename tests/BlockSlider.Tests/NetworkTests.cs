@@ -1,0 +1,323 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using BlockSlider.FrontEnd;
+using BlockSlider.Helpers;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Net;
+using Xunit;
+using static BlockSlider.Tests.NetworkInputTests;
+using Pairing = BlockSlider.GameLogic.PlayerControllerPairing;
+using State = BlockSlider.GameLogic.GameState;
+
+namespace BlockSlider.Tests
+{
+    /// <summary>The game at one end of a network session; the other end is a session of the test's own, through the Net replacement.</summary>
+    [Collection("Game")]
+    public class NetworkTests
+    {
+        const string Rig = "default_rigs/day_rig", Environment = "default_rigs/day_environment";
+        readonly GameFixture game;
+        public NetworkTests(GameFixture game) { this.game = game; }
+
+        GameLogic Logic { get { return game.Logic; } }
+        string Screen { get { return game.Do(() => game.FrontEnd.CurrentScreen); } }
+        LobbyScreen Lobby { get { return (LobbyScreen)game.FrontEnd.GetScreen("lobby"); } }
+
+        static GameLogic.GameSetup Setup() { return new GameLogic.GameSetup { totalNumberOfCrates = 7, cratesToGetHome = 5, roundTimeLimit = 45, aiAggressionLevel = 2 }; }
+
+        static Pairing Pair(int index, byte id, bool ai, bool remote = true) { return new Pairing { playerIndex = index, netPlayerID = id, aiPlayer = ai, remotePlayer = remote, controllerIndex = remote ? -1 : 0 }; }
+
+        /// <summary>Ends any game and session and shows the Network Game menu, reachable now that the game is not a trial.</summary>
+        void ToNetworkGame()
+        {
+            game.Do(() => { if (Logic.AccessGameState != State.PreGame) Logic.EndGame(); });
+            game.Until(() => Logic.AccessGameState == State.PreGame, 60);
+            game.Do(() =>
+            {
+                NetworkHelper.Instance.CloseSession();
+                BlockSlider.settings.playedMoreThanOnce = 1;
+                Lobby.AiPlayerCount = 0; // a lobby opens with the AI players it had last
+                game.FrontEnd.ShowScreen("networkgame");
+                Guide.SimulateTrialMode = false;
+            });
+        }
+
+        void Leave()
+        {
+            ToNetworkGame();
+            game.Do(() => { Guide.SimulateTrialMode = true; game.FrontEnd.ShowScreen("mainmenu"); });
+        }
+
+        /// <summary>The screen's menu that holds the text (game thread).</summary>
+        Menu MenuOf(string screen, string text)
+        {
+            object s = game.FrontEnd.GetScreen(screen);
+            return s.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(s)).OfType<Menu>().First(m => m.GetMenuOptionIndex(text) >= 0);
+        }
+
+        /// <summary>Highlights a menu item, as the arrow keys would, and presses Enter.</summary>
+        void Pick(string screen, string text)
+        {
+            game.Do(() => { Menu menu = MenuOf(screen, text); menu.HighlightOption(menu.GetMenuOptionIndex(text)); });
+            Press(Keys.Enter);
+        }
+
+        void Hold(Keys key, bool down)
+        {
+            game.Hold(key, down);
+            game.Until(() => InputHelper.Instance.IsKeyDown(key) == down, 30);
+        }
+
+        void Press(Keys key) { Hold(key, true); Hold(key, false); }
+
+        /// <summary>The names in the lobby's Connected Players list, empty slots left out (game thread).</summary>
+        string[] Rows()
+        {
+            Menu players = (Menu)typeof(LobbyScreen).GetField("connectedPlayers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Lobby);
+            return Enumerable.Range(0, players.Count).Select(i => players.GetMenuOption(i).Text).Where(t => t != "Empty Slot").ToArray();
+        }
+
+        static NetworkSession Join(NetworkSessionType type)
+        {
+            return NetworkSession.Join(NetworkSession.EndFind(NetworkSession.BeginFind(type, Gamer.SignedInGamers, null, null, null)).Single());
+        }
+
+        static void Send(NetworkSession from, byte[] packet)
+        {
+            PacketWriter w = new PacketWriter();
+            w.Write(packet);
+            from.LocalGamers[0].SendData(w, SendDataOptions.InOrder);
+        }
+
+        /// <summary>Runs frames, updating the session, until a packet it receives holds the text.</summary>
+        void Expect(NetworkSession at, string text)
+        {
+            PacketReader r = new PacketReader();
+            game.Until(() =>
+            {
+                bool found = false;
+                at.Update();
+                while (at.LocalGamers[0].IsDataAvailable)
+                {
+                    at.LocalGamers[0].ReceiveData(r, out NetworkGamer sender);
+                    found |= Encoding.Latin1.GetString(((MemoryStream)r.BaseStream).ToArray()).Contains(text);
+                }
+                return found;
+            }, 60);
+        }
+
+        [Fact]
+        public void HostListsEachPlayerOnceStartsTheGameForTheJoinerAndReturnsToChooseLevel()
+        {
+            ToNetworkGame();
+            try
+            {
+                Pick("networkgame", "Host System Link Game");
+                Assert.Equal("lobby", Screen);
+                Assert.Equal(new[] { "Player1" }, game.Do(Rows));
+                using (NetworkSession client = Join(NetworkSessionType.SystemLink))
+                {
+                    game.Until(() => { client.Update(); return Rows().Length == 2; }, 60);
+                    client.LocalGamers[0].IsReady = true;
+                    Pick("lobby", "Add AI Player");
+                    Assert.Equal(new[] { "Player1", "Player1", "AI Player 1" }, game.Do(Rows));
+                    Pick("lobby", "Game Setup");
+                    Assert.Equal("chooselevel", Screen);
+                    game.Until(() => { client.Update(); return NetworkHelper.Instance.AllGamersReady(); }, 60);
+                    Pick("chooselevel", "Play!");
+                    Assert.Equal("game", Screen);
+                    Assert.Equal(State.WaitForNetwork, game.Do(() => Logic.AccessGameState));
+
+                    // the joiner answers the start with its ready-to-play
+                    game.Do(() => Send(client, Written(() => NetworkOutput.Instance.IsReadyToPlay(1))));
+                    game.Until(() => { client.Update(); return Logic.AccessGameState == State.WaitForNextPlayer; }, 60);
+                    Assert.Equal(NetworkSessionState.Playing, client.SessionState);
+                    game.Do(() =>
+                    {
+                        Player[] p = Logic.Players;
+                        Assert.Equal(3, p.Length);
+                        Assert.False(p[0].RemotePlayer || p[0].LocalAIPlayer);
+                        Assert.True(p[1].RemotePlayer && !p[1].RemoteAIPlayer && p[1].NetworkID == client.LocalGamers[0].Id);
+                        Assert.True(p[2].LocalAIPlayer);
+                    });
+
+                    // once the game is won, Continue takes the host back to Choose Level, where the joiner must ready up again
+                    game.Do(() => Logic.AccessGameState = State.GameOver);
+                    Press(Keys.Space);
+                    Assert.Equal("chooselevel", Screen);
+                    game.Until(() => { client.Update(); return client.SessionState == NetworkSessionState.Lobby; }, 60);
+                    Assert.False(client.LocalGamers[0].IsReady);
+                    Assert.False(game.Do(() => NetworkHelper.Instance.AllGamersReady()));
+                }
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
+        public void JoinFindsTheLiveGameGetsTheLobbyFromTheHostAndPlaysItsOwnTurn()
+        {
+            ToNetworkGame();
+            try
+            {
+                using (NetworkSession host = game.Do(() => NetworkSession.Create(NetworkSessionType.PlayerMatch, Gamer.SignedInGamers, 4, 0, null)))
+                {
+                    Pick("networkgame", "Join LIVE Game");
+                    Assert.Equal("choose_lobby", Screen);
+                    game.Until(() => MenuOf("choose_lobby", "Choose a Game").Count == 2, 60); // the heading and the host's game
+                    Press(Keys.Enter);
+                    Assert.Equal("lobby", Screen);
+                    Assert.Equal(new[] { "Player1", "Player1" }, game.Do(Rows));
+
+                    // the host adds an AI player and previews a level
+                    game.Do(() => Send(host, Written(() =>
+                    {
+                        NetworkOutput.Instance.SetAIPlayerCountInLobby(1);
+                        NetworkOutput.Instance.SendPreviewLevel("3p1", "The Pearly Crates", Rig, Environment);
+                    })));
+                    game.Until(() => { host.Update(); return Logic.Board.LevelName == "3p1"; }, 60);
+                    Assert.Equal(new[] { "Player1", "Player1", "AI Player 1" }, game.Do(Rows));
+                    Press(Keys.Enter); // Not Ready - Press A
+                    host.LocalGamers[0].IsReady = true;
+                    game.Until(() => { host.Update(); return host.IsEveryoneReady; }, 60);
+
+                    // the host starts: pairings, level and its own ready-to-play
+                    byte me = game.Do(() => NetworkHelper.Instance.GetLocalPlayerID()), hostId = host.LocalGamers[0].Id;
+                    Pairing[] pairings = { Pair(0, hostId, false), Pair(1, me, false), Pair(2, hostId, true) };
+                    game.Do(() => Send(host, Written(() =>
+                    {
+                        NetworkOutput.Instance.SendPlayerControllerPairings(pairings);
+                        NetworkOutput.Instance.SendNewLevel("3p1", Rig, Environment, Setup(), true);
+                        NetworkOutput.Instance.IsReadyToPlay(0);
+                    })));
+                    host.StartGame();
+                    game.Until(() => { host.Update(); return Logic.AccessGameState == State.WaitForNextPlayer; }, 60);
+                    Assert.Equal("game", Screen);
+                    Expect(host, "1o"); // the joiner's ready-to-play
+
+                    // Blue, the host's, times out; Red's turn waits for the host's verify state
+                    game.Do(() => Send(host, Written(() => NetworkOutput.Instance.TimedOut(0))));
+                    game.Until(() => { host.Update(); return Logic.PlayerNumber == BlockSlider.PlayerColour.Red; }, 60);
+                    Press(Keys.Space);
+                    Assert.Equal(State.WaitForNextPlayer, game.Do(() => Logic.AccessGameState));
+                    game.Do(() => Send(host, Written(() => NetworkOutput.Instance.SendVerifyGameState(Logic, null))));
+                    game.Until(() => { host.Update(); return Logic.NetVerifyState.verified; }, 60);
+                    Press(Keys.Space); // begin the turn
+                    Press(Keys.Space); // a new crate
+                    game.Until(() => Logic.Players[1].PlayerBlocks.Count == 1, 60);
+                    Expect(host, "1c");
+                }
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
+        public void LobbyHoldsFourPlayersWithAIAsGamersJoinAndAreKicked()
+        {
+            ToNetworkGame();
+            try
+            {
+                Pick("networkgame", "Host System Link Game");
+                for (int i = 0; i < 4; i++)
+                {
+                    Pick("lobby", "Add AI Player");
+                }
+                Assert.Equal(new[] { "Player1", "AI Player 1", "AI Player 2", "AI Player 3" }, game.Do(Rows));
+                using (NetworkSession client = Join(NetworkSessionType.SystemLink))
+                {
+                    NetworkSessionEndReason? ended = null;
+                    client.SessionEnded += (s, e) => ended = e.EndReason;
+                    game.Until(() => { client.Update(); return Rows().Count(r => r == "Player1") == 2; }, 60);
+                    Assert.Equal(4, game.Do(Rows).Length);
+                    Assert.Equal(2, game.Do(() => Lobby.AiPlayerCount));
+                    Expect(client, "m\u0002");
+
+                    game.Do(() => NetworkHelper.Instance.KickPlayer(client.LocalGamers[0].Id)); // X or Delete on the joiner's row
+                    game.Until(() => { client.Update(); return ended != null && Rows().Length == 3; }, 60);
+                    Assert.Equal(NetworkSessionEndReason.RemovedByHost, ended);
+                    Pick("lobby", "Remove AI Player");
+                    Assert.Equal(new[] { "AI Player 1", "Player1" }, game.Do(Rows).OrderBy(r => r));
+                }
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
+        public void ClientPairingsMakeItsOwnSlotLocalAndGiveAnUnlistedGamerAHostAISlot()
+        {
+            ToNetworkGame();
+            try
+            {
+                using (NetworkSession host = game.Do(() => NetworkSession.Create(NetworkSessionType.SystemLink, Gamer.SignedInGamers, 4, 0, null)))
+                using (NetworkSession other = Join(NetworkSessionType.SystemLink))
+                {
+                    AvailableNetworkSession found = NetworkSession.EndFind(NetworkSession.BeginFind(NetworkSessionType.SystemLink, Gamer.SignedInGamers, null, null, null)).Single();
+                    game.Do(() => ((ChooseLobbyScreen)game.FrontEnd.GetScreen("choose_lobby")).OnSessionSelected(new MenuOption(0, true, "", Vector2.Zero) { Tag = found }));
+                    Assert.Equal("lobby", Screen);
+
+                    // 1 is the game; 3 is a gamer no longer in the session; the other joiner is in no pairing
+                    byte me = game.Do(() => NetworkHelper.Instance.GetLocalPlayerID()), hostId = host.LocalGamers[0].Id;
+                    Pairing[] pairings = { Pair(0, hostId, false), Pair(1, me, false), Pair(2, hostId, true), Pair(3, 9, false) };
+                    game.Do(() => Send(host, Written(() =>
+                    {
+                        NetworkOutput.Instance.SendPlayerControllerPairings(pairings);
+                        NetworkOutput.Instance.SendNewLevel("4p1", Rig, Environment, Setup(), false);
+                    })));
+                    game.Until(() => { host.Update(); other.Update(); return Logic.AccessGameState != State.PreGame; }, 60);
+                    game.Do(() =>
+                    {
+                        Player[] p = Logic.Players;
+                        Assert.True(p[0].RemotePlayer && !p[0].RemoteAIPlayer && p[0].NetworkID == hostId);
+                        Assert.True(!p[1].RemotePlayer && !p[1].LocalAIPlayer && p[1].NetworkID == me);
+                        Assert.Equal(0, Logic.PlayerControllerPairings[1].controllerIndex);
+                        Assert.True(p[2].RemotePlayer && !p[2].RemoteAIPlayer && p[2].NetworkID == other.LocalGamers[0].Id);
+                        Assert.True(p[3].RemoteAIPlayer && p[3].NetworkID == hostId);
+                    });
+                }
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
+        public void RemotePlayersTurnFollowsItsInputsFromNetworkInput()
+        {
+            ToNetworkGame();
+            try
+            {
+                game.Do(() =>
+                {
+                    NetworkHelper.Instance.CreateSession(NetworkSessionType.SystemLink, PlayerIndex.One, null, null, null);
+                    NetworkOutput.Instance.Clear();
+                    GameBoard board = new GameBoard();
+                    board.LoadBoard("2p1", Rig, Environment, game.FrontEnd.Content);
+                    Logic.PreviewBoard(board);
+                    game.FrontEnd.ShowScreen("game");
+                    Logic.BeginGame(new[] { Pair(0, 0, false, false), Pair(1, 1, false) }, Setup());
+                    Read(Written(() => NetworkOutput.Instance.IsReadyToPlay(1)));
+                });
+                game.Until(() => Logic.AccessGameState == State.WaitForNextPlayer, 60);
+                game.Do(() => Logic.SkipTurn()); // Blue, the host's own, skips
+                game.Until(() => Logic.PlayerNumber == BlockSlider.PlayerColour.Red, 60);
+                int actions = game.Do(() => Logic.Players[1].ActionsRemaining);
+                game.Do(() => Read(Written(() =>
+                {
+                    NetworkOutput o = NetworkOutput.Instance;
+                    o.ContinuePressed(1, true);
+                    o.PlacedNewCrate(1);
+                    o.SetCurrentBlock(1, 1);
+                    o.DoMove(1, new Vector2(9, 9), new Vector2(9, 2));
+                })));
+                game.Until(() => Logic.Players[1].PlayerBlocks.Count == 1 && Logic.Players[1].PlayerBlocks[0].Position == new Vector2(9, 2) && !Logic.Players[1].IsMoving(), 120);
+                game.Do(() =>
+                {
+                    Assert.Equal(1, Logic.Players[1].SelectedBlock);
+                    Assert.Equal(actions - 2, Logic.Players[1].ActionsRemaining);
+                });
+            }
+            finally { Leave(); }
+        }
+    }
+}
