@@ -63,16 +63,8 @@ namespace BlockSlider.Tests
         void Pick(string screen, string text)
         {
             game.Do(() => { Menu menu = MenuOf(screen, text); menu.HighlightOption(menu.GetMenuOptionIndex(text)); });
-            Press(Keys.Enter);
+            game.Press(Keys.Enter);
         }
-
-        void Hold(Keys key, bool down)
-        {
-            game.Hold(key, down);
-            game.Until(() => InputHelper.Instance.IsKeyDown(key) == down, 30);
-        }
-
-        void Press(Keys key) { Hold(key, true); Hold(key, false); }
 
         /// <summary>The names in the lobby's Connected Players list, empty slots left out (game thread).</summary>
         string[] Rows()
@@ -147,7 +139,7 @@ namespace BlockSlider.Tests
 
                     // once the game is won, Continue takes the host back to Choose Level, where the joiner must ready up again
                     game.Do(() => Logic.AccessGameState = State.GameOver);
-                    Press(Keys.Space);
+                    game.Press(Keys.Space);
                     Assert.Equal("chooselevel", Screen);
                     game.Until(() => { client.Update(); return client.SessionState == NetworkSessionState.Lobby; }, 60);
                     Assert.False(client.LocalGamers[0].IsReady);
@@ -168,7 +160,7 @@ namespace BlockSlider.Tests
                     Pick("networkgame", "Join LIVE Game");
                     Assert.Equal("choose_lobby", Screen);
                     game.Until(() => MenuOf("choose_lobby", "Choose a Game").Count == 2, 60); // the heading and the host's game
-                    Press(Keys.Enter);
+                    game.Press(Keys.Enter);
                     Assert.Equal("lobby", Screen);
                     Assert.Equal(new[] { "Player1", "Player1" }, game.Do(Rows));
 
@@ -180,7 +172,7 @@ namespace BlockSlider.Tests
                     })));
                     game.Until(() => { host.Update(); return Logic.Board.LevelName == "3p1"; }, 60);
                     Assert.Equal(new[] { "Player1", "Player1", "AI Player 1" }, game.Do(Rows));
-                    Press(Keys.Enter); // Not Ready - Press A
+                    game.Press(Keys.Enter); // Not Ready - Press A
                     host.LocalGamers[0].IsReady = true;
                     game.Until(() => { host.Update(); return host.IsEveryoneReady; }, 60);
 
@@ -201,15 +193,30 @@ namespace BlockSlider.Tests
                     // Blue, the host's, times out; Red's turn waits for the host's verify state
                     game.Do(() => Send(host, Written(() => NetworkOutput.Instance.TimedOut(0))));
                     game.Until(() => { host.Update(); return Logic.PlayerNumber == BlockSlider.PlayerColour.Red; }, 60);
-                    Press(Keys.Space);
+                    game.Press(Keys.Space);
                     Assert.Equal(State.WaitForNextPlayer, game.Do(() => Logic.AccessGameState));
                     game.Do(() => Send(host, Written(() => NetworkOutput.Instance.SendVerifyGameState(Logic, null))));
                     game.Until(() => { host.Update(); return Logic.NetVerifyState.verified; }, 60);
-                    Press(Keys.Space); // begin the turn
-                    Press(Keys.Space); // a new crate
+                    game.Press(Keys.Space); // begin the turn
+                    game.Press(Keys.Space); // a new crate
                     game.Until(() => Logic.Players[1].PlayerBlocks.Count == 1, 60);
                     Expect(host, "1c");
                 }
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
+        public void SearchThatFindsNoGameSaysSo()
+        {
+            ToNetworkGame();
+            try
+            {
+                game.Do(() => { if (Gamer.SignedInGamers.Count == 0) Guide.ShowSignIn(1, false); });
+                Pick("networkgame", "Join System Link Game");
+                Label status = game.Do(() => (Label)typeof(ChooseLobbyScreen).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.FrontEnd.GetScreen("choose_lobby")));
+                game.Until(() => status.Text == "No games found.", 120);
+                Assert.Equal("choose_lobby", Screen);
             }
             finally { Leave(); }
         }
