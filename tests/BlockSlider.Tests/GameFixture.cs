@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using BlockSlider.FrontEnd;
@@ -108,6 +110,28 @@ namespace BlockSlider.Tests
         }
 
         /// <summary>Presses and releases a key as the keyboard does: through SDL's event queue.</summary>
+        /// <summary>A field of a game object (or of a type, for a static one), public or not.</summary>
+        internal static object Field(object o, string name)
+        {
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            return (o as Type ?? o.GetType()).GetField(name, all).GetValue(o is Type ? null : o);
+        }
+
+        /// <summary>The screen's menu holding the text, or its first menu (game thread).</summary>
+        internal Menu MenuOf(string screen, string text = null)
+        {
+            object s = FrontEnd.GetScreen(screen);
+            return s.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(s)).OfType<Menu>()
+                .First(m => text == null || m.GetMenuOptionIndex(text) >= 0);
+        }
+
+        /// <summary>Highlights a menu item, as the arrow keys would, and presses Enter.</summary>
+        internal void Pick(string screen, string text)
+        {
+            Do(() => { Menu menu = MenuOf(screen, text); menu.HighlightOption(menu.GetMenuOptionIndex(text)); });
+            Press(Keys.Enter);
+        }
+
         internal void Press(Keys key) { Hold(key, true); Hold(key, false); }
 
         /// <summary>Holds the key down or lets it go, until the game has read it so: a slow frame may run several updates on one poll of SDL's events.</summary>

@@ -19,15 +19,9 @@ namespace BlockSlider.Tests
 
         public void Dispose() { EndRunningGame(); }
 
-        static object F(object o, string name)
-        {
-            return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
         FrontEndScreen Screen(string name) { return game.FrontEnd.GetScreen(name); }
         State GameState { get { return game.Do(() => game.Logic.AccessGameState); } }
 
-        // A key press the game surely sees: one tick may run many updates before SDL's events are read.
         void EndRunningGame()
         {
             if (GameState == State.PreGame) return;
@@ -39,24 +33,17 @@ namespace BlockSlider.Tests
         {
             game.ToMainMenu();
             FrontEndScreen main = game.Do(() => game.FrontEnd.GetScreen("mainmenu"));
-            game.Until(() => (bool)F(F(main, "menu"), "enabled"), 300);
-        }
-
-        // Highlights a menu item as the arrow keys do, then presses Enter.
-        void Pick(string screen, string menu, string text)
-        {
-            game.Do(() => { Menu m = (Menu)F(Screen(screen), menu); m.HighlightOption(m.GetMenuOptionIndex(text)); });
-            game.Press(Keys.Enter);
+            game.Until(() => (bool)GameFixture.Field(GameFixture.Field(main, "menu"), "enabled"), 300);
         }
 
         // Highlights an option label and turns its value with Left/Right.
         void Turn(string screen, string menu, OptionLabel label, Keys key, int times = 1)
         {
-            game.Do(() => ((Menu)F(Screen(screen), menu)).HighlightOption(label.Index));
+            game.Do(() => ((Menu)GameFixture.Field(Screen(screen), menu)).HighlightOption(label.Index));
             for (int i = 0; i < times; i++) game.Press(key);
         }
 
-        OptionLabel Label(string field) { return game.Do(() => (OptionLabel)F(Screen("chooselevel"), field)); }
+        OptionLabel Label(string field) { return game.Do(() => (OptionLabel)GameFixture.Field(Screen("chooselevel"), field)); }
 
         // The first game ever opens How to Play; the pad's B goes back to the game.
         void SkipHowToPlay()
@@ -69,12 +56,12 @@ namespace BlockSlider.Tests
         void LocalGameToChooseLevel(int extraAI)
         {
             ToMainMenu();
-            Pick("mainmenu", "menu", "Local Game");
+            game.Pick("mainmenu", "Local Game");
             Assert.Equal("chooseplayers", game.Do(() => game.FrontEnd.CurrentScreen));
-            OptionLabel[] slots = game.Do(() => (OptionLabel[])F(Screen("chooseplayers"), "players"));
+            OptionLabel[] slots = game.Do(() => (OptionLabel[])GameFixture.Field(Screen("chooseplayers"), "players"));
             Assert.Equal(new[] { "AI", "AI", "Off", "Off" }, game.Do(() => slots.Select(s => s.Selected.Text).ToArray())); // no pad here
             for (int i = 0; i < extraAI; i++) Turn("chooseplayers", "lobby", slots[2 + i], Keys.Right);
-            Pick("chooseplayers", "lobby", "Play!");
+            game.Pick("chooseplayers", "Play!");
             Assert.Equal("chooselevel", game.Do(() => game.FrontEnd.CurrentScreen));
         }
 
@@ -99,7 +86,7 @@ namespace BlockSlider.Tests
         {
             return game.Do(() =>
             {
-                Func<string, MenuOption> at = f => ((OptionLabel)F(Screen("chooselevel"), f)).Selected;
+                Func<string, MenuOption> at = f => ((OptionLabel)GameFixture.Field(Screen("chooselevel"), f)).Selected;
                 return new GameLogic.GameSetup { roundTimeLimit = (double)at("turnTimerOption").Tag, totalNumberOfCrates = (int)at("cratesOption").Tag,
                     cratesToGetHome = (int)at("cratesToWinOption").Tag, aiAggressionLevel = at("aiAgressionOption").Index };
             });
@@ -111,11 +98,11 @@ namespace BlockSlider.Tests
             ToMainMenu();
             if (game.Do(() => !Gamer.SignedInGamers.Any(g => g.PlayerIndex == PlayerIndex.One)))
             {
-                Pick("mainmenu", "menu", "Quick Match"); // the first press signs the presser in
+                game.Pick("mainmenu", "Quick Match"); // the first press signs the presser in
                 Assert.Equal(State.PreGame, GameState);
                 Assert.True(game.Do(() => Gamer.SignedInGamers.Any(g => g.PlayerIndex == PlayerIndex.One)));
             }
-            Pick("mainmenu", "menu", "Quick Match");
+            game.Pick("mainmenu", "Quick Match");
             SkipHowToPlay();
             game.Do(() =>
             {
@@ -148,7 +135,7 @@ namespace BlockSlider.Tests
             Turn("chooselevel", "levels", Label("cratesToWinOption"), Keys.Right);
             Turn("chooselevel", "levels", Label("aiAgressionOption"), Keys.Right);
             GameLogic.GameSetup chosen = Shown(); // the screen starts from the last game's settings
-            Pick("chooselevel", "levels", "Play!");
+            game.Pick("chooselevel", "Play!");
             SkipHowToPlay();
             game.Do(() =>
             {
@@ -168,7 +155,7 @@ namespace BlockSlider.Tests
         {
             LocalGameToChooseLevel(0);
             for (int i = 0; i < 7 && Shown().cratesToGetHome != 1; i++) Turn("chooselevel", "levels", Label("cratesToWinOption"), Keys.Left);
-            Pick("chooselevel", "levels", "Play!");
+            game.Pick("chooselevel", "Play!");
             SkipHowToPlay();
             GameLogic.PlayerControllerPairing[] pairings = game.Do(() => game.Logic.PlayerControllerPairings);
             game.Until(() => game.Logic.AccessGameState == State.GameOver, 1500);
@@ -180,7 +167,7 @@ namespace BlockSlider.Tests
             });
             game.Press(Keys.Space);
             Assert.Equal("chooselevel", game.Do(() => game.FrontEnd.CurrentScreen));
-            Assert.Same(pairings, game.Do(() => F(Screen("chooselevel"), "pairings")));
+            Assert.Same(pairings, game.Do(() => GameFixture.Field(Screen("chooselevel"), "pairings")));
             Assert.Equal(State.PreGame, GameState);
         }
 
@@ -211,7 +198,7 @@ namespace BlockSlider.Tests
             {
                 game.Until(() => game.Logic.PlayerNumber == BlockSlider.PlayerColour.Red && game.Logic.AccessGameState == State.WaitForNextPlayer, 10);
                 game.Press(Keys.Escape);
-                Pick("pause", "pauseMenu", "Skip Turn");
+                game.Pick("pause", "Skip Turn");
                 game.Until(() => game.Logic.PlayerNumber == BlockSlider.PlayerColour.Blue && game.Logic.AccessGameState == State.WaitForNextPlayer, 10);
                 game.Press(Keys.Space);
             };

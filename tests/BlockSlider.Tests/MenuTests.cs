@@ -24,37 +24,13 @@ namespace BlockSlider.Tests
         string Screen { get { return game.Do(() => game.FrontEnd.CurrentScreen); } }
         GameLogic.GameState State { get { return game.Do(() => game.Logic.AccessGameState); } }
 
-        static object Get(object o, string name)
-        {
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-            return (o as Type ?? o.GetType()).GetField(name, all).GetValue(o is Type ? null : o);
-        }
-
-        T Field<T>(string screen, string name) { return game.Do(() => (T)Get(game.FrontEnd.GetScreen(screen), name)); }
+        T Field<T>(string screen, string name) { return game.Do(() => (T)GameFixture.Field(game.FrontEnd.GetScreen(screen), name)); }
 
         void Back(string screen) { game.Do(() => game.FrontEnd.GetScreen(screen).OnCancelSelected(null)); } // pad B
 
-        Menu MenuOf(string screen, string text = null)
-        {
-            return game.Do(() =>
-            {
-                object s = game.FrontEnd.GetScreen(screen);
-                return s.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(s)).OfType<Menu>()
-                    .First(m => text == null || m.GetMenuOptionIndex(text) >= 0);
-            });
-        }
-
-        /// <summary>Highlights a menu item, as the arrow keys would, and presses Enter.</summary>
-        void Pick(string screen, string text)
-        {
-            Menu menu = MenuOf(screen, text);
-            game.Do(() => menu.HighlightOption(menu.GetMenuOptionIndex(text)));
-            game.Press(Keys.Enter);
-        }
-
         void Change(string screen, int item, Keys key)
         {
-            Menu menu = MenuOf(screen);
+            Menu menu = game.Do(() => game.MenuOf(screen));
             game.Do(() => menu.HighlightOption(item));
             game.Press(key);
         }
@@ -73,7 +49,7 @@ namespace BlockSlider.Tests
                 BlockSlider.settings.playedMoreThanOnce = playedMoreThanOnce;
                 if (Gamer.SignedInGamers.Count == 0) Guide.ShowSignIn(1, false);
             });
-            Pick("mainmenu", "Quick Match");
+            game.Pick("mainmenu", "Quick Match");
             game.Until(() => game.Logic.AccessGameState != GameLogic.GameState.PreGame, 300);
         }
 
@@ -91,27 +67,27 @@ namespace BlockSlider.Tests
             game.Frames(30);
             Assert.Equal(left, game.Do(() => game.Logic.HudUpdateInfo.timeRemaining), 2);
 
-            Pick("pause", "Resume");
+            game.Pick("pause", "Resume");
             Assert.Equal("game", Screen);
             Assert.Equal(GameLogic.GameState.WaitForInput, State);
             game.Frames(30);
             Assert.True(game.Do(() => game.Logic.HudUpdateInfo.timeRemaining) < left - 0.2);
 
             game.Press(Keys.Escape);
-            Pick("pause", "Help & Options");
+            game.Pick("pause", "Help & Options");
             Assert.Equal("helpandoptions", Screen);
             Back("helpandoptions");
             Assert.Equal("pause", Screen);
-            Pick("pause", "Unlock Full Version!"); // the stand-in marketplace changes nothing
+            game.Pick("pause", "Unlock Full Version!"); // the stand-in marketplace changes nothing
             Assert.Equal("pause", Screen);
             Assert.True(Guide.IsTrialMode);
 
-            Pick("pause", "Skip Turn");
+            game.Pick("pause", "Skip Turn");
             Assert.Equal("game", Screen);
             game.Until(() => game.Logic.PlayerNumber == BlockSlider.PlayerColour.Red, 60);
 
             game.Press(Keys.Escape);
-            Pick("pause", "Leave Game");
+            game.Pick("pause", "Leave Game");
             game.Until(() => game.FrontEnd.CurrentScreen == "chooselevel", 60);
             Assert.Equal(GameLogic.GameState.PreGame, State);
             ToMainMenu();
@@ -121,8 +97,8 @@ namespace BlockSlider.Tests
         public void HelpAndOptionsScreensAreReachedAndLeft()
         {
             ToMainMenu();
-            Pick("mainmenu", "Help & Options");
-            Pick("helpandoptions", "How to Play");
+            game.Pick("mainmenu", "Help & Options");
+            game.Pick("helpandoptions", "How to Play");
             Assert.Equal("howtoplay", Screen);
             OptionLabel page = Field<OptionLabel>("howtoplay", "page");
             Func<object> shown = () => game.Do(() => page.Selected.Tag);
@@ -136,7 +112,7 @@ namespace BlockSlider.Tests
             Assert.Equal("helpandoptions", Screen);
             Assert.Equal(0, shown());
 
-            Pick("helpandoptions", "Credits");
+            game.Pick("helpandoptions", "Credits");
             Assert.Equal("credits", Screen);
             Back("credits");
             Assert.Equal("helpandoptions", Screen);
@@ -163,18 +139,18 @@ namespace BlockSlider.Tests
         {
             ToMainMenu();
             game.Do(() => { BlockSlider.settings.sfxVolume = 5; BlockSlider.settings.musicVolume = 5; BlockSlider.settings.vibration = 1; });
-            Pick("mainmenu", "Help & Options");
-            Pick("helpandoptions", "Options");
+            game.Pick("mainmenu", "Help & Options");
+            game.Pick("helpandoptions", "Options");
             Assert.Equal("soundoptions", Screen);
             Change("soundoptions", 1, Keys.Right); // Effects Volume
             Change("soundoptions", 3, Keys.Right); // Vibration
-            Pick("soundoptions", "Done");
+            game.Pick("soundoptions", "Done");
             Assert.Equal("helpandoptions", Screen);
             string saved = File.ReadAllText(SettingsFile);
             Assert.Contains("<sfxVolume>6</sfxVolume>", saved);
             Assert.Contains("<vibration>0</vibration>", saved);
 
-            Pick("helpandoptions", "Options");
+            game.Pick("helpandoptions", "Options");
             Change("soundoptions", 2, Keys.Left); // Music Volume
             OptionLabel music = Field<OptionLabel>("soundoptions", "musicVolume");
             Assert.Equal(4, game.Do(() => music.SelectedIndex));
@@ -197,7 +173,7 @@ namespace BlockSlider.Tests
             SavedSettings s = game.Do(() => BlockSlider.settings);
             Assert.Equal(new[] { 3, 9, 0, 1 }, new[] { s.sfxVolume, s.musicVolume, s.vibration, s.playedMoreThanOnce });
             Assert.Equal(new[] { 3, 9, 0 }, game.Do(() => new[] { "sfxVolume", "musicVolume", "vibration" }
-                .Select(f => ((OptionLabel)Get(game.FrontEnd.ShowScreen("soundoptions"), f)).SelectedIndex).ToArray()));
+                .Select(f => ((OptionLabel)GameFixture.Field(game.FrontEnd.ShowScreen("soundoptions"), f)).SelectedIndex).ToArray()));
             ToMainMenu();
         }
 
@@ -205,18 +181,18 @@ namespace BlockSlider.Tests
         public void VideoOptionsDoneAppliesTheDetailAndBackRestoresIt()
         {
             ToMainMenu();
-            LightingSystemPreferences preferences = game.Do(() => (LightingSystemPreferences)Get(typeof(BlockSlider), "preferences"));
+            LightingSystemPreferences preferences = game.Do(() => (LightingSystemPreferences)GameFixture.Field(typeof(BlockSlider), "preferences"));
             game.Do(() => { preferences.EffectDetail = DetailPreference.Low; BlockSlider.ApplyPreferences(); });
-            Pick("mainmenu", "Help & Options");
-            Pick("helpandoptions", "Video Options");
+            game.Pick("mainmenu", "Help & Options");
+            game.Pick("helpandoptions", "Video Options");
             Assert.Equal("videooptions", Screen);
             Change("videooptions", 1, Keys.Right); // Detail
-            Pick("videooptions", "Done");
+            game.Pick("videooptions", "Done");
             Assert.Equal("helpandoptions", Screen);
             Assert.Equal(DetailPreference.Medium, game.Do(() => preferences.EffectDetail));
-            Assert.Equal(DetailPreference.Medium, game.Do(() => (DetailPreference)Get(game.Game, "renderQuality")));
+            Assert.Equal(DetailPreference.Medium, game.Do(() => (DetailPreference)GameFixture.Field(game.Game, "renderQuality")));
 
-            Pick("helpandoptions", "Video Options");
+            game.Pick("helpandoptions", "Video Options");
             Change("videooptions", 1, Keys.Left);
             Back("videooptions");
             Assert.Equal("helpandoptions", Screen);
@@ -231,16 +207,16 @@ namespace BlockSlider.Tests
         public void TrialKeepsNetworkGameLevelsAndTheFullVersionLocked()
         {
             ToMainMenu();
-            Menu menu = MenuOf("mainmenu");
+            Menu menu = game.Do(() => game.MenuOf("mainmenu"));
             game.Do(() => menu.HighlightOption(menu.GetMenuOptionIndex("Local Game")));
             game.Press(Keys.Down); // skips the disabled Network Game
             Assert.Equal(game.Do(() => menu.GetMenuOptionIndex("Unlock Full Version")), game.Do(() => menu.SelectedIndex));
 
             // nobody signed in: Unlock asks to sign in; then it opens the stand-in marketplace
-            game.Do(() => ((IList)Get(typeof(Gamer), "signedIn")).Clear());
-            Pick("mainmenu", "Unlock Full Version");
+            game.Do(() => ((IList)GameFixture.Field(typeof(Gamer), "signedIn")).Clear());
+            game.Pick("mainmenu", "Unlock Full Version");
             Assert.True(game.Do(() => Gamer.SignedInGamers.Any(g => g.PlayerIndex == PlayerIndex.One && g.IsSignedInToLive)));
-            Pick("mainmenu", "Unlock Full Version");
+            game.Pick("mainmenu", "Unlock Full Version");
             Assert.Equal("mainmenu", Screen);
             Assert.True(Guide.IsTrialMode);
             Assert.True(game.Do(() => menu.GetMenuOptionIndex("Unlock Full Version")) >= 0);
@@ -253,10 +229,10 @@ namespace BlockSlider.Tests
             game.Press(Keys.Right); // only the first two levels can be browsed
             Assert.Equal(0, game.Do(() => level.Selected.Index));
             MenuOption play = Field<MenuOption>("chooselevel", "playOption");
-            for (int i = 0; i < 10 && game.Do(() => play.Enabled); i++) Pick("chooselevel", "Random");
+            for (int i = 0; i < 10 && game.Do(() => play.Enabled); i++) game.Pick("chooselevel", "Random");
             Assert.True(game.Do(() => level.Selected.Index) > 2);
             Assert.Equal("Buy the Game to Play this Level!", game.Do(() => play.Text));
-            Menu levels = MenuOf("chooselevel");
+            Menu levels = game.Do(() => game.MenuOf("chooselevel"));
             int playAt = game.Do(() => levels.GetMenuOptionIndex(play.Text));
             game.Do(() => levels.HighlightOption(playAt - 1));
             game.Press(Keys.Down); // the disabled Play! is passed over
@@ -269,13 +245,13 @@ namespace BlockSlider.Tests
         {
             ToMainMenu();
             game.Press(Keys.F10);
-            Assert.False(game.Do(() => (bool)Get(game.Game, "drawHud")));
+            Assert.False(game.Do(() => (bool)GameFixture.Field(game.Game, "drawHud")));
             game.Press(Keys.F10);
-            Assert.True(game.Do(() => (bool)Get(game.Game, "drawHud")));
+            Assert.True(game.Do(() => (bool)GameFixture.Field(game.Game, "drawHud")));
 
             Func<Matrix> view = () => game.Do(() => BlockSlider.DebugCamera.View);
             game.Press(Keys.O);
-            Assert.True(game.Do(() => (bool)Get(typeof(BlockSlider), "enableDebugCamera")));
+            Assert.True(game.Do(() => (bool)GameFixture.Field(typeof(BlockSlider), "enableDebugCamera")));
             Matrix before = view();
             game.Hold(Keys.W, true);
             game.Hold(Keys.W, false);
@@ -287,7 +263,7 @@ namespace BlockSlider.Tests
             Assert.Equal(before, view());
             game.Press(Keys.P);
             game.Press(Keys.O);
-            Assert.False(game.Do(() => (bool)Get(typeof(BlockSlider), "enableDebugCamera")));
+            Assert.False(game.Do(() => (bool)GameFixture.Field(typeof(BlockSlider), "enableDebugCamera")));
         }
     }
 }

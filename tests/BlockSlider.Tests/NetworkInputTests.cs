@@ -113,14 +113,6 @@ namespace BlockSlider.Tests
             });
         }
 
-        void Hold(Keys key, bool down)
-        {
-            game.Hold(key, down);
-            game.Until(() => InputHelper.Instance.IsKeyDown(key) == down, 30);
-        }
-
-        void Press(Keys key) { Hold(key, true); Hold(key, false); }
-
         [Fact]
         public void GameStateAndVerifyStateReadBackToWhatTheHostWrote()
         {
@@ -152,10 +144,10 @@ namespace BlockSlider.Tests
                     Begin();
                 });
                 game.Until(() => logic.AccessGameState == GameLogic.GameState.WaitForNextPlayer, 60);
-                Press(Keys.Space);
-                Press(Keys.Space);
-                Press(Keys.C);
-                Press(Keys.Space);
+                game.Press(Keys.Space);
+                game.Press(Keys.Space);
+                game.Press(Keys.C);
+                game.Press(Keys.Space);
                 game.Until(() => logic.NeutralBlocks[0].OnBoard && logic.AccessGameState == GameLogic.GameState.WaitForInput, 60);
 
                 game.Do(() =>

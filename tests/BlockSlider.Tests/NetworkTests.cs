@@ -52,20 +52,6 @@ namespace BlockSlider.Tests
             game.Do(() => { Guide.SimulateTrialMode = true; game.FrontEnd.ShowScreen("mainmenu"); });
         }
 
-        /// <summary>The screen's menu that holds the text (game thread).</summary>
-        Menu MenuOf(string screen, string text)
-        {
-            object s = game.FrontEnd.GetScreen(screen);
-            return s.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(s)).OfType<Menu>().First(m => m.GetMenuOptionIndex(text) >= 0);
-        }
-
-        /// <summary>Highlights a menu item, as the arrow keys would, and presses Enter.</summary>
-        void Pick(string screen, string text)
-        {
-            game.Do(() => { Menu menu = MenuOf(screen, text); menu.HighlightOption(menu.GetMenuOptionIndex(text)); });
-            game.Press(Keys.Enter);
-        }
-
         /// <summary>The names in the lobby's Connected Players list, empty slots left out (game thread).</summary>
         string[] Rows()
         {
@@ -108,19 +94,19 @@ namespace BlockSlider.Tests
             ToNetworkGame();
             try
             {
-                Pick("networkgame", "Host System Link Game");
+                game.Pick("networkgame", "Host System Link Game");
                 Assert.Equal("lobby", Screen);
                 Assert.Equal(new[] { "Player1" }, game.Do(Rows));
                 using (NetworkSession client = Join(NetworkSessionType.SystemLink))
                 {
                     game.Until(() => { client.Update(); return Rows().Length == 2; }, 60);
                     client.LocalGamers[0].IsReady = true;
-                    Pick("lobby", "Add AI Player");
+                    game.Pick("lobby", "Add AI Player");
                     Assert.Equal(new[] { "Player1", "Player1", "AI Player 1" }, game.Do(Rows));
-                    Pick("lobby", "Game Setup");
+                    game.Pick("lobby", "Game Setup");
                     Assert.Equal("chooselevel", Screen);
                     game.Until(() => { client.Update(); return NetworkHelper.Instance.AllGamersReady(); }, 60);
-                    Pick("chooselevel", "Play!");
+                    game.Pick("chooselevel", "Play!");
                     Assert.Equal("game", Screen);
                     Assert.Equal(State.WaitForNetwork, game.Do(() => Logic.AccessGameState));
 
@@ -157,9 +143,9 @@ namespace BlockSlider.Tests
             {
                 using (NetworkSession host = game.Do(() => NetworkSession.Create(NetworkSessionType.PlayerMatch, Gamer.SignedInGamers, 4, 0, null)))
                 {
-                    Pick("networkgame", "Join LIVE Game");
+                    game.Pick("networkgame", "Join LIVE Game");
                     Assert.Equal("choose_lobby", Screen);
-                    game.Until(() => MenuOf("choose_lobby", "Choose a Game").Count == 2, 60); // the heading and the host's game
+                    game.Until(() => game.MenuOf("choose_lobby", "Choose a Game").Count == 2, 60); // the heading and the host's game
                     game.Press(Keys.Enter);
                     Assert.Equal("lobby", Screen);
                     Assert.Equal(new[] { "Player1", "Player1" }, game.Do(Rows));
@@ -213,7 +199,7 @@ namespace BlockSlider.Tests
             try
             {
                 game.Do(() => { if (Gamer.SignedInGamers.Count == 0) Guide.ShowSignIn(1, false); });
-                Pick("networkgame", "Join System Link Game");
+                game.Pick("networkgame", "Join System Link Game");
                 Label status = game.Do(() => (Label)typeof(ChooseLobbyScreen).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.FrontEnd.GetScreen("choose_lobby")));
                 game.Until(() => status.Text == "No games found.", 120);
                 Assert.Equal("choose_lobby", Screen);
@@ -227,10 +213,10 @@ namespace BlockSlider.Tests
             ToNetworkGame();
             try
             {
-                Pick("networkgame", "Host System Link Game");
+                game.Pick("networkgame", "Host System Link Game");
                 for (int i = 0; i < 4; i++)
                 {
-                    Pick("lobby", "Add AI Player");
+                    game.Pick("lobby", "Add AI Player");
                 }
                 Assert.Equal(new[] { "Player1", "AI Player 1", "AI Player 2", "AI Player 3" }, game.Do(Rows));
                 using (NetworkSession client = Join(NetworkSessionType.SystemLink))
@@ -245,7 +231,7 @@ namespace BlockSlider.Tests
                     game.Do(() => NetworkHelper.Instance.KickPlayer(client.LocalGamers[0].Id)); // X or Delete on the joiner's row
                     game.Until(() => { client.Update(); return ended != null && Rows().Length == 3; }, 60);
                     Assert.Equal(NetworkSessionEndReason.RemovedByHost, ended);
-                    Pick("lobby", "Remove AI Player");
+                    game.Pick("lobby", "Remove AI Player");
                     Assert.Equal(new[] { "AI Player 1", "Player1" }, game.Do(Rows).OrderBy(r => r));
                 }
             }

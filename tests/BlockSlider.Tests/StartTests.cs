@@ -1,5 +1,3 @@
-using System.Reflection;
-using BlockSlider.FrontEnd;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
@@ -20,7 +18,7 @@ namespace BlockSlider.Tests
             Assert.Equal(PlayerIndex.One, game.Do(() => game.Game.SaveDevice.ControllingPlayer));
             game.ToMainMenu();
             game.Do(() => { if (Gamer.SignedInGamers.Count == 0) Guide.ShowSignIn(1, false); });
-            game.Do(() => ((Menu)typeof(MainMenuScreen).GetField("menu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.FrontEnd.GetScreen("mainmenu"))).HighlightOption(0));
+            game.Do(() => game.MenuOf("mainmenu").HighlightOption(0));
             game.Press(Keys.Enter); // Quick Match, the menu's first item
             game.Until(() => game.Logic.AccessGameState != GameLogic.GameState.PreGame, 300);
         }
