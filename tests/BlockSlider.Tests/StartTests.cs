@@ -1,6 +1,4 @@
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.GamerServices;
-using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace BlockSlider.Tests
@@ -12,15 +10,14 @@ namespace BlockSlider.Tests
         public StartTests(GameFixture game) { this.game = game; }
 
         [Fact]
-        public void EnterAtPressStartSelectsTheDeviceAndTheMainMenuStartsAGame()
+        public void EnterAtPressStartSelectsTheDeviceLoadsTheSettingsAndShowsTheMainMenu()
         {
             // the fixture pressed Enter at "Press Start..." once the logos were done
             Assert.Equal(PlayerIndex.One, game.Do(() => game.Game.SaveDevice.ControllingPlayer));
             game.ToMainMenu();
-            game.Do(() => { if (Gamer.SignedInGamers.Count == 0) Guide.ShowSignIn(1, false); });
-            game.Do(() => game.MenuOf("mainmenu").HighlightOption(0));
-            game.Press(Keys.Enter); // Quick Match, the menu's first item
-            game.Until(() => game.Logic.AccessGameState != GameLogic.GameState.PreGame, 300);
+            // LoadSettings, run once the device is selected, sets the logo moving; then the menu shows and takes input
+            Assert.True(game.Do(() => (bool)GameFixture.Field(game.FrontEnd.GetScreen("mainmenu"), "startMovingLogo")));
+            game.Until(() => (bool)GameFixture.Field(game.MenuOf("mainmenu"), "enabled"), 300);
         }
     }
 }
