@@ -65,9 +65,15 @@ namespace BlockSlider.Tests
         /// <summary>Ends a running game through the game's own path and shows the main menu.</summary>
         internal void ToMainMenu()
         {
+            EndGame();
+            Do(() => FrontEnd.ShowScreen("mainmenu"));
+        }
+
+        /// <summary>Ends a running game through the game's own path.</summary>
+        internal void EndGame()
+        {
             Do(() => { if (Logic.AccessGameState != GameLogic.GameState.PreGame) Logic.EndGame(); });
             Until(() => Logic.AccessGameState == GameLogic.GameState.PreGame, 60);
-            Do(() => FrontEnd.ShowScreen("mainmenu"));
         }
 
         /// <summary>Asks step every frame, on the game thread, until it returns true or maxFrames have passed.</summary>

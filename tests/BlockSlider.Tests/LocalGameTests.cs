@@ -17,17 +17,10 @@ namespace BlockSlider.Tests
         readonly GameFixture game;
         public LocalGameTests(GameFixture game) { this.game = game; }
 
-        public void Dispose() { EndRunningGame(); }
+        public void Dispose() { game.EndGame(); }
 
         FrontEndScreen Screen(string name) { return game.FrontEnd.GetScreen(name); }
         State GameState { get { return game.Do(() => game.Logic.AccessGameState); } }
-
-        void EndRunningGame()
-        {
-            if (GameState == State.PreGame) return;
-            game.Do(() => game.Logic.EndGame());
-            game.Until(() => game.Logic.AccessGameState == State.PreGame, 10);
-        }
 
         void ToMainMenu()
         {
@@ -68,7 +61,7 @@ namespace BlockSlider.Tests
         // Starts a local game as ChooseLevelScreen.ChoseLevel does; human players are on the keyboard (controller One).
         void Begin(string level, int quota, params bool[] ai)
         {
-            EndRunningGame();
+            game.EndGame();
             game.Do(() =>
             {
                 GameBoard board = new GameBoard();

@@ -130,8 +130,7 @@ namespace BlockSlider.Tests
                 logic.PreviewBoard(board);
                 logic.BeginGame(pairings, new GameLogic.GameSetup { totalNumberOfCrates = 7, cratesToGetHome = 5, roundTimeLimit = 45, aiAggressionLevel = 2 });
             }
-            game.Do(() => { if (logic.AccessGameState != GameLogic.GameState.PreGame) logic.EndGame(); });
-            game.Until(() => logic.AccessGameState == GameLogic.GameState.PreGame, 60);
+            game.EndGame();
             try
             {
                 // a hosted game: Blue, the host's player, takes a crate out and puts an ice block below it
@@ -193,8 +192,7 @@ namespace BlockSlider.Tests
             }
             finally
             {
-                game.Do(() => logic.EndGame());
-                game.Until(() => logic.AccessGameState == GameLogic.GameState.PreGame, 60);
+                game.EndGame();
                 game.Do(() => { NetworkHelper.Instance.CloseSession(); Clear(); game.FrontEnd.ShowScreen("mainmenu"); });
             }
         }

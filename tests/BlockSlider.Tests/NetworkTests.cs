@@ -34,8 +34,7 @@ namespace BlockSlider.Tests
         /// <summary>Ends any game and session and shows the Network Game menu, reachable now that the game is not a trial.</summary>
         void ToNetworkGame()
         {
-            game.Do(() => { if (Logic.AccessGameState != State.PreGame) Logic.EndGame(); });
-            game.Until(() => Logic.AccessGameState == State.PreGame, 60);
+            game.EndGame();
             game.Do(() =>
             {
                 NetworkHelper.Instance.CloseSession();
