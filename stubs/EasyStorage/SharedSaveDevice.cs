@@ -19,7 +19,7 @@ namespace EasyStorage
         {
             if (RootFolder == null)
             {
-                RootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), name);
+                RootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), name);
             }
         }
 
@@ -62,10 +62,13 @@ namespace EasyStorage
         public void Save(string fileName, Action<Stream> saveAction)
         {
             Directory.CreateDirectory(RootFolder);
-            using (Stream stream = File.Create(Path.Combine(RootFolder, fileName)))
+            // Game processes of one user share the folder: each writes a file of its own, then moves it over the old one.
+            string tempFile = Path.Combine(RootFolder, fileName + "." + Environment.ProcessId + ".tmp");
+            using (Stream stream = File.Create(tempFile))
             {
                 saveAction(stream);
             }
+            File.Move(tempFile, Path.Combine(RootFolder, fileName), true);
         }
     }
 }
