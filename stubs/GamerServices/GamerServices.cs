@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Xna.Framework.GamerServices (XNA 3.1 Xbox LIVE sign-in, profiles, Guide and
-// marketplace): local profiles only. No guide is ever shown, the game counts as unpaid (trial) unless a
-// test sets Guide.SimulateTrialMode = false, and no one is ever signed out.
+// marketplace): local profiles only, their gamertags told apart by the process id. No guide is ever shown,
+// the game counts as unpaid (trial) unless a test sets Guide.SimulateTrialMode = false, and no one is ever
+// signed out.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -55,7 +56,8 @@ namespace Microsoft.Xna.Framework.GamerServices
         internal SignedInGamer(PlayerIndex index)
         {
             PlayerIndex = index;
-            Gamertag = "Player" + ((int)index + 1);
+            // the process id tells apart the game processes of one machine
+            Gamertag = "Player" + ((int)index + 1) + "-" + Environment.ProcessId;
         }
 
         public PlayerIndex PlayerIndex { get; }

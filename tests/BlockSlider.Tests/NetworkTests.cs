@@ -26,6 +26,7 @@ namespace BlockSlider.Tests
         GameLogic Logic { get { return game.Logic; } }
         string Screen { get { return game.Do(() => game.FrontEnd.CurrentScreen); } }
         LobbyScreen Lobby { get { return (LobbyScreen)game.FrontEnd.GetScreen("lobby"); } }
+        static string Me { get { return Gamer.SignedInGamers[0].Gamertag; } } // the gamertag of every session in this process
 
         static GameLogic.GameSetup Setup() { return new GameLogic.GameSetup { totalNumberOfCrates = 7, cratesToGetHome = 5, roundTimeLimit = 45, aiAggressionLevel = 2 }; }
 
@@ -95,13 +96,13 @@ namespace BlockSlider.Tests
             {
                 game.Pick("networkgame", "Host System Link Game");
                 Assert.Equal("lobby", Screen);
-                Assert.Equal(new[] { "Player1" }, game.Do(Rows));
+                Assert.Equal(new[] { Me }, game.Do(Rows));
                 using (NetworkSession client = Join(NetworkSessionType.SystemLink))
                 {
                     game.Until(() => { client.Update(); return Rows().Length == 2; }, 60);
                     client.LocalGamers[0].IsReady = true;
                     game.Pick("lobby", "Add AI Player");
-                    Assert.Equal(new[] { "Player1", "Player1", "AI Player 1" }, game.Do(Rows));
+                    Assert.Equal(new[] { Me, Me, "AI Player 1" }, game.Do(Rows));
                     game.Pick("lobby", "Game Setup");
                     Assert.Equal("chooselevel", Screen);
                     game.Until(() => { client.Update(); return NetworkHelper.Instance.AllGamersReady(); }, 60);
@@ -147,7 +148,7 @@ namespace BlockSlider.Tests
                     game.Until(() => game.MenuOf("choose_lobby", "Choose a Game").Count == 2, 60); // the heading and the host's game
                     game.Press(Keys.Enter);
                     Assert.Equal("lobby", Screen);
-                    Assert.Equal(new[] { "Player1", "Player1" }, game.Do(Rows));
+                    Assert.Equal(new[] { Me, Me }, game.Do(Rows));
 
                     // the host adds an AI player and previews a level
                     game.Do(() => Send(host, Written(() =>
@@ -156,7 +157,7 @@ namespace BlockSlider.Tests
                         NetworkOutput.Instance.SendPreviewLevel("3p1", "The Pearly Crates", Rig, Environment);
                     })));
                     game.Until(() => { host.Update(); return Logic.Board.LevelName == "3p1"; }, 60);
-                    Assert.Equal(new[] { "Player1", "Player1", "AI Player 1" }, game.Do(Rows));
+                    Assert.Equal(new[] { Me, Me, "AI Player 1" }, game.Do(Rows));
                     game.Press(Keys.Enter); // Not Ready - Press A
                     host.LocalGamers[0].IsReady = true;
                     game.Until(() => { host.Update(); return host.IsEveryoneReady; }, 60);
@@ -217,12 +218,12 @@ namespace BlockSlider.Tests
                 {
                     game.Pick("lobby", "Add AI Player");
                 }
-                Assert.Equal(new[] { "Player1", "AI Player 1", "AI Player 2", "AI Player 3" }, game.Do(Rows));
+                Assert.Equal(new[] { Me, "AI Player 1", "AI Player 2", "AI Player 3" }, game.Do(Rows));
                 using (NetworkSession client = Join(NetworkSessionType.SystemLink))
                 {
                     NetworkSessionEndReason? ended = null;
                     client.SessionEnded += (s, e) => ended = e.EndReason;
-                    game.Until(() => { client.Update(); return Rows().Count(r => r == "Player1") == 2; }, 60);
+                    game.Until(() => { client.Update(); return Rows().Count(r => r == Me) == 2; }, 60);
                     Assert.Equal(4, game.Do(Rows).Length);
                     Assert.Equal(2, game.Do(() => Lobby.AiPlayerCount));
                     Expect(client, "m\u0002");
@@ -231,7 +232,7 @@ namespace BlockSlider.Tests
                     game.Until(() => { client.Update(); return ended != null && Rows().Length == 3; }, 60);
                     Assert.Equal(NetworkSessionEndReason.RemovedByHost, ended);
                     game.Pick("lobby", "Remove AI Player");
-                    Assert.Equal(new[] { "AI Player 1", "Player1" }, game.Do(Rows).OrderBy(r => r));
+                    Assert.Equal(new[] { "AI Player 1", Me }, game.Do(Rows).OrderBy(r => r));
                 }
             }
             finally { Leave(); }
