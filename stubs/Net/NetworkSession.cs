@@ -4,7 +4,10 @@
 // every message (gamers joining and leaving, ready flags, game state, data packets) keeping the sender.
 // Messages are length-prefixed frames whose first byte is their kind. Sockets are read on background
 // threads into a queue that Update drains, so every event is raised from Update (but GamerJoined for the
-// gamers already there, raised as its handler is added). No host migration.
+// gamers already there, raised as its handler is added). Every gamer listens on a port of its own: with
+// AllowHostMigration, when the host leaves (or its connection drops) the remaining gamer with the lowest id
+// becomes host, publishes the session and the others reconnect to it; each raises HostChanged(old, new),
+// then GamerLeft for the old host. Without it, or with no gamer left, the session ends.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -19,10 +22,11 @@ namespace Microsoft.Xna.Framework.Net
 {
     public sealed class NetworkSession : IDisposable
     {
-        // Frame kinds. Hello: tag. Info: type, host tag, open public, open private. Welcome: your id, host id,
-        // state, max gamers, count, then id, tag, ready for each. Joined: id, tag, ready. Left: id.
-        // Ready: id, ready. State: state. Data: sender, recipient (All for everyone), bytes. End: reason.
-        const byte Hello = 1, Query = 2, Info = 3, Welcome = 4, Refuse = 5, Joined = 6, Left = 7, Ready = 8, State = 9, Data = 10, End = 11;
+        // Frame kinds. Hello: tag, port. Info: type, host tag, open public, open private. Welcome: your id, host id,
+        // state, max gamers, type, host migration, join in progress, count, then id, tag, ready, port for each.
+        // Joined: id, tag, ready, port. Left: id. Ready: id, ready. State: state. Data: sender, recipient (All for
+        // everyone), bytes. End: reason. Rejoin: id, to a new host. Lost (never sent): the host's connection dropped.
+        const byte Hello = 1, Query = 2, Info = 3, Welcome = 4, Refuse = 5, Joined = 6, Left = 7, Ready = 8, State = 9, Data = 10, End = 11, Rejoin = 12, Lost = 13;
         internal const byte All = 255;
 
         class Peer
@@ -30,6 +34,8 @@ namespace Microsoft.Xna.Framework.Net
             public byte Id;
             public string Tag;
             public bool Ready;
+            public int Port;
+            public List<byte[]> Pending; // after a host change, what is sent to the gamer until it reconnects
             public TcpClient Client;
             public Stream Stream;
         }
@@ -59,14 +65,15 @@ namespace Microsoft.Xna.Framework.Net
         readonly List<Action> later = new List<Action>();
         readonly object sync = new object();
         byte localId, hostId;
+        TcpListener listener;
+        NetworkSessionType type;
 
         // Host only: the gamers as the host relays to them (roster[0] is the host), guarded by sync.
-        NetworkSessionType type;
         int privateSlots;
         byte nextId = 1;
         readonly List<Peer> roster = new List<Peer>();
-        TcpListener listener;
         string file;
+        DateTime rejoinBy = DateTime.MaxValue;
 
         // Client only: the connection to the host.
         TcpClient client;
@@ -102,16 +109,28 @@ namespace Microsoft.Xna.Framework.Net
             session.MaxGamers = maxGamers;
             session.privateSlots = privateGamerSlots;
             session.SessionProperties = sessionProperties ?? session.SessionProperties;
-            session.roster.Add(new Peer { Id = 0, Tag = tag });
-            session.AddGamer(0, tag, false);
-            session.listener = new TcpListener(Address, 0);
-            session.listener.Start();
-            int port = ((IPEndPoint)session.listener.LocalEndpoint).Port;
-            Directory.CreateDirectory(SessionFolder);
-            session.file = Path.Combine(SessionFolder, sessionType + "-" + port);
-            File.WriteAllText(session.file, port.ToString());
-            new Thread(session.Accept) { IsBackground = true }.Start();
+            session.roster.Add(new Peer { Id = 0, Tag = tag, Port = session.Listen() });
+            session.AddGamer(0, tag, false, session.Port);
+            session.Publish();
             return session;
+        }
+
+        int Listen()
+        {
+            listener = new TcpListener(Address, 0);
+            listener.Start();
+            return Port;
+        }
+
+        int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        // Host: makes the session found by a search and admits gamers.
+        void Publish()
+        {
+            Directory.CreateDirectory(SessionFolder);
+            file = Path.Combine(SessionFolder, type + "-" + Port);
+            File.WriteAllText(file, Port.ToString());
+            new Thread(Accept) { IsBackground = true }.Start();
         }
 
         public static IAsyncResult BeginFind(NetworkSessionType sessionType, IEnumerable<SignedInGamer> localGamers, NetworkSessionProperties searchProperties, AsyncCallback callback, object asyncState)
@@ -166,12 +185,13 @@ namespace Microsoft.Xna.Framework.Net
         public static NetworkSession Join(AvailableNetworkSession availableSession)
         {
             TcpClient c = new TcpClient();
+            NetworkSession session = new NetworkSession();
             byte[] f = null;
             try
             {
                 c.Connect(Address, availableSession.port);
                 c.ReceiveTimeout = 5000;
-                Send(c.GetStream(), Frame(Hello, availableSession.joinerTag));
+                Send(c.GetStream(), Frame(Hello, availableSession.joinerTag, session.Listen()));
                 f = ReadFrame(c.GetStream());
                 c.ReceiveTimeout = 0;
             }
@@ -181,9 +201,9 @@ namespace Microsoft.Xna.Framework.Net
             if (f == null || f[0] != Welcome)
             {
                 c.Close();
+                session.listener?.Stop();
                 throw new NetworkSessionJoinException("The session could not be joined");
             }
-            NetworkSession session = new NetworkSession();
             BinaryReader r = Reader(f);
             session.client = c;
             session.stream = c.GetStream();
@@ -191,9 +211,12 @@ namespace Microsoft.Xna.Framework.Net
             session.hostId = r.ReadByte();
             session.SessionState = (NetworkSessionState)r.ReadByte();
             session.MaxGamers = r.ReadInt32();
+            session.type = (NetworkSessionType)r.ReadByte();
+            session.AllowHostMigration = r.ReadBoolean();
+            session.AllowJoinInProgress = r.ReadBoolean();
             for (int n = r.ReadByte(); n > 0; n--)
             {
-                session.AddGamer(r.ReadByte(), r.ReadString(), r.ReadBoolean());
+                session.AddGamer(r.ReadByte(), r.ReadString(), r.ReadBoolean(), r.ReadInt32());
             }
             new Thread(session.ReadHost) { IsBackground = true }.Start();
             return session;
@@ -241,6 +264,14 @@ namespace Microsoft.Xna.Framework.Net
             {
                 Apply(f);
             }
+            if (IsHost && DateTime.UtcNow > rejoinBy)
+            {
+                // gamers that have not reconnected since the host changed have left
+                lock (sync)
+                {
+                    roster.FindAll(p => p.Pending != null).ForEach(Remove);
+                }
+            }
         }
 
         void Apply(byte[] f)
@@ -251,7 +282,7 @@ namespace Microsoft.Xna.Framework.Net
             {
                 case Joined:
                     byte id = r.ReadByte();
-                    gamer = FindGamerById(id) ?? AddGamer(id, r.ReadString(), r.ReadBoolean());
+                    gamer = FindGamerById(id) ?? AddGamer(id, r.ReadString(), r.ReadBoolean(), r.ReadInt32());
                     gamerJoined?.Invoke(this, new GamerJoinedEventArgs(gamer));
                     break;
                 case Left:
@@ -292,14 +323,61 @@ namespace Microsoft.Xna.Framework.Net
                         local[0].inbox.Enqueue((gamer, f[3..]));
                     }
                     break;
+                case Lost:
+                    NetworkGamer oldHost = Host;
+                    all.Remove(oldHost);
+                    remote.Remove(oldHost);
+                    oldHost.HasLeftSession = true;
+                    client.Close();
+                    NetworkGamer newHost = all.OrderBy(g => g.Id).First();
+                    if (!AllowHostMigration || !MoveHost(newHost))
+                    {
+                        goto case End;
+                    }
+                    HostChanged?.Invoke(this, new HostChangedEventArgs(oldHost, newHost));
+                    GamerLeft?.Invoke(this, new GamerLeftEventArgs(oldHost));
+                    oldHost.IsDisposed = true;
+                    break;
                 case End:
                     SessionState = NetworkSessionState.Ended;
-                    SessionEnded?.Invoke(this, new NetworkSessionEndedEventArgs((NetworkSessionEndReason)f[1]));
+                    SessionEnded?.Invoke(this, new NetworkSessionEndedEventArgs(f[0] == End ? (NetworkSessionEndReason)f[1] : NetworkSessionEndReason.HostEndedSession));
                     break;
             }
         }
 
-        NetworkGamer AddGamer(byte id, string tag, bool ready)
+        // Client, once the host has gone: becomes the host, or reconnects to the new one.
+        bool MoveHost(NetworkGamer newHost)
+        {
+            hostId = newHost.Id;
+            if (newHost.IsLocal)
+            {
+                lock (sync)
+                {
+                    IsHost = true;
+                    nextId = (byte)(all.Max(g => g.Id) + 1);
+                    roster.Add(new Peer { Id = localId, Tag = newHost.Gamertag, Ready = newHost.IsReady, Port = Port });
+                    roster.AddRange(remote.Select(g => new Peer { Id = g.Id, Tag = g.Gamertag, Ready = g.IsReady, Port = g.port, Pending = new List<byte[]>() }));
+                    rejoinBy = DateTime.UtcNow.AddSeconds(5);
+                }
+                Publish();
+                return true;
+            }
+            try
+            {
+                client = new TcpClient();
+                client.Connect(Address, newHost.port);
+                stream = client.GetStream();
+                Send(stream, Frame(Rejoin, localId));
+                new Thread(ReadHost) { IsBackground = true }.Start();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        NetworkGamer AddGamer(byte id, string tag, bool ready, int port)
         {
             NetworkGamer gamer;
             if (id == localId)
@@ -313,6 +391,7 @@ namespace Microsoft.Xna.Framework.Net
                 gamer = new NetworkGamer(this, id, tag, ready);
                 remote.Add(gamer);
             }
+            gamer.port = port;
             all.Add(gamer);
             return gamer;
         }
@@ -378,15 +457,16 @@ namespace Microsoft.Xna.Framework.Net
                 return;
             }
             IsDisposed = true;
+            listener.Stop();
             if (IsHost)
             {
-                listener.Stop();
                 File.Delete(file);
                 lock (sync)
                 {
                     foreach (Peer peer in roster.Skip(1))
                     {
-                        EndPeer(peer, NetworkSessionEndReason.HostEndedSession);
+                        // with host migration the connection just closes, and the others choose a new host
+                        EndPeer(peer, AllowHostMigration ? (NetworkSessionEndReason?)null : NetworkSessionEndReason.HostEndedSession);
                     }
                     roster.RemoveRange(1, roster.Count - 1);
                 }
@@ -404,9 +484,16 @@ namespace Microsoft.Xna.Framework.Net
             bool toOne = f[0] == Data && f[2] != All;
             foreach (Peer peer in roster)
             {
-                if (peer.Stream != null && peer.Id != skip && (!toOne || f[2] == peer.Id))
+                if (peer.Id != skip && (!toOne || f[2] == peer.Id))
                 {
-                    Send(peer.Stream, f);
+                    if (peer.Stream != null)
+                    {
+                        Send(peer.Stream, f);
+                    }
+                    else
+                    {
+                        peer.Pending?.Add(f);
+                    }
                 }
             }
             if (skip != localId && (!toOne || f[2] == localId))
@@ -424,10 +511,14 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
-        // Host: the caller holds sync. The peer closes its end once it has read the End frame.
-        static void EndPeer(Peer peer, NetworkSessionEndReason reason)
+        // Host: the caller holds sync. The peer closes its end once it has read the End frame, or without one
+        // (no reason) once it has handed the session on.
+        static void EndPeer(Peer peer, NetworkSessionEndReason? reason)
         {
-            Send(peer.Stream, Frame(End, (byte)reason));
+            if (reason != null)
+            {
+                Send(peer.Stream, Frame(End, (byte)reason));
+            }
             try
             {
                 peer.Client.Client.Shutdown(SocketShutdown.Send);
@@ -468,17 +559,27 @@ namespace Microsoft.Xna.Framework.Net
                 }
                 else if (f != null && f[0] == Hello && open > 0)
                 {
-                    peer = new Peer { Id = nextId++, Tag = Reader(f).ReadString(), Client = c, Stream = s };
+                    BinaryReader r = Reader(f);
+                    peer = new Peer { Id = nextId++, Tag = r.ReadString(), Port = r.ReadInt32(), Client = c, Stream = s };
                     roster.Add(peer);
-                    List<object> parts = new List<object> { peer.Id, localId, (byte)SessionState, MaxGamers, (byte)roster.Count };
+                    List<object> parts = new List<object> { peer.Id, localId, (byte)SessionState, MaxGamers, (byte)type, AllowHostMigration, AllowJoinInProgress, (byte)roster.Count };
                     foreach (Peer p in roster)
                     {
                         parts.Add(p.Id);
                         parts.Add(p.Tag);
                         parts.Add(p.Ready);
+                        parts.Add(p.Port);
                     }
                     Send(s, Frame(Welcome, parts.ToArray()));
-                    Dispatch(Frame(Joined, peer.Id, peer.Tag, false), peer.Id);
+                    Dispatch(Frame(Joined, peer.Id, peer.Tag, false, peer.Port), peer.Id);
+                }
+                else if (f != null && f[0] == Rejoin && (peer = roster.Find(p => p.Id == f[1] && p.Pending != null)) != null)
+                {
+                    // a gamer of the session, back after the host changed: what it missed, then as before
+                    peer.Client = c;
+                    peer.Pending.ForEach(p => Send(s, p));
+                    peer.Pending = null;
+                    peer.Stream = s;
                 }
                 else
                 {
@@ -515,11 +616,12 @@ namespace Microsoft.Xna.Framework.Net
         void ReadHost()
         {
             byte[] f;
-            while ((f = ReadFrame(stream)) != null && f[0] != End)
+            Stream s = stream;
+            while ((f = ReadFrame(s)) != null && f[0] != End)
             {
                 inbox.Enqueue(f);
             }
-            inbox.Enqueue(f ?? Frame(End, (byte)NetworkSessionEndReason.HostEndedSession));
+            inbox.Enqueue(f ?? Frame(Lost));
         }
 
         static byte[] Frame(byte kind, params object[] parts)

@@ -18,6 +18,7 @@ namespace Microsoft.Xna.Framework.Net
     {
         internal readonly NetworkSession session;
         internal bool ready;
+        internal int port; // where the gamer's machine listens, should it become host
 
         internal NetworkGamer(NetworkSession session, byte id, string gamertag, bool ready)
         {

@@ -193,6 +193,63 @@ namespace BlockSlider.Tests
         }
 
         [Fact]
+        public void HostLeavingMidGameHandsTheSessionToTheGameWhichPlaysTheHostsColourAndTakesAJoiner()
+        {
+            ToNetworkGame();
+            try
+            {
+                using (NetworkSession host = game.Do(() => NetworkSession.Create(NetworkSessionType.SystemLink, Gamer.SignedInGamers, 4, 0, null)))
+                {
+                    host.AllowHostMigration = host.AllowJoinInProgress = true; // as the game's own CreateSession sets them
+                    game.Pick("networkgame", "Join System Link Game");
+                    game.Until(() => game.MenuOf("choose_lobby", "Choose a Game").Count == 2, 60);
+                    game.Press(Keys.Enter);
+                    Assert.Equal("lobby", Screen);
+                    using (NetworkSession other = Join(NetworkSessionType.SystemLink))
+                    {
+                        // the host starts a game of three: itself, the game and the other joiner
+                        byte me = game.Do(() => NetworkHelper.Instance.GetLocalPlayerID()), hostId = host.LocalGamers[0].Id;
+                        Pairing[] pairings = { Pair(0, hostId, false), Pair(1, me, false), Pair(2, other.LocalGamers[0].Id, false) };
+                        game.Do(() =>
+                        {
+                            Send(host, Written(() =>
+                            {
+                                NetworkOutput.Instance.SendPlayerControllerPairings(pairings);
+                                NetworkOutput.Instance.SendNewLevel("3p1", Rig, Environment, Setup(), true);
+                                NetworkOutput.Instance.IsReadyToPlay(0);
+                            }));
+                            Send(other, Written(() => NetworkOutput.Instance.IsReadyToPlay(2)));
+                        });
+                        host.StartGame();
+                        game.Until(() => { host.Update(); other.Update(); return Logic.AccessGameState == State.WaitForNextPlayer; }, 60);
+
+                        HostChangedEventArgs changed = null;
+                        NetworkGamer left = null;
+                        other.HostChanged += (s, e) => changed = e;
+                        other.GamerLeft += (s, e) => left = e.Gamer;
+                        host.Dispose(); // the host quits on its own turn
+                        game.Until(() => { other.Update(); return changed != null && NetworkHelper.Instance.IsHost(); }, 120);
+                        Assert.Equal(new[] { hostId, me, hostId }, new[] { changed.OldHost.Id, changed.NewHost.Id, left.Id });
+                        Assert.False(other.IsHost);
+                        game.Do(() => Assert.True(Logic.Players[0].LocalAIPlayer && Logic.Players[0].NetworkID == me));
+
+                        // the game plays Blue's turn for the host that left, and Red, its own, comes round
+                        game.Until(() => { other.Update(); return Logic.PlayerNumber == BlockSlider.PlayerColour.Red; }, 3000);
+
+                        // a search finds the session under the game, and a joiner takes Blue from the AI
+                        using (NetworkSession third = Join(NetworkSessionType.SystemLink))
+                        {
+                            Assert.Equal(me, third.Host.Id);
+                            game.Until(() => { other.Update(); third.Update(); return Logic.Players[0].RemotePlayer; }, 120);
+                            game.Do(() => Assert.Equal(third.LocalGamers[0].Id, Logic.Players[0].NetworkID));
+                        }
+                    }
+                }
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
         public void SearchThatFindsNoGameSaysSo()
         {
             ToNetworkGame();
