@@ -271,6 +271,7 @@ namespace Microsoft.Xna.Framework.Net
                 {
                     roster.FindAll(p => p.Pending != null).ForEach(Remove);
                 }
+                rejoinBy = DateTime.MaxValue;
             }
         }
 
@@ -616,8 +617,7 @@ namespace Microsoft.Xna.Framework.Net
         void ReadHost()
         {
             byte[] f;
-            Stream s = stream;
-            while ((f = ReadFrame(s)) != null && f[0] != End)
+            while ((f = ReadFrame(stream)) != null && f[0] != End)
             {
                 inbox.Enqueue(f);
             }
