@@ -425,8 +425,8 @@ namespace BlockSlider.Algorithms
                     break;
                 }
  
-                // If we've run out of close node space, then this path is too big to find.
-                if (mClose.Count >= mSearchLimit)
+                // If we've run out of close node space (keeping the last for the destination), then this path is too big to find.
+                if (mClose.Count >= mSearchLimit - 1)
                 {
                     BlockSlider.TraceInformation("Need bigger close list.");
                     mStopped = true;
@@ -465,8 +465,8 @@ namespace BlockSlider.Algorithms
                         mTile.Y = (sbyte)(tmpNode.Y + this.direction[i, 1]);
                         // Can we even hold those values?
                         if (mTile.X < 0 || mTile.X >= gridX || mTile.Y < 0 || mTile.Y >= gridY || 
-                            (workGrid[mTile.X, mTile.Y] >= permaBlocked && mTile.X != end.X && mTile.Y != end.Y) ||
-                            (!ignoreTemps && workGrid[mTile.X, mTile.Y] >= tempBlocked && mTile.X != end.X && mTile.Y != end.Y))
+                            (workGrid[mTile.X, mTile.Y] >= permaBlocked && (mTile.X != end.X || mTile.Y != end.Y)) ||
+                            (!ignoreTemps && workGrid[mTile.X, mTile.Y] >= tempBlocked && (mTile.X != end.X || mTile.Y != end.Y)))
                         {
                             // If not, we can't move that way.
                             continue;
@@ -540,8 +540,8 @@ namespace BlockSlider.Algorithms
                                 (dirY == 0 || mVert != 0) &&
                                     (dirX <= 0 || mHoriz >= 0) &&
                                         (dirX >= 0 || mHoriz <= 0) &&
-                                            (dirY <= 0 || dirY >= 0) &&
-                                                (dirY >= 0 || dirY <= 0));
+                                            (dirY <= 0 || mVert >= 0) &&
+                                                (dirY >= 0 || mVert <= 0));
                             // If its a bad lane, then we can do it, but only at the expense of another depth counter.
                             if (badLane && mClose.Count > 0)
                             {
@@ -570,7 +570,8 @@ namespace BlockSlider.Algorithms
                             pushedToTile.Y = (sbyte)(pushedToTile.Y + this.direction[i, 1]);
                             // If the pushed player is on a free tile, and we're going to push the player, then we need to 
                             // work that out.
-                            if (workGrid[newTile.X, newTile.Y] == playerBlocked && workGrid[pushedToTile.X, pushedToTile.Y] == clear)
+                            if (workGrid[newTile.X, newTile.Y] == playerBlocked && pushedToTile.X >= 0 && pushedToTile.Y >= 0 &&
+                                pushedToTile.X < gridX && pushedToTile.Y < gridY && workGrid[pushedToTile.X, pushedToTile.Y] == clear)
                             {
                                 // If we stopped on our first move, because we're trying to push a player away, then work out
                                 // the correct location we've managed to stop the player at.

@@ -34,5 +34,34 @@ namespace BlockSlider.Tests
             // (2,4) has nothing beside it to stop a sliding crate
             Assert.Null(Board().FindPath(new bPoint(1, 1), new bPoint(2, 4), false, 5));
         }
+
+        [Fact]
+        public void AnOpponentAtTheGridsEdgeStopsASlideWithoutASearchFault()
+        {
+            // no wall round this board: the opponent at (4,2) sits on the grid's last column
+            byte[,] grid = new byte[5, 5];
+            grid[4, 2] = PathFinder.PlayerBlocked;
+            PathFinderRoute route = new PathFinder(grid).FindPath(new bPoint(0, 2), new bPoint(3, 2), false, 5);
+            Assert.NotNull(route);
+            Assert.Equal(2, route.Count);
+        }
+
+        [Fact]
+        public void AStepRouteThatFillsTheSearchLimitIsTooBigNotAFault()
+        {
+            // a one-square-wide corridor winding down a 101-wide board: the destination is its (limit + 1)th square
+            byte[,] grid = new byte[101, 60];
+            for (int x = 0; x < 101; x++)
+                for (int y = 0; y < 60; y++) grid[x, y] = PathFinder.PermaBlocked;
+            bPoint end = new bPoint(1, 1);
+            for (int n = 0, y = 1; n <= PathFinderRoute.SearchLimit; y += 2)
+                for (int i = 0; i < 100 && n <= PathFinderRoute.SearchLimit; i++, n++)
+                {
+                    // along the row, then one square down at its end
+                    end = i < 99 ? new bPoint(y % 4 == 1 ? 1 + i : 99 - i, y) : new bPoint(y % 4 == 1 ? 99 : 1, y + 1);
+                    grid[end.X, end.Y] = PathFinder.Clear;
+                }
+            Assert.Null(new PathFinder(grid).FindPath(new bPoint(1, 1), end, true, 5));
+        }
     }
 }
