@@ -20,7 +20,7 @@ namespace BlockSlider.Tests
         public void Dispose()
         {
             game.ToMainMenu();
-            foreach (string name in new[] { "turnslide", "turnpush" })
+            foreach (string name in new[] { "turnslide", "turnpush", "turnnasty" })
             {
                 string dir = Path.Combine(AppContext.BaseDirectory, "Content", "Levels", name);
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
@@ -36,7 +36,7 @@ namespace BlockSlider.Tests
         }
 
         /// <summary>Loads the board and begins a local game as ChooseLevelScreen does: Blue human on controller 1, the others human (same controller) or AI.</summary>
-        void NewGame(string level, int players, bool othersAI = false, double turnTime = 45)
+        void NewGame(string level, int players, bool othersAI = false, double turnTime = 45, int aggression = 2)
         {
             game.ToMainMenu();
             game.Do(() =>
@@ -49,7 +49,7 @@ namespace BlockSlider.Tests
                 for (int i = 0; i < players; i++)
                     pairings[i] = new GameLogic.PlayerControllerPairing { playerIndex = i, aiPlayer = othersAI && i > 0 };
                 game.FrontEnd.ShowScreen("game");
-                Logic.BeginGame(pairings, new GameLogic.GameSetup { totalNumberOfCrates = 7, cratesToGetHome = 3, roundTimeLimit = turnTime, aiAggressionLevel = 2 });
+                Logic.BeginGame(pairings, new GameLogic.GameSetup { totalNumberOfCrates = 7, cratesToGetHome = 3, roundTimeLimit = turnTime, aiAggressionLevel = aggression });
             });
             game.Until(() => Logic.AccessGameState == State.WaitForNextPlayer, 60);
         }
@@ -209,6 +209,25 @@ namespace BlockSlider.Tests
             Skip(1); // the third next-player step with two players melts it
             Assert.Equal("EmptyBlock", At(1, 2));
             Assert.Equal(0, game.Do(() => Hud.iceBlockAges[0]));
+        }
+
+        [Fact]
+        public void AnAIBlocksNoMoreInATurnThanItsStageAllows()
+        {
+            // Blue's crate comes up its lane to (3,4), on the short way right to its home A; the way round by the top is longer.
+            // Red's start and home are walled in, so all Red can do after its crate is block Blue.
+            Level("turnnasty", "XXXXXXXXX", "X.......X", "X.XXXXXAX", "X.XXXXX.X", "X.......X", "XXX.XXXXX", "X...XXXXX", "X1XXXXXXX", "XXXXXXXXX", "X2XXXXXBX");
+            NewGame("turnnasty", 2, othersAI: true, aggression: 4);
+            BeginTurn(0);
+            game.Press(Keys.Space);
+            Slide(Keys.Up);
+            Slide(Keys.Right);
+            Slide(Keys.Up);
+            Assert.Equal("crate0", At(3, 4));
+            game.Until(() => Logic.PlayerNumber == BlockSlider.PlayerColour.Red, 10);
+            game.Until(() => Logic.PlayerNumber == BlockSlider.PlayerColour.Blue, 900);
+            // aggression 4 allows one blocking action a turn at the first stage: the short way, not the way round too
+            Assert.Equal(new[] { "crate1", "NeutralBlock", "EmptyBlock" }, new[] { At(1, 9), At(4, 4), At(2, 4) });
         }
 
         [Fact]

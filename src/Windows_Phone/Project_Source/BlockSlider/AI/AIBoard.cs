@@ -1217,6 +1217,10 @@ namespace BlockSlider.AI
                     break;
                 case AIAction.PlaceNeutralBlock:
                     placedNeutralBlockForCrate = newPlaceNeutralBlockForCrate;
+                    if (doingNastyMove)
+                    {
+                        doneNastyActionCount++;
+                    }
                     AIBoard.Print("Action for {0} player is {1} with crate {2}", player.PlayerColour.ToString(), bestAction.ToString(), placedNeutralBlockForCrate);
                     break;
                 case AIAction.SkipTurn:
@@ -1367,7 +1371,7 @@ namespace BlockSlider.AI
             }
             else
             {
-                asynchStage = AIAsynchStage.RoutePartwayHome;
+                asynchStage = AIAsynchStage.RouteFindCloseToHome;
             }
 
             return AIAction.Thinking;
@@ -1610,7 +1614,7 @@ namespace BlockSlider.AI
                 if (i > -1)
                 {
                     int currentCrateDistance = Math.Abs(cratePt.X - x) + Math.Abs(cratePt.Y - y);
-                    int clearPointDistance = Math.Abs((foundX - 1) - x) + Math.Abs((foundY - 1) - y);
+                    int clearPointDistance = Math.Abs(foundX - x) + Math.Abs(foundY - y);
                     if (clearPointDistance < currentCrateDistance)
                     {
                         possibleGoal.X = foundX - 1;
