@@ -1326,7 +1326,7 @@ namespace BlockSlider.Helpers
                     {
                         sessionUpdating = false;
                         Print("Bombed: {0}", e.Message);
-                        for (int i = 0; i < pairings.Length; i++)
+                        for (int i = 0; pairings != null && i < pairings.Length; i++)
                         {
                             NetworkGamer gamer = netSession.FindGamerById(pairings[i].netPlayerID);
                             if (gamer == null)
