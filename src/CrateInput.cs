@@ -31,7 +31,7 @@ namespace BlockSlider.Helpers
         #region Reseting
         public void Reset()
         {
-            for (int i = 0; i < playerControls.Length; i++)
+            for (int i = 0; playerControls != null && i < playerControls.Length; i++)
             {
                 playerControls[i] = null;
             }
