@@ -80,6 +80,18 @@ namespace BlockSlider.Helpers
                     }
                 }
             }
+            else
+            {
+                // Vibration turned off: stop a throb still fading out
+                for (int i = 0; i < 4; i++)
+                {
+                    if (leftMotorVibration[i] > 0.0f)
+                    {
+                        GamePad.SetVibration((PlayerIndex)i, 0.0f, 0.0f);
+                        leftMotorVibration[i] = 0.0f;
+                    }
+                }
+            }
         }
 
         #region Controller
