@@ -13,7 +13,7 @@ namespace BlockSlider
         public class GroundBlock : BaseBlock
         {
             static Model[] models;
-            protected static LightingEffect highlightEffect;
+            protected static LightingEffect[] highlightEffects;
             static Texture2D[] highlightTextures;
             private bool isEdgeBlock;
 
@@ -52,7 +52,11 @@ namespace BlockSlider
                 highlightTextures[(int)PlayerColour.Red] = content.Load<Texture2D>("materialsrc/highlight_red");
                 highlightTextures[(int)PlayerColour.Yellow] = content.Load<Texture2D>("materialsrc/highlight_yellow");
                 highlightTextures[(int)PlayerColour.Green] = content.Load<Texture2D>("materialsrc/highlight_green");
-                highlightEffect = (LightingEffect)models[0].Meshes[0].MeshParts[0].Effect.Clone();
+                highlightEffects = new LightingEffect[4];
+                for (int i = 0; i < highlightEffects.Length; i++)
+                {
+                    highlightEffects[i] = (LightingEffect)models[0].Meshes[0].MeshParts[0].Effect.Clone();
+                }
 
                 baseBlockRenderer = new BaseBlockRenderer(false);
                 edgeBlockRenderer = new BaseBlockRenderer(false);
@@ -88,9 +92,9 @@ namespace BlockSlider
 
                                 if (Highlight)
                                 {
-                                    highlightEffect.EmissiveColor = BlockSlider.playerColours[(int)HighlightColor].ToVector3();
-                                    highlightEffect.DiffuseMapTexture = highlightTextures[(int)HighlightColor];
-                                    lightingEffect = highlightEffect;
+                                    lightingEffect = highlightEffects[(int)HighlightColor];
+                                    lightingEffect.EmissiveColor = BlockSlider.playerColours[(int)HighlightColor].ToVector3();
+                                    lightingEffect.DiffuseMapTexture = highlightTextures[(int)HighlightColor];
                                 }
 
                                 this.RenderScale = Vector3.One;
