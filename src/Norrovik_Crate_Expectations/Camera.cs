@@ -290,8 +290,8 @@ namespace BlockSlider
 
             // Update surround sound position
             ear.Position = eye;
-            ear.Up = view.Up;
-            ear.Forward = view.Forward;
+            ear.Up = Matrix.Invert(view).Up;
+            ear.Forward = Matrix.Invert(view).Forward;
         }
         #endregion
     }

@@ -115,6 +115,14 @@ namespace BlockSlider.Tests
             game.Press(Keys.Space);
             Assert.Equal(State.WaitForInput, GameState);
             Assert.True(game.Do(() => game.Logic.HudUpdateInfo.showControls));
+
+            // the audio listener faces where the camera, looking down on the board, looks
+            game.Do(() =>
+            {
+                Camera camera = BlockSlider.MainCamera;
+                camera.Update(new GameTime());
+                Assert.True(Vector3.Distance(Vector3.Normalize(camera.LookAt - camera.Eye), camera.Ear.Forward) < 0.001f);
+            });
         }
 
         [Fact]
