@@ -250,6 +250,35 @@ namespace BlockSlider.Tests
         }
 
         [Fact]
+        public void HostLeavingBeforeTheFirstTurnHandsTheGameTheSessionAndTheHostsColour()
+        {
+            ToNetworkGame();
+            try
+            {
+                using (NetworkSession host = game.Do(() => NetworkSession.Create(NetworkSessionType.SystemLink, Gamer.SignedInGamers, 4, 0, null)))
+                {
+                    host.AllowHostMigration = host.AllowJoinInProgress = true;
+                    game.Pick("networkgame", "Join System Link Game");
+                    game.Until(() => game.MenuOf("choose_lobby", "Choose a Game").Count == 2, 60);
+                    game.Press(Keys.Enter);
+                    byte me = game.Do(() => NetworkHelper.Instance.GetLocalPlayerID()), hostId = host.LocalGamers[0].Id;
+                    Pairing[] pairings = { Pair(0, hostId, false), Pair(1, me, false) };
+                    game.Do(() => Send(host, Written(() =>
+                    {
+                        NetworkOutput.Instance.SendPlayerControllerPairings(pairings);
+                        NetworkOutput.Instance.SendNewLevel("2p1", Rig, Environment, Setup(), true);
+                    })));
+                    host.StartGame();
+                    game.Until(() => { host.Update(); return Logic.AccessGameState == State.WaitForNetwork; }, 60);
+                    host.Dispose(); // before its ready-to-play: no turn has begun
+                    game.Until(() => NetworkHelper.Instance.IsHost() && Logic.AccessGameState == State.WaitForNextPlayer, 120);
+                    game.Do(() => Assert.True(Logic.Players[0].LocalAIPlayer && Logic.Players[0].NetworkID == me));
+                }
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
         public void SearchThatFindsNoGameSaysSo()
         {
             ToNetworkGame();

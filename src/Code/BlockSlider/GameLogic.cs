@@ -2803,7 +2803,7 @@ namespace BlockSlider
                         CrateInput.Instance.UpdatePlayerControls(i, true, newHostGamerID, -1);
                     }
 
-                    if (player.PlayerColour == currentPlayer.PlayerColour)
+                    if (i == (int)playerNumber)
                     {
                         SanitizeGameState();
                     }
