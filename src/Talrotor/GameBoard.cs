@@ -133,6 +133,8 @@ namespace BlockSlider
             HomeBlock.ClearNonInstancedBlocks();
             StartBlock.ClearNonInstancedBlocks();
 
+            playerData.Clear();
+
             if (board != null)
             {
                 for (int r = 0; r <= board.GetUpperBound(1); r++)

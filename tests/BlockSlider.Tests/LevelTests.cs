@@ -1,7 +1,11 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Linq;
 using BlockSlider.Blocks;
 using Microsoft.Xna.Framework;
+using SynapseGaming.LightingSystem.Effects.Forward;
+using SynapseGaming.LightingSystem.Rendering.Forward;
 using Xunit;
 using PlayerColour = BlockSlider.BlockSlider.PlayerColour;
 
@@ -39,6 +43,29 @@ namespace BlockSlider.Tests
             foreach (var levels in new[] { FrontEnd.ChooseLevelScreen.twoPlayerLevels, FrontEnd.ChooseLevelScreen.threePlayerLevels, FrontEnd.ChooseLevelScreen.fourPlayerLevels })
                 foreach (var level in levels)
                     Assert.True(Load(level.filename).Width > 0, level.filename);
+
+            // a board loaded again keeps no start or home of a player the new level lacks
+            board = Load("4p1");
+            game.Do(() => board.LoadBoard("2p1", "default_rigs/day_rig", "default_rigs/day_environment", game.FrontEnd.Content));
+            Assert.Equal(2, ((IDictionary)GameFixture.Field(board, "playerData")).Count);
+        }
+
+        [Fact]
+        public void GroundBlocksHighlightedInTheSameFrameRenderInTheirOwnColours()
+        {
+            GameBoard board = Load("2p1");
+            Vector3[] colours = game.Do(() =>
+            {
+                RenderManager manager = new RenderManager((GraphicsDeviceManager)GameFixture.Field(game.Game, "graphics"));
+                board.Highlight(new Vector2(2, 1), PlayerColour.Blue);
+                board.Highlight(new Vector2(3, 1), PlayerColour.Red);
+                board.GetBoardBlock(new Vector2(2, 1)).Draw(manager, new GameTime());
+                board.GetBoardBlock(new Vector2(3, 1)).Draw(manager, new GameTime());
+                board.ClearHighlight(new Vector2(2, 1));
+                board.ClearHighlight(new Vector2(3, 1));
+                return ((IEnumerable)GameFixture.Field(manager, "objects")).Cast<object>().Select(o => ((LightingEffect)GameFixture.Field(o, "Effect")).EmissiveColor).ToArray();
+            });
+            Assert.Equal(new[] { Color.Blue.ToVector3(), Color.Red.ToVector3() }, colours.Distinct());
         }
 
         [Fact]
