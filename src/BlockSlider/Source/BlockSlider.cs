@@ -243,8 +243,8 @@ namespace BlockSlider {
 
         #region Camera stuff
 
-        /// <summary>False until the mouse has been sampled once to initialize camera control</summary>
-        bool firstMouseSample;
+        /// <summary>True until the mouse has been sampled once to initialize camera control</summary>
+        bool firstMouseSample = true;
         Vector3 viewPosition;
         Vector3 viewRotation;
         Vector3 viewUp = Vector3.Up;
@@ -1123,8 +1123,8 @@ namespace BlockSlider {
                     if ( mesh.Effects[k] is BasicEffect ) {
                         BasicEffect e = ( BasicEffect ) mesh.Effects[k];
                         e.World = SkySphereMatrix;
-                        e.View = MainCamera.View;
-                        e.Projection = MainCamera.Projection;
+                        e.View = scenestate.View;
+                        e.Projection = scenestate.Projection;
                     }
                 }
 
