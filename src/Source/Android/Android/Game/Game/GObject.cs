@@ -31,7 +31,7 @@ namespace BlockSlider
         protected bool isDirty = true;
 
         /// <summary>
-        /// False when the render position has been calculated to reflect the board position
+        /// False when the render position has been calculated to reflect the board position, or set directly
         /// </summary>
         private bool isGameBoardDirty = true;
 
@@ -108,6 +108,7 @@ namespace BlockSlider
             set
             {
                 this.renderPosition = value;
+                isGameBoardDirty = false;
                 isDirty = true;
             }
         }
