@@ -241,6 +241,22 @@ namespace BlockSlider.Tests
         }
 
         [Fact]
+        public void ArrowsOnAMenuWithNothingToChooseChangeNothing()
+        {
+            game.Do(() =>
+            {
+                Menu menu = new Menu(Vector2.Zero, Color.White, Color.Red);
+                menu.NextOption(); // empty
+                menu.RemoveAll();
+                menu.AddMenuHeading("A");
+                menu.AddMenuHeading("B");
+                menu.NextOption(); // headings only
+                menu.PreviousOption();
+                Assert.Equal(-1, menu.SelectedIndex);
+            });
+        }
+
+        [Fact]
         public void DebugKeysToggleTheHudAndFreezeTheDebugCamera()
         {
             ToMainMenu();

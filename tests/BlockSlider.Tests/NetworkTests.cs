@@ -279,6 +279,32 @@ namespace BlockSlider.Tests
         }
 
         [Fact]
+        public void AnAIPlayerMakingRoomForAJoinerLeavesTheHighlightOnItsPlayer()
+        {
+            ToNetworkGame();
+            try
+            {
+                game.Pick("networkgame", "Host System Link Game");
+                game.Pick("lobby", "Add AI Player");
+                game.Pick("lobby", "Add AI Player");
+                using (NetworkSession a = Join(NetworkSessionType.SystemLink))
+                {
+                    game.Until(() => { a.Update(); return Rows().Length == 4; }, 60);
+                    game.Do(() => { Menu m = game.MenuOf("lobby", "Remove AI Player"); m.HighlightOption(m.GetMenuOptionIndex("Remove AI Player")); });
+                    game.Press(Keys.Down); // to the host's row
+                    game.Press(Keys.Down); // past the AI players to the joiner's
+                    Menu players = game.Do(() => (Menu)GameFixture.Field(Lobby, "connectedPlayers"));
+                    using (NetworkSession b = Join(NetworkSessionType.SystemLink))
+                    {
+                        game.Until(() => { a.Update(); b.Update(); return Rows().Count(r => r == Me) == 3; }, 60);
+                        Assert.Equal(a.LocalGamers[0].Id, game.Do(() => players.GetMenuOptionTag(players.SelectedIndex)));
+                    }
+                }
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
         public void SearchThatFindsNoGameSaysSo()
         {
             ToNetworkGame();

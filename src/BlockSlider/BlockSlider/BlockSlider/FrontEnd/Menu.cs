@@ -154,6 +154,16 @@ namespace BlockSlider.FrontEnd
                 }
 
                 labels.Remove(option);
+
+                if (selectedLabel == option)
+                {
+                    selectedLabel = null;
+                    selectedIndex = -1;
+                }
+                else if (index < selectedIndex)
+                {
+                    selectedIndex--;
+                }
             }
         }
 
@@ -396,6 +406,11 @@ namespace BlockSlider.FrontEnd
         {
             int currentIndex = selectedIndex;
 
+            if (FirstSelectableIndex() == -1)
+            {
+                return;
+            }
+
             if (labels.Count == 1)
             {
                 currentIndex = 0;
@@ -435,6 +450,11 @@ namespace BlockSlider.FrontEnd
         public void PreviousOption()
         {
             int currentIndex = selectedIndex;
+
+            if (FirstSelectableIndex() == -1)
+            {
+                return;
+            }
 
             if (labels.Count == 1)
             {
