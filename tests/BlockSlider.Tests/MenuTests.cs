@@ -233,6 +233,8 @@ namespace BlockSlider.Tests
             Assert.True(game.Do(() => level.Selected.Index) > 2);
             Assert.Equal("Buy the Game to Play this Level!", game.Do(() => play.Text));
             Menu levels = game.Do(() => game.MenuOf("chooselevel"));
+            game.Do(() => levels.HighlightFirstEnabled());
+            Assert.Equal(1, game.Do(() => levels.SelectedIndex)); // Random leaves the level list in its place
             int playAt = game.Do(() => levels.GetMenuOptionIndex(play.Text));
             game.Do(() => levels.HighlightOption(playAt - 1));
             game.Press(Keys.Down); // the disabled Play! is passed over

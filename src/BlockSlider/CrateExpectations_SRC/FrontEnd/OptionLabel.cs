@@ -271,10 +271,9 @@ namespace BlockSlider.FrontEnd
                 {
                     newIndex = BlockSlider.Rand.Next(options.Count);
                 }
-                while (newIndex == index);
+                while (newIndex == selected.Index);
             }
-            index = newIndex;
-            selected = options[index];
+            selected = options[newIndex];
         }
         /// <summary>
         /// Clear all the options from the label
