@@ -150,6 +150,14 @@ namespace BlockSlider.Tests
                     Assert.Equal("lobby", Screen);
                     Assert.Equal(new[] { Me, Me }, game.Do(Rows));
 
+                    // the host steps out of the lobby: the joiner waits for it, then is asked to ready up again
+                    MenuOption ready = game.Do(() => (MenuOption)GameFixture.Field(Lobby, "readyOption"));
+                    host.StartGame();
+                    game.Until(() => { host.Update(); return ready.Text == "Waiting for host to return to lobby..."; }, 60);
+                    Assert.False(game.Do(() => ready.Enabled));
+                    host.EndGame();
+                    game.Until(() => { host.Update(); return ready.Text == "Not Ready - Press A"; }, 60);
+
                     // the host adds an AI player and previews a level
                     game.Do(() => Send(host, Written(() =>
                     {

@@ -595,7 +595,7 @@ namespace BlockSlider.FrontEnd
                 }
                 else if (readyOption.Enabled && !NetworkHelper.Instance.IsHostInLobby())
                 {
-                    readyOption.Enabled = true;
+                    readyOption.Enabled = false;
                     readyOption.Text = "Waiting for host to return to lobby...";
                     ready = false;
                 }
