@@ -58,6 +58,21 @@ namespace BlockSlider.Tests
             Assert.Equal("chooselevel", game.Do(() => game.FrontEnd.CurrentScreen));
         }
 
+        [Fact]
+        public void PlayGoesOnOnceTheSignInGuideHasBeenShownForAController()
+        {
+            ToMainMenu();
+            game.Pick("mainmenu", "Local Game");
+            OptionLabel[] slots = game.Do(() => (OptionLabel[])GameFixture.Field(Screen("chooseplayers"), "players"));
+            MenuOption play = game.Do(() => { Menu m = game.MenuOf("chooseplayers"); return m.GetMenuOption(m.GetMenuOptionIndex("Play!")); });
+            // Controller 2 has no pad here, so the guide signs no profile in for it
+            Action pressPlay = () => game.Do(() => { slots[0].HighLightOption("Controller 2"); play.Select(PlayerIndex.One); });
+            pressPlay(); // opens the guide
+            Assert.Equal("chooseplayers", game.Do(() => game.FrontEnd.CurrentScreen));
+            pressPlay();
+            Assert.Equal("chooselevel", game.Do(() => game.FrontEnd.CurrentScreen));
+        }
+
         // Starts a local game as ChooseLevelScreen.ChoseLevel does; human players are on the keyboard (controller One).
         void Begin(string level, int quota, params bool[] ai)
         {

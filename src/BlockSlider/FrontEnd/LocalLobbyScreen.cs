@@ -135,7 +135,6 @@ namespace BlockSlider.FrontEnd
 
             for (int i = 0; i < 4; ++i)
             {
-                shownSignIn[i] = false;
                 primaryPlayer[i] = -1;
             }
             for (int i = 0; i < players.Length; ++i)
@@ -186,6 +185,7 @@ namespace BlockSlider.FrontEnd
                     pairings[i].remotePlayer = false;
                 }
             }
+            Array.Clear(shownSignIn, 0, shownSignIn.Length);
             ChooseLevelScreen chooseLevelScreen = (ChooseLevelScreen)controller.ShowScreen("chooselevel");
             chooseLevelScreen.SetupLevelMenu(pairings);
         }
