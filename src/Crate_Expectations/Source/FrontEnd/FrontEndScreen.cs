@@ -47,7 +47,13 @@ namespace BlockSlider.FrontEnd
         public bool ShowXOption
         {
             get { return showXOption; }
-            set { showXOption = value; }
+            set
+            {
+                showXOption = value;
+                // showing the X option needs its button and label placed
+                CalculatePromptSizes();
+                xLabel.Position = xLabelPos;
+            }
         }
 
         public String XString
