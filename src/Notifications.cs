@@ -123,7 +123,7 @@ namespace BlockSlider.HUD
                         else if (traveled > textHeight)
                         {
                             // Make this note fade as it nears the top.
-                            float percentTraveled = traveled / (textStartHeight - textHeight - textEndHeight);
+                            float percentTraveled = (traveled - textHeight) / (textStartHeight - textHeight - textEndHeight);
                             notes[i].Alpha = (byte)(255 * (1.0f - percentTraveled));
                         }
                     }
