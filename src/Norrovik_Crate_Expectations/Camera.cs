@@ -290,8 +290,9 @@ namespace BlockSlider
 
             // Update surround sound position
             ear.Position = eye;
-            ear.Up = Matrix.Invert(view).Up;
-            ear.Forward = Matrix.Invert(view).Forward;
+            Matrix world = Matrix.Invert(view);
+            ear.Up = world.Up;
+            ear.Forward = world.Forward;
         }
         #endregion
     }
