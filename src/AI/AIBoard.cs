@@ -493,7 +493,7 @@ namespace BlockSlider.AI
             RestoreNeutrals();
         }
 
-        private void ClearAynchMembers()
+        private void ClearAsynchMembers()
         {
             ClearCurrentCrateMembers();
 
@@ -620,7 +620,7 @@ namespace BlockSlider.AI
             AIBoard.Print("**********************************");
             AIBoard.Print("DetermineAction_Async: Start");
 
-            ClearAynchMembers();
+            ClearAsynchMembers();
 
             m_ActionsRemaining = actionsRemaining;
 
@@ -714,10 +714,10 @@ namespace BlockSlider.AI
                 //quick on the uptake and thinks its too far to get a crate out, so doesn't try! :-)
                 if (currentCrateRouteCost > 2 || goal != home)
                 {
-                    int test = m_ActionsRemaining;
+                    int savedActionsRemaining = m_ActionsRemaining;
                     m_ActionsRemaining = 0;
                     GetRoute(start, cratePos, true, cheatRouteB);
-                    m_ActionsRemaining = test;
+                    m_ActionsRemaining = savedActionsRemaining;
 
                     int partAClearCost = Math.Max(cheatRouteB.Count, 1);
                     int cost = currentCrateRouteCost + partAClearCost;
@@ -811,8 +811,7 @@ namespace BlockSlider.AI
                 playerScore[i] = 0.0f;
                 for (int j = 0; j < 7; j++)
                 {
-                    int costToHomeFromStart = costsToGetHomeFromStart[i];
-                    cratesDistanceToHome[i][j] = costToHomeFromStart;
+                    cratesDistanceToHome[i][j] = costsToGetHomeFromStart[i];
                 }
             }
 
@@ -1176,8 +1175,7 @@ namespace BlockSlider.AI
                                 continue;
                             }
 
-                            Vector2 pos = playerBlock.AiPosition;
-                            Vector2 diff = pos - start;
+                            Vector2 diff = playerBlock.AiPosition - start;
                             if (diff.LengthSquared() < 12)
                             {
                                 isNearCrate = true;
@@ -1955,25 +1953,25 @@ namespace BlockSlider.AI
             AIBoard.Print("    Evaluating cheat route.");
 
             int routeCost = cheatRouteA.Count;
-            bPoint toPoint = bPoint.Zero;
+            bPoint firstNeutralBlockPoint = bPoint.Zero;
             bool needNeutralBlock = false;
             int inBlockCount = 0;
             for (int i = 0; i < cheatRouteA.Count - 1; i++)
             {
                 bPoint fromPoint = bPoint.Zero;
-                bPoint toPoint1 = bPoint.Zero;
+                bPoint toPoint = bPoint.Zero;
                 bPoint neutralBlockPoint = bPoint.Zero;
                 fromPoint.X = cheatRouteA[i].X;
                 fromPoint.Y = cheatRouteA[i].Y;
-                toPoint1.X = cheatRouteA[i + 1].X;
-                toPoint1.Y = cheatRouteA[i + 1].Y;
-                if (PathNeedsNeutralBlock(fromPoint, toPoint1, out neutralBlockPoint))
+                toPoint.X = cheatRouteA[i + 1].X;
+                toPoint.Y = cheatRouteA[i + 1].Y;
+                if (PathNeedsNeutralBlock(fromPoint, toPoint, out neutralBlockPoint))
                 {
                     routeCost++;
 
                     if (i == 0)
                     {
-                        toPoint = neutralBlockPoint;
+                        firstNeutralBlockPoint = neutralBlockPoint;
                         needNeutralBlock = true; //only store the FIRST neutralBlockPoint
                     }
 
@@ -1999,8 +1997,8 @@ namespace BlockSlider.AI
                 {
                     AIBoard.Print("    Using cheat route with neutral block. Cost is {0}", routeCost);
                     currentCrateAction = AIAction.PlaceNeutralBlock;
-                    currentCrateActionPosition.X = toPoint.X - 1;
-                    currentCrateActionPosition.Y = toPoint.Y - 1;
+                    currentCrateActionPosition.X = firstNeutralBlockPoint.X - 1;
+                    currentCrateActionPosition.Y = firstNeutralBlockPoint.Y - 1;
                 }
                 else
                 {
