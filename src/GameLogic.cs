@@ -110,8 +110,7 @@ namespace BlockSlider
                 iceBlockAges = new int[4];
                 showFullControls = new bool[4];
 
-                GameSetup defaultSettings = new GameSetup();
-                Init( defaultSettings );
+                Init( new GameSetup() );
             }
 
             public void Init( GameSetup gameSetup)
@@ -2259,10 +2258,10 @@ namespace BlockSlider
             Vector2 destination = Vector2.Zero;
             GameState returnToState = gameState;
 
-            bool readyToPlay = gameState == GameState.WaitForNetwork;
+            bool waitingForNetwork = gameState == GameState.WaitForNetwork;
             bool completedMove = false;
 
-            if (readyToPlay)
+            if (waitingForNetwork)
             {
                 returnToState = preWaitForNetworkState;
             }
@@ -2317,7 +2316,7 @@ namespace BlockSlider
                 returnToState = gameState;
             }
 
-            if (completedMove && readyToPlay)
+            if (completedMove && waitingForNetwork)
             {
                 Print("ApplyNetworkInputs while waiting for network: State is : {0}", returnToState.ToString());
 
@@ -2475,7 +2474,7 @@ namespace BlockSlider
                         AI.AIBoard.Instance.Update(position, board.GetHiddenBlock(position));
                         board.RevertBlock(position);
 
-                        Vector2 potentialHomePosition = board.GetPlayerHomePosition((PlayerColour)fromPlayerIdx);
+                        Vector2 potentialHomePosition = board.GetPlayerHomePosition(fromPlayerIdx);
                         if (destination == potentialHomePosition)
                         {
                             Print("P{0} apply moving into home" , (int)fromPlayerIdx);
@@ -2547,7 +2546,7 @@ namespace BlockSlider
             // for remote players
             if (fromPlayerIdx == playerNumber)
             {
-                if (readyToPlay)
+                if (waitingForNetwork)
                 {
                     board.ClearHighlight();
                     if (gameState == GameState.PlaceNeutralBlock || gameState == GameState.SelectNeutralBlock)
