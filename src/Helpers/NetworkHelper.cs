@@ -206,9 +206,9 @@ namespace BlockSlider.Helpers
         /// <summary>
         /// Creates a network session.
         /// </summary>
-        /// <param name="netWorkType"></param>
+        /// <param name="networkType"></param>
         /// <returns>true if no errors</returns>
-        public bool CreateSession(NetworkSessionType netWorkType, PlayerIndex hostingPlayer, OnPlayerJoinedLobby onPlayerJoinedLobby, OnPlayerLeftLobby onPlayerLeftLobby, OnSessionEnded onSessionEndedInLobby)
+        public bool CreateSession(NetworkSessionType networkType, PlayerIndex hostingPlayer, OnPlayerJoinedLobby onPlayerJoinedLobby, OnPlayerLeftLobby onPlayerLeftLobby, OnSessionEnded onSessionEndedInLobby)
         {
             List<SignedInGamer> hostingPlayers = new List<SignedInGamer>(1);
 
@@ -232,16 +232,16 @@ namespace BlockSlider.Helpers
 
             onReceivedLevelPreview = null;
 
-            searchForType = netWorkType;
+            searchForType = networkType;
 
             NetworkSessionProperties props = new NetworkSessionProperties();
             props[(int)SessionProperty.SessionState] = 0;
-            props[(int)SessionProperty.MaxGamerCount] = 4;
+            props[(int)SessionProperty.MaxGamerCount] = maxPlayers;
             closeSessionASAP = false;
             hostMigrationComplete = true;
             try
             {
-                netSession = NetworkSession.Create(netWorkType, hostingPlayers, maxPlayers, 0, props);
+                netSession = NetworkSession.Create(networkType, hostingPlayers, maxPlayers, 0, props);
             }
             catch (GamerPrivilegeException)
             {
@@ -695,8 +695,7 @@ namespace BlockSlider.Helpers
 
             if (netSession.SessionState == NetworkSessionState.Lobby)
             {
-                LocalNetworkGamer gamer = netSession.LocalGamers[0];
-                gamer.IsReady = false;
+                netSession.LocalGamers[0].IsReady = false;
                 this.waitingForGameState = false;
                 FrontEndController.Instance.ShowScreen("lobby");
             }
@@ -747,7 +746,7 @@ namespace BlockSlider.Helpers
             }
         }
 
-        public void AsyncFindSession(NetworkSessionType netWorkType, PlayerIndex joiningPlayer, OnSessionsCollected sessionsCollected)
+        public void AsyncFindSession(NetworkSessionType networkType, PlayerIndex joiningPlayer, OnSessionsCollected sessionsCollected)
         {
             CloseSession();
             if (asyncSessionFind == null)
@@ -767,7 +766,7 @@ namespace BlockSlider.Helpers
 
 
                 onSessionsCollected = sessionsCollected;
-                searchForType = netWorkType;
+                searchForType = networkType;
 
                 if (joinPlayer.Count < 1)
                 {
@@ -777,7 +776,7 @@ namespace BlockSlider.Helpers
                     return;
                 }
                 //do the async callback
-                asyncSessionFind = NetworkSession.BeginFind(netWorkType, joinPlayer, null, new AsyncCallback(netSession_SessionFound), null);
+                asyncSessionFind = NetworkSession.BeginFind(networkType, joinPlayer, null, new AsyncCallback(netSession_SessionFound), null);
                 inFindLobby = true;
             }
         }
@@ -946,18 +945,18 @@ namespace BlockSlider.Helpers
             }
             if (pairings != null)
             {
-                bool scrolled = false;
+                bool gamerShown = false;
                 for (int i = 0; i < pairings.Length; i++)
                 {
                     if (pairings[i].controllerIndex == (int)e.Gamer.PlayerIndex &&
                         !pairings[i].aiPlayer && !pairings[i].remotePlayer)//this gamer is a local player
                     {
-                        if (scrolled)
+                        if (gamerShown)
                         {
                             ControlPrompt.Instance.SetGamer(pairings[i].playerIndex, null, null);
                             continue;
                         }
-                        scrolled = true;
+                        gamerShown = true;
 
                         if (primaryPlayer != null)
                         {
@@ -1236,7 +1235,7 @@ namespace BlockSlider.Helpers
                 return null;
 
             int count = netSession.AllGamers.Count;
-            while (count + aiPlayerCount > 4)
+            while (count + aiPlayerCount > maxPlayers)
             {
                 aiPlayerCount--;
             }
@@ -1672,9 +1671,9 @@ namespace BlockSlider.Helpers
                     case '1':
                     case '2':
                     case '3':
-                        byte packetInputID = (byte)(command - '0');
+                        byte playerIndex = (byte)(command - '0');
                         command = packetReader.ReadChar();
-                        NetworkInput.Instance.HandlePlayerNetworkInput(command, packetReader, packetInputID);
+                        NetworkInput.Instance.HandlePlayerNetworkInput(command, packetReader, playerIndex);
                         break;
                     case 'U':
                         NetworkInput.Instance.ReceiveGameState(logic, packetReader, gameTime);
@@ -1699,15 +1698,15 @@ namespace BlockSlider.Helpers
                         break;
                     case 'Y':
                         levelName = packetReader.ReadString();
-                        string levelGroup = packetReader.ReadString();
+                        string fullLevelName = packetReader.ReadString();
                         levelRig = packetReader.ReadString();
                         levelEnvironment = packetReader.ReadString();
-                        GameBoard glb = new GameBoard();
-                        glb.LoadBoard(levelName, levelRig, levelEnvironment, content);
-                        logic.PreviewBoard(glb);
+                        GameBoard previewBoard = new GameBoard();
+                        previewBoard.LoadBoard(levelName, levelRig, levelEnvironment, content);
+                        logic.PreviewBoard(previewBoard);
                         if (onReceivedLevelPreview != null)
                         {
-                            onReceivedLevelPreview(levelGroup);
+                            onReceivedLevelPreview(fullLevelName);
                         }
                         break;
                 }
