@@ -137,7 +137,7 @@ namespace BlockSlider.FrontEnd
         private OptionLabel cratesOption;
         private OptionLabel turnTimerOption;
         private OptionLabel levelOption;
-        private OptionLabel aiAgressionOption;
+        private OptionLabel aiAggressionOption;
         private MenuOption playOption;
         private LevelData[] levelList = new LevelData[0];
 
@@ -210,9 +210,9 @@ namespace BlockSlider.FrontEnd
 
             var aiOptionList = new string[] { "Buddha", "Affable", "Regular", "Irritating", "Malicious" };
 
-            aiAgressionOption = levels.AddOptionLabel("AI Aggression: ", aiOptionList);
+            aiAggressionOption = levels.AddOptionLabel("AI Aggression: ", aiOptionList);
 
-            aiAgressionOption.HighLightOption(gameSetup.aiAggressionLevel);
+            aiAggressionOption.HighLightOption(gameSetup.aiAggressionLevel);
             turnTimerOption.HighLightOption(gameSetup.roundTimeLimit.ToString());
             cratesOption.HighLightOption(gameSetup.totalNumberOfCrates - 1);
             cratesToWinOption.HighLightOption(gameSetup.cratesToGetHome - 1);
@@ -371,7 +371,7 @@ namespace BlockSlider.FrontEnd
             gameSetup.totalNumberOfCrates = (int)cratesOption.Selected.Tag;
             gameSetup.cratesToGetHome = (int)cratesToWinOption.Selected.Tag;
             gameSetup.roundTimeLimit = (double)turnTimerOption.Selected.Tag;
-            gameSetup.aiAggressionLevel = aiAgressionOption.Selected.Index;
+            gameSetup.aiAggressionLevel = aiAggressionOption.Selected.Index;
 
             GameScreen game = (GameScreen)controller.GetScreen("game");
             game.RestartInGameMusic();
@@ -409,7 +409,7 @@ namespace BlockSlider.FrontEnd
             gameSetup.totalNumberOfCrates = (int)cratesOption.Selected.Tag;
             gameSetup.cratesToGetHome = (int)cratesToWinOption.Selected.Tag;
             gameSetup.roundTimeLimit = (double)turnTimerOption.Selected.Tag;
-            gameSetup.aiAggressionLevel = aiAgressionOption.Selected.Index;
+            gameSetup.aiAggressionLevel = aiAggressionOption.Selected.Index;
 
             if (NetworkHelper.Instance != null && NetworkHelper.Instance.IsHost())
             {
@@ -483,7 +483,6 @@ namespace BlockSlider.FrontEnd
         private void SendLevelPreview()
         {
             var lvlData = ((LevelData)levelOption.Selected.Tag);
-            string fileName = lvlData.filename;
 
             NetworkOutput.Instance.SendPreviewLevel(lvlData.filename, lvlData.name,
                 lvlData.rig, lvlData.environment);

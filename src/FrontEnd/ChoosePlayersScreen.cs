@@ -13,7 +13,7 @@ namespace BlockSlider.FrontEnd
         GameLogic.PlayerControllerPairing[] pairings;
 
         int numberOfPlayers = 0;
-        int numberOfPlayersLeftToChoose = 0;
+        int numberOfPlayersChosen = 0;
 
         Label playerTitle;
         Label pressAOnSelectedController;
@@ -81,13 +81,13 @@ namespace BlockSlider.FrontEnd
             pressYForAIPlayer.Visible = false;
 
             numberOfPlayers = 0;
-            numberOfPlayersLeftToChoose = 0;
+            numberOfPlayersChosen = 0;
         }
 
         public void PlayersSelected(MenuOption option)
         {
             numberOfPlayers = (int)option.Tag;
-            numberOfPlayersLeftToChoose = 0;
+            numberOfPlayersChosen = 0;
             numberOfPlayersMenu.Hide();
 
             // Create the pairings data //
@@ -119,7 +119,7 @@ namespace BlockSlider.FrontEnd
             // Select the controllers depending on how many players we have //
             if (numberOfPlayers > 0)
             {
-                if (numberOfPlayers == numberOfPlayersLeftToChoose)
+                if (numberOfPlayers == numberOfPlayersChosen)
                 {
                     // If we have chosen everything, move to the next screen //
                     ChooseLevelScreen screen = (ChooseLevelScreen)controller.ShowScreen("chooselevel");
@@ -130,7 +130,7 @@ namespace BlockSlider.FrontEnd
                 {
                     // Show the text so the user knows which player theyre assigning //
                     playerTitle.Visible = true;
-                    playerTitle.Text = string.Format("Player {0}", BlockSlider.PlayerNames[numberOfPlayersLeftToChoose]);
+                    playerTitle.Text = string.Format("Player {0}", BlockSlider.PlayerNames[numberOfPlayersChosen]);
                     pressAOnSelectedController.Visible = true;
                     pressYForAIPlayer.Visible = true;
                     
@@ -139,14 +139,14 @@ namespace BlockSlider.FrontEnd
                     if (BlockSlider.Game.RunAITests || global::BlockSlider.Helpers.InputHelper.Instance.WasAnyGamePadButtonPressedThisFrame(Buttons.Y, out index) || global::BlockSlider.Helpers.InputHelper.Instance.WasKeyPressedThisFrame(Keys.Y))
                     {
                         // Set the next starting player equal to the controller index that called it //
-                        pairings[numberOfPlayersLeftToChoose].controllerIndex = (int) index;
-                        pairings[numberOfPlayersLeftToChoose].playerIndex = numberOfPlayersLeftToChoose;
-                        pairings[numberOfPlayersLeftToChoose].aiPlayer = true;
-                        pairings[numberOfPlayersLeftToChoose].remotePlayer = false;
-                        global::BlockSlider.HUD.ControlPrompt.Instance.SetGamer(numberOfPlayersLeftToChoose, null, null);
+                        pairings[numberOfPlayersChosen].controllerIndex = (int) index;
+                        pairings[numberOfPlayersChosen].playerIndex = numberOfPlayersChosen;
+                        pairings[numberOfPlayersChosen].aiPlayer = true;
+                        pairings[numberOfPlayersChosen].remotePlayer = false;
+                        global::BlockSlider.HUD.ControlPrompt.Instance.SetGamer(numberOfPlayersChosen, null, null);
 
                         FrontEndController.Instance.GetSoundBank.PlayCue("MenuChoose");
-                        ++numberOfPlayersLeftToChoose;
+                        ++numberOfPlayersChosen;
                     }
 
                     // check if its the user
@@ -166,31 +166,31 @@ namespace BlockSlider.FrontEnd
                             }
                         }
 
-                        if (!alreadySignedIn && !shownSignIn[numberOfPlayersLeftToChoose])
+                        if (!alreadySignedIn && !shownSignIn[numberOfPlayersChosen])
                         {
                             // Prompt the player to sign in.
-                            shownSignIn[numberOfPlayersLeftToChoose] = true;
+                            shownSignIn[numberOfPlayersChosen] = true;
                             Guide.ShowSignIn(4, false);
                             return;
                         }
                         else if (alreadySignedIn && !gamer.IsGuest && primaryPlayer[(int)index] == -1)
                         {
-                            primaryPlayer[(int)index] = numberOfPlayersLeftToChoose;
-                            global::BlockSlider.HUD.ControlPrompt.Instance.SetGamer(numberOfPlayersLeftToChoose, gamer.GetProfile().GamerPicture, gamer.Gamertag);
+                            primaryPlayer[(int)index] = numberOfPlayersChosen;
+                            global::BlockSlider.HUD.ControlPrompt.Instance.SetGamer(numberOfPlayersChosen, gamer.GetProfile().GamerPicture, gamer.Gamertag);
                         }
                         else
                         {
-                            global::BlockSlider.HUD.ControlPrompt.Instance.SetGamer(numberOfPlayersLeftToChoose, null, null);
+                            global::BlockSlider.HUD.ControlPrompt.Instance.SetGamer(numberOfPlayersChosen, null, null);
                         }
 
                         // Set the next starting player equal to the controller index that called it //
-                        pairings[numberOfPlayersLeftToChoose].controllerIndex = (int)index;
-                        pairings[numberOfPlayersLeftToChoose].playerIndex = numberOfPlayersLeftToChoose;
-                        pairings[numberOfPlayersLeftToChoose].aiPlayer = false;
-                        pairings[numberOfPlayersLeftToChoose].remotePlayer = false;
+                        pairings[numberOfPlayersChosen].controllerIndex = (int)index;
+                        pairings[numberOfPlayersChosen].playerIndex = numberOfPlayersChosen;
+                        pairings[numberOfPlayersChosen].aiPlayer = false;
+                        pairings[numberOfPlayersChosen].remotePlayer = false;
 
                         FrontEndController.Instance.GetSoundBank.PlayCue("MenuSelect");
-                        ++numberOfPlayersLeftToChoose;
+                        ++numberOfPlayersChosen;
                     }
 
                 }
@@ -205,7 +205,7 @@ namespace BlockSlider.FrontEnd
                     if (BlockSlider.Game.AiTestPlayers <= 4)
                     {
                         numberOfPlayers = BlockSlider.Game.AiTestPlayers;
-                        numberOfPlayersLeftToChoose = 0;
+                        numberOfPlayersChosen = 0;
                         numberOfPlayersMenu.Hide();
 
                         // Create the pairings data //

@@ -50,7 +50,7 @@ namespace BlockSlider.FrontEnd
             
 
             useSmall = false;
-            if (controller.ScreenSize.Y <= 600)
+            if (controller.ScreenSize.Y <= FrontEndController.TINY_MODE_SCREEN_SIZE.Y)
             {
                 useSmall = true;
             }

@@ -129,8 +129,7 @@ namespace BlockSlider.FrontEnd
         {
             get
             {
-                Viewport vp = graphics.Viewport;
-                return new Vector2((float)vp.Width, (float)graphics.Viewport.Height);
+                return new Vector2((float)graphics.Viewport.Width, (float)graphics.Viewport.Height);
             }
         }
 
@@ -146,7 +145,7 @@ namespace BlockSlider.FrontEnd
         {
             get
             {
-                if (ScreenSize.Y <= 600)
+                if (ScreenSize.Y <= TINY_MODE_SCREEN_SIZE.Y)
                     return mainFontLoRes;
                 else
                     return mainFont;
@@ -157,7 +156,7 @@ namespace BlockSlider.FrontEnd
         {
             get
             {
-                if (ScreenSize.Y <= 600)
+                if (ScreenSize.Y <= TINY_MODE_SCREEN_SIZE.Y)
                     return mainFont;
                 else
                     return mainHeadingFont;

@@ -112,7 +112,7 @@ namespace BlockSlider.FrontEnd
 
         private void CalculatePromptSizes()
         {
-            Vector2 screenCenter = controller.ScreenSize;
+            Vector2 screenSize = controller.ScreenSize;
             selectLabelPos = Vector2.Zero;
 
             // position for X
@@ -120,14 +120,14 @@ namespace BlockSlider.FrontEnd
             {
                 Vector2 xMeasure = controller.MainFont.MeasureString(xString);
                 float totalXWidth = FrontEndController.buttonXPic.Width + xMeasure.X + buttonLabelSpace;
-                float x = screenCenter.X / 2 - totalXWidth / 2;
+                float x = screenSize.X / 2 - totalXWidth / 2;
                 buttonXRect.X = (int)x;
-                buttonXRect.Y = (int)(screenCenter.Y - (screenCenter.Y / 20 + buttonLabelSpace + FrontEndController.buttonAPic.Height + FrontEndController.buttonXPic.Height));
+                buttonXRect.Y = (int)(screenSize.Y - (screenSize.Y / 20 + buttonLabelSpace + FrontEndController.buttonAPic.Height + FrontEndController.buttonXPic.Height));
                 buttonXRect.Width = FrontEndController.buttonXPic.Width;
                 buttonXRect.Height = FrontEndController.buttonXPic.Height;
                 x += FrontEndController.buttonXPic.Width + buttonLabelSpace;
                 xLabelPos.X = (int)x;
-                xLabelPos.Y = screenCenter.Y - (screenCenter.Y / 20 + FrontEndController.buttonAPic.Height + buttonLabelSpace + xMeasure.Y);
+                xLabelPos.Y = screenSize.Y - (screenSize.Y / 20 + FrontEndController.buttonAPic.Height + buttonLabelSpace + xMeasure.Y);
             }
 
             // positions for A and B
@@ -136,31 +136,31 @@ namespace BlockSlider.FrontEnd
             float totalWidth = FrontEndController.buttonAPic.Width + buttonLabelSpace + selectMeasure.X + footerLabelSpacing + FrontEndController.buttonBPic.Width + buttonLabelSpace + backMeasure.X;
 
 
-            float startX = screenCenter.X/2 - totalWidth/2;
+            float startX = screenSize.X/2 - totalWidth/2;
             
             buttonARect.X = (int)(startX);
-            buttonARect.Y = (int)(screenCenter.Y - (screenCenter.Y / 20 + FrontEndController.buttonAPic.Height));
+            buttonARect.Y = (int)(screenSize.Y - (screenSize.Y / 20 + FrontEndController.buttonAPic.Height));
             buttonARect.Width = FrontEndController.buttonAPic.Width;
             buttonARect.Height = FrontEndController.buttonAPic.Height;
             // left right version if necessary
             buttonLeftRightRect.X = (int)(startX - (FrontEndController.buttonLeftRightPic.Width - FrontEndController.buttonAPic.Width) );
-            buttonLeftRightRect.Y = (int)(screenCenter.Y - (screenCenter.Y / 20 + FrontEndController.buttonLeftRightPic.Height));
+            buttonLeftRightRect.Y = (int)(screenSize.Y - (screenSize.Y / 20 + FrontEndController.buttonLeftRightPic.Height));
             buttonLeftRightRect.Width = FrontEndController.buttonLeftRightPic.Width;
             buttonLeftRightRect.Height = FrontEndController.buttonLeftRightPic.Height;
             // label position
             startX += FrontEndController.buttonAPic.Width + buttonLabelSpace;
             selectLabelPos.X = (int)(startX);
-            selectLabelPos.Y = screenCenter.Y - (screenCenter.Y / 20 + selectMeasure.Y);
+            selectLabelPos.Y = screenSize.Y - (screenSize.Y / 20 + selectMeasure.Y);
             // position of back button and label
             backLabelPos = Vector2.Zero;
             startX += selectMeasure.X + footerLabelSpacing;
             buttonBRect.X = (int)(startX);
-            buttonBRect.Y = (int)(screenCenter.Y - (screenCenter.Y / 20 + FrontEndController.buttonBPic.Height));
+            buttonBRect.Y = (int)(screenSize.Y - (screenSize.Y / 20 + FrontEndController.buttonBPic.Height));
             buttonBRect.Width = FrontEndController.buttonBPic.Width;
             buttonBRect.Height = FrontEndController.buttonBPic.Height;
             startX += FrontEndController.buttonBPic.Width + buttonLabelSpace;
             backLabelPos.X = (int)(startX);
-            backLabelPos.Y = screenCenter.Y - (screenCenter.Y / 20 + backMeasure.Y);
+            backLabelPos.Y = screenSize.Y - (screenSize.Y / 20 + backMeasure.Y);
         }
 
         public virtual void Open()

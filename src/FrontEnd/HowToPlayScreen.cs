@@ -39,7 +39,7 @@ namespace BlockSlider.FrontEnd
             FrontEndController.ShowLeftRightFooterButton = true;
             
             useSmall = false;
-            if (controller.ScreenSize.Y <= 600)
+            if (controller.ScreenSize.Y <= FrontEndController.TINY_MODE_SCREEN_SIZE.Y)
             {
                 useSmall = true;
             }

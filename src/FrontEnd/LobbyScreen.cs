@@ -518,7 +518,7 @@ namespace BlockSlider.FrontEnd
         private bool RemoveAIPlayer()
         {
             int index = connectedPlayers.GetMenuOptionIndex(aiPlayerNames[aiPlayerCount - 1]);
-            for (int i = 0; index == -1 && i < 3; ++i)
+            for (int i = 0; index == -1 && i < aiPlayerNames.Length; ++i)
             {
                 index = connectedPlayers.GetMenuOptionIndex(aiPlayerNames[i]);
             }
@@ -635,10 +635,10 @@ namespace BlockSlider.FrontEnd
                 option.Align = Label.Alignment.Left;
                 option.Enabled = false;
                 option.Selectable = false;
-                MenuOption option2 = readyLabels.AddMenuOption("N/A");
-                option2.Align = Label.Alignment.Right;
-                option2.Enabled = false;
-                option2.Selectable = false;
+                MenuOption readyLabel = readyLabels.AddMenuOption("N/A");
+                readyLabel.Align = Label.Alignment.Right;
+                readyLabel.Enabled = false;
+                readyLabel.Selectable = false;
             }
             bool playSound = false;
             if (InputHelper.Instance.WasAnyGamePadButtonPressedThisFrame(Buttons.DPadDown)

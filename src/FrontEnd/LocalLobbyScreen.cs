@@ -97,8 +97,8 @@ namespace BlockSlider.FrontEnd
 
                 for (int j = 0; j < 4; ++j)
                 {
-                    MenuOption option2 = players[i].AddOption("Controller " + (j + 1), null);
-                    option2.Tag = (PlayerIndex)j;
+                    MenuOption controllerOption = players[i].AddOption("Controller " + (j + 1), null);
+                    controllerOption.Tag = (PlayerIndex)j;
                 }
 
                 EnableAvailableOptions(i, players[i]);
@@ -206,8 +206,8 @@ namespace BlockSlider.FrontEnd
                 {
                     EnableAvailableOptions(i, players[i]);
                 }
-                PlayerIndex controller = BlockSlider.Game.ActiveController;
-                string id = "Controller " + (int)(controller + 1);
+                PlayerIndex activeController = BlockSlider.Game.ActiveController;
+                string id = "Controller " + (int)(activeController + 1);
                 players[0].HighLightOption(id);
             }
             for (int i = 0; i < players.Length; ++i)

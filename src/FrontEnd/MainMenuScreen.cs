@@ -454,22 +454,22 @@ namespace BlockSlider.FrontEnd
 
                 // Create Quick Level to play on :)
                 GameBoard gameBoard = new GameBoard();
-                ChooseLevelScreen.LevelData[] filename = null;
+                ChooseLevelScreen.LevelData[] levels = null;
                 switch (players.Length)
                 {
-                    case 2: filename = ChooseLevelScreen.twoPlayerLevels;
+                    case 2: levels = ChooseLevelScreen.twoPlayerLevels;
                         break;
-                    case 3: filename = ChooseLevelScreen.threePlayerLevels;
+                    case 3: levels = ChooseLevelScreen.threePlayerLevels;
                         break;
-                    case 4: filename = ChooseLevelScreen.fourPlayerLevels;
+                    case 4: levels = ChooseLevelScreen.fourPlayerLevels;
                         break;
                 }
-                int levelToPlay = BlockSlider.Rand.Next(0, filename.Length);
+                int levelToPlay = BlockSlider.Rand.Next(0, levels.Length);
                 if (Guide.IsTrialMode)
                 {
                     levelToPlay = BlockSlider.Rand.Next(0, 3);
                 }
-                gameBoard.LoadBoard(filename[levelToPlay].filename, "default_rigs/day_rig", "default_rigs/day_environment", controller.Content);
+                gameBoard.LoadBoard(levels[levelToPlay].filename, "default_rigs/day_rig", "default_rigs/day_environment", controller.Content);
 
                 // Load the preview
                 controller.Logic.PreviewBoard(gameBoard);

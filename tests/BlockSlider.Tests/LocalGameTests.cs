@@ -96,7 +96,7 @@ namespace BlockSlider.Tests
             {
                 Func<string, MenuOption> at = f => ((OptionLabel)GameFixture.Field(Screen("chooselevel"), f)).Selected;
                 return new GameLogic.GameSetup { roundTimeLimit = (double)at("turnTimerOption").Tag, totalNumberOfCrates = (int)at("cratesOption").Tag,
-                    cratesToGetHome = (int)at("cratesToWinOption").Tag, aiAggressionLevel = at("aiAgressionOption").Index };
+                    cratesToGetHome = (int)at("cratesToWinOption").Tag, aiAggressionLevel = at("aiAggressionOption").Index };
             });
         }
 
@@ -149,7 +149,7 @@ namespace BlockSlider.Tests
             Turn("chooselevel", "levels", Label("turnTimerOption"), Keys.Left);
             Turn("chooselevel", "levels", Label("cratesOption"), Keys.Left);
             Turn("chooselevel", "levels", Label("cratesToWinOption"), Keys.Right);
-            Turn("chooselevel", "levels", Label("aiAgressionOption"), Keys.Right);
+            Turn("chooselevel", "levels", Label("aiAggressionOption"), Keys.Right);
             GameLogic.GameSetup chosen = Shown(); // the screen starts from the last game's settings
             game.Pick("chooselevel", "Play!");
             SkipHowToPlay();
