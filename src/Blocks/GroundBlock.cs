@@ -84,7 +84,7 @@ namespace BlockSlider
 
                         for (int partIndex = 0; partIndex < mesh.MeshParts.Count; partIndex++)
                         {
-                            ModelMeshPart part = mesh.MeshParts[(int)partIndex];
+                            ModelMeshPart part = mesh.MeshParts[partIndex];
 
                             if (part.Effect is LightingEffect)
                             {

@@ -39,10 +39,10 @@ namespace BlockSlider.Blocks
         public static new void LoadContent(ContentManager content)
         {
             models = new Model[4];
-            models[0] = content.Load<Model>("Models/blue_crate");
-            models[1] = content.Load<Model>("Models/red_crate");
-            models[2] = content.Load<Model>("Models/yellow_crate");
-            models[3] = content.Load<Model>("Models/green_crate");
+            models[(int)PlayerColour.Blue] = content.Load<Model>("Models/blue_crate");
+            models[(int)PlayerColour.Red] = content.Load<Model>("Models/red_crate");
+            models[(int)PlayerColour.Yellow] = content.Load<Model>("Models/yellow_crate");
+            models[(int)PlayerColour.Green] = content.Load<Model>("Models/green_crate");
 
             for (int i = 0; i < playerCrates.Length; ++i)
             {

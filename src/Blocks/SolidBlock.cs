@@ -128,11 +128,11 @@ namespace BlockSlider.Blocks
             {
                 if (isEdgeBlock && modelData[modelIndex].edgeBlockRenderer != null)
                 {
-                    ((ModelData)modelData[modelIndex]).edgeBlockRenderer.AddBlock(this);
+                    modelData[modelIndex].edgeBlockRenderer.AddBlock(this);
                 }
                 else if (modelData[modelIndex].blockRenderer != null)
                 {
-                    ((ModelData)modelData[modelIndex]).blockRenderer.AddBlock(this);
+                    modelData[modelIndex].blockRenderer.AddBlock(this);
                 }
             }
         }

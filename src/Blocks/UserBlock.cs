@@ -46,8 +46,8 @@ namespace BlockSlider.Blocks
             // do the animation
             if (Selected)
             {
-                float angle = selectIndicatorDirection * (float)gameTime.ElapsedGameTime.TotalSeconds;
-                RenderScale += new Vector3(angle);
+                float scaleStep = selectIndicatorDirection * (float)gameTime.ElapsedGameTime.TotalSeconds;
+                RenderScale += new Vector3(scaleStep);
                 if (RenderScale.X >= 1.08f)
                 {
                     RenderScale = new Vector3(1.08f);

@@ -224,7 +224,7 @@ namespace BlockSlider.HUD
             this.area.Height = 28;
 
             if(!showFullControls){
-                HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[5], this.area, Color.White);
+                HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.Y], this.area, Color.White);
                 pos.X += 412;
                 pos.Y += 4;
                 this.DrawDropShadowString("Show", pos);
@@ -249,7 +249,7 @@ namespace BlockSlider.HUD
                 this.area.Y -= 30;
                 this.area.Width = 28;
                 this.area.Height = 28;
-                HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[5], this.area, Color.White);
+                HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.Y], this.area, Color.White);
                 pos.X += 420;
                 pos.Y += 4;
                 this.DrawDropShadowString("Hide", pos);
@@ -274,7 +274,7 @@ namespace BlockSlider.HUD
                     {
                     
                         HUDManager.Instance.SpriteBatch.Draw(
-                            HUDManager.Instance.Buttons[4], this.promptButtonArea[2], Color.White);
+                            HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.X], this.promptButtonArea[2], Color.White);
                         DrawDropShadowString("Begin Turn", this.promptStringPosition[2]);
                     }
                     break;
@@ -283,7 +283,7 @@ namespace BlockSlider.HUD
                     this.area.Y -= 30;
                     this.area.Width = 28;
                     this.area.Height = 28;
-                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[5], this.area, Color.White);
+                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.Y], this.area, Color.White);
                     pos.X += 420;
                     pos.Y += 4;
                     this.DrawDropShadowString("Hide", pos);
@@ -291,14 +291,14 @@ namespace BlockSlider.HUD
                     if (this.playerBlockSelected)
                     {
                         HUDManager.Instance.SpriteBatch.Draw(
-                            HUDManager.Instance.Buttons[6], this.promptButtonArea[0], Color.White);
+                            HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.LEFT_STICK], this.promptButtonArea[0], Color.White);
                         firstString = "Set Direction";
                         this.DrawDropShadowString(firstString, this.promptStringPosition[0]);
                     }
                     else
                     {
                         HUDManager.Instance.SpriteBatch.Draw(
-                            HUDManager.Instance.Buttons[2], this.promptButtonArea[0], Color.White);
+                            HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.A], this.promptButtonArea[0], Color.White);
                         firstString = "New Crate";
                         this.DrawDropShadowString(firstString, this.promptStringPosition[0]);
                     }
@@ -306,7 +306,7 @@ namespace BlockSlider.HUD
                     if (canSelectIceBlock)
                     {
                         HUDManager.Instance.SpriteBatch.Draw(
-                            HUDManager.Instance.Buttons[4], this.promptButtonArea[1], Color.White);
+                            HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.X], this.promptButtonArea[1], Color.White);
                         DrawDropShadowString("Use Ice Block", this.promptStringPosition[1]);
                     }
 
@@ -315,7 +315,7 @@ namespace BlockSlider.HUD
                         break;
                     }
                     HUDManager.Instance.SpriteBatch.Draw(
-                        HUDManager.Instance.Buttons[7], this.promptButtonArea[2], Color.White);
+                        HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.LEFT_BUMPER], this.promptButtonArea[2], Color.White);
                     if (this.previousBlockIsStart)
                     {
                         this.DrawDropShadowString("Start Position", this.promptStringPosition[2]);
@@ -325,7 +325,7 @@ namespace BlockSlider.HUD
                         this.DrawDropShadowString("Previous Crate", this.promptStringPosition[2]);
                     }
                     HUDManager.Instance.SpriteBatch.Draw(
-                        HUDManager.Instance.Buttons[8], this.promptButtonArea[3], Color.White);
+                        HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.RIGHT_BUMPER], this.promptButtonArea[3], Color.White);
                     if (this.nextBlockIsStart)
                     {
                         this.DrawDropShadowString("Start Position", this.promptStringPosition[3]);
@@ -338,15 +338,15 @@ namespace BlockSlider.HUD
                     this.area.Y -= 30;
                     this.area.Width = 28;
                     this.area.Height = 28;
-                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[5], this.area, Color.White);
+                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.Y], this.area, Color.White);
                     pos.X += 420;
                     pos.Y += 4;
                     this.DrawDropShadowString("Hide", pos);
                     HUDManager.Instance.SpriteBatch.Draw(
-                        HUDManager.Instance.Buttons[6], this.promptButtonArea[0], Color.White);
+                        HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.LEFT_STICK], this.promptButtonArea[0], Color.White);
                     this.DrawDropShadowString("Set Direction", this.promptStringPosition[0]);
                     HUDManager.Instance.SpriteBatch.Draw(
-                        HUDManager.Instance.Buttons[2], this.promptButtonArea[1], Color.White);
+                        HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.A], this.promptButtonArea[1], Color.White);
                     if (this.pushBlock)
                     {
                         this.DrawDropShadowString("Bash Crate", this.promptStringPosition[1]);
@@ -359,7 +359,7 @@ namespace BlockSlider.HUD
                     this.area.Y -= 30;
                     this.area.Width = 28;
                     this.area.Height = 28;
-                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[5], this.area, Color.White);
+                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.Y], this.area, Color.White);
                     pos.X += 420;
                     pos.Y += 4;
                     this.DrawDropShadowString("Hide", pos);
@@ -369,7 +369,7 @@ namespace BlockSlider.HUD
                     this.area.Y -= 30;
                     this.area.Width = 28;
                     this.area.Height = 28;
-                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[5], this.area, Color.White);
+                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.Y], this.area, Color.White);
                     pos.X += 420;
                     pos.Y += 4;
                     this.DrawDropShadowString("Hide", pos);
@@ -379,26 +379,26 @@ namespace BlockSlider.HUD
                     this.area.Y -= 30;
                     this.area.Width = 28;
                     this.area.Height = 28;
-                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[5], this.area, Color.White);
+                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.Y], this.area, Color.White);
                     pos.X += 420;
                     pos.Y += 4;
                     this.DrawDropShadowString("Hide", pos);
                     HUDManager.Instance.SpriteBatch.Draw(
-                        HUDManager.Instance.Buttons[6], this.promptButtonArea[0], Color.White);
+                        HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.LEFT_STICK], this.promptButtonArea[0], Color.White);
                     this.DrawDropShadowString("Select Position", this.promptStringPosition[0]);
                     if (canPlaceIceBlock)
                     {
                         HUDManager.Instance.SpriteBatch.Draw(
-                            HUDManager.Instance.Buttons[2], this.promptButtonArea[1], Color.White);
+                            HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.A], this.promptButtonArea[1], Color.White);
                         this.DrawDropShadowString("Place Ice Block", this.promptStringPosition[1]);
                     }
                     HUDManager.Instance.SpriteBatch.Draw(
-                        HUDManager.Instance.Buttons[3], this.promptButtonArea[2], Color.White);
+                        HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.B], this.promptButtonArea[2], Color.White);
                     this.DrawDropShadowString("Cancel", this.promptStringPosition[2]);
                     break;
                 case GameState.GameOver:
                     this.DrawDropShadowString(this.gameOverMessage, new Vector2((float)this.promptButtonArea[0].X, (float)this.promptButtonArea[0].Y));
-                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[0], this.promptButtonArea[2], Color.White);
+                    HUDManager.Instance.SpriteBatch.Draw(HUDManager.Instance.Buttons[(int)HUDManager.XBoxButtons.START], this.promptButtonArea[2], Color.White);
                     this.DrawDropShadowString("Continue", this.promptStringPosition[2]);
                     break;
             }

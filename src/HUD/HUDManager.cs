@@ -91,9 +91,7 @@ namespace BlockSlider.HUD
         {
             get
             {
-                Viewport viewport = graphics.Viewport;
-
-                return new Vector2(viewport.Width, graphics.Viewport.Height);
+                return new Vector2(graphics.Viewport.Width, graphics.Viewport.Height);
             }
         }
 

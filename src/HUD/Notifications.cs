@@ -27,8 +27,7 @@ namespace BlockSlider.HUD
                                  ControlPrompt.MaxSize.X,
                                  32), 0, HUDManager.Instance.SmallFont, Color.White, null, Color.White)
         {
-            Vector2 textSize = font.MeasureString("X");
-            textHeight = textSize.Y + spacing;
+            textHeight = font.MeasureString("X").Y + spacing;
             area.Height = (int)(textHeight * maxVisibleNotes);
             area.Y -= area.Height;
             textStartHeight = area.Y + area.Height - textHeight;
