@@ -712,8 +712,6 @@ namespace BlockSlider {
             skySphereMatrix *= Matrix.CreateRotationY( MathHelper.ToRadians( 0.05f ) );
             #endregion
 
-            Matrix v = MainCamera.View;
-
             // determine the normal map frame to use from the elapsed time
             int currentNormalFrame = ( ( int ) ( gameTime.TotalGameTime.TotalSeconds * moveScale ) ) % waterNormalMapCount;
 
@@ -991,8 +989,6 @@ namespace BlockSlider {
                 plane.D *= -1;
             }
 
-            Plane clip = Plane.Transform( plane, sceneState.ViewProjection );
-
             graphics.GraphicsDevice.Clear( ClearOptions.DepthBuffer, Color.Gray, 1, 0 );
             RenderTarget( waterReflectionTarget );
             waterReflectionTarget.EndFrameRendering();
@@ -1115,14 +1111,13 @@ namespace BlockSlider {
         /// <param name="scenestate"></param>
         protected void RenderSky( ISceneState scenestate ) {
             graphics.GraphicsDevice.DepthStencilState = DepthStencilState.None;
-            Matrix SkySphereMatrix = skySphereMatrix;
 
             for ( int j = 0; j < skySphere.Meshes.Count; j++ ) {
                 ModelMesh mesh = skySphere.Meshes[j];
                 for ( int k = 0; k < mesh.Effects.Count; k++ ) {
                     if ( mesh.Effects[k] is BasicEffect ) {
                         BasicEffect e = ( BasicEffect ) mesh.Effects[k];
-                        e.World = SkySphereMatrix;
+                        e.World = skySphereMatrix;
                         e.View = scenestate.View;
                         e.Projection = scenestate.Projection;
                     }

@@ -245,7 +245,7 @@ namespace BlockSlider
                 return target;
             }
 
-            Vector3 temp = new Vector3(0);
+            Vector3 temp = Vector3.Zero;
 
             temp = target - position;
             position += (temp * camSpringSpeed) + ((temp / temp.Length()) * camMinSpeed);

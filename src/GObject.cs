@@ -18,7 +18,7 @@ namespace BlockSlider
         private Vector2 position;
 
         // Controlling parameters used when rendering.
-        private Vector3 renderScale = new Vector3( 1.0f, 1.0f, 1.0f );
+        private Vector3 renderScale = Vector3.One;
         private Vector3 renderPosition;
         private float renderRotation;
 

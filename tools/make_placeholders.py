@@ -1,5 +1,5 @@
 # Usage, from the repo root: python3 tools/make_placeholders.py
-"""Writes the placeholders mgcb can't build here (DESIGN.md, Content) under src/Content: the models, the
+"""Writes the placeholders mgcb can't build here under src/Content: the models, the
 water effect, the light rig and scene environment as MonoGame 3.8.3 .xnb files, and the XACT sound files."""
 import os
 import struct
