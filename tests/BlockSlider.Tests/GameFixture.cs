@@ -115,7 +115,6 @@ namespace BlockSlider.Tests
             Assert.True(Step(condition, maxFrames), "condition not met within " + maxFrames + " frames");
         }
 
-        /// <summary>Presses and releases a key as the keyboard does: through SDL's event queue.</summary>
         /// <summary>A field of a game object (or of a type, for a static one), public or not.</summary>
         internal static object Field(object o, string name)
         {
@@ -138,6 +137,7 @@ namespace BlockSlider.Tests
             Press(Keys.Enter);
         }
 
+        /// <summary>Presses and releases a key as the keyboard does: through SDL's event queue.</summary>
         internal void Press(Keys key) { Hold(key, true); Hold(key, false); }
 
         /// <summary>Holds the key down or lets it go, until the game has read it so: a slow frame may run several updates on one poll of SDL's events.</summary>
