@@ -2468,8 +2468,8 @@ namespace BlockSlider
                     {
                         Print("P{0} : Apply Remote Moved ({1}, {2}) -> ({3}, {4})" , (int)fromPlayerIdx, (int)position.X, (int)position.Y, (int)destination.X, (int)destination.Y);
 
-                        PlayerBlock aiBlock = (PlayerBlock)board.GetBlock(position);
-                        aiBlock.AiPosition = destination;
+                        PlayerBlock block = (PlayerBlock)board.GetBlock(position);
+                        block.AiPosition = destination;
 
                         AI.AIBoard.Instance.Update(position, board.GetHiddenBlock(position));
                         board.RevertBlock(position);
@@ -2478,12 +2478,12 @@ namespace BlockSlider
                         if (destination == potentialHomePosition)
                         {
                             Print("P{0} apply moving into home" , (int)fromPlayerIdx);
-                            aiBlock.AtHome = true;
-                            aiBlock.Position = potentialHomePosition;
+                            block.AtHome = true;
+                            block.Position = potentialHomePosition;
                         }
                         else
                         {
-                            board.SetBlock(destination, aiBlock);
+                            board.SetBlock(destination, block);
                             AI.AIBoard.Instance.Update(destination, Algorithms.PathFinder.PlayerBlocked);
                         }
                         returnToState = GameState.WaitForInput;
